@@ -1,0 +1,24 @@
+namespace PeltaNo.Sky.Domain.ValueTypes
+{
+	/// <summary>
+	/// Low-level commands passed to the core through SendDiagnosticCommand; the names follow the
+	/// core's channel and bitrate controls.
+	/// </summary>
+	public enum DiagnosticCommand
+	{
+		RequestIntraFrame,
+		ResetAudioChannel,
+		ResetVideoChannel,
+		ResetH224Channel,
+		ResetFEC_TX,
+		ResetFEC_RX,
+		ToggleAECRecorder,
+		RequestZeroBitRate,
+		RequestPlusTenPercentBitRate,
+		RequestMinusTenPercentBitRate,
+		SendCapabilities,
+		SendRoundtripDelay,
+		KeepPresenterToken,
+		ToggleMacroblockXRay,
+	}
+}
