@@ -24,6 +24,15 @@ namespace PeltaNo.Sky.Domain.ValueTypes
         Offline,
 
         // Software intentionally closed by user, so shutdown gracefully
-        ShutDown
+        ShutDown,
+
+        // Credentials sent, waiting for the core's answer
+        LoggingIn,
+
+        // Credentials accepted, waiting for registration to complete
+        PendingProvisioning,
+
+        // Last login attempt failed; a new one may start
+        LoginFailed
 	}
 }

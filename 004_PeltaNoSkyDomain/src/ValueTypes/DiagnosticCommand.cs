@@ -20,5 +20,21 @@ namespace PeltaNo.Sky.Domain.ValueTypes
 		SendRoundtripDelay,
 		KeepPresenterToken,
 		ToggleMacroblockXRay,
+
+		// Debug commands the data layer maps to the core's single-character debug codes.
+		UploadLastCall,
+		DisableFrontChannelVideo,
+		ForceAPresentation,
+		ToggleHEVCRX,
+		ToggleHDPresentation,
+		EnableMLSAudio,
+		DisableLocalVideoLocalAudio,
+		DisableBackChannelVideo,
+		IncreaseIDR,
+		DecreaseIDR,
+		EnableCPV,
+		EnableRXVSW,
+		EnableTXVSW,
+		EnableSpeakingTimer,
 	}
 }

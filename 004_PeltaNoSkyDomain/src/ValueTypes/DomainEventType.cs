@@ -7,6 +7,7 @@ namespace PeltaNo.Sky.Domain.ValueTypes
     public enum DomainEventType
     {
         AddedConferenceParticipant,
+        AuthenticationStateChanged,
         AvailableDevicesChanged,
 
         /// <summary>
@@ -14,17 +15,20 @@ namespace PeltaNo.Sky.Domain.ValueTypes
         /// coroner, login, save results and update downloads.
         /// </summary>
         CallablesLoaded,
+        CallEnded,
         CallQueued,
         CameraAvailabilityChanged,
 
         ChatDisabled,
         ChatEnabled,
+        ChatFeatureNotAllowed,
         ChatMessageReceived,
         ChatMessageSent,
         ChatMessageNotSent,
         ChatNoMoreMessages,
         ClearAllChatMessages,
 
+        ConferenceProperties,
         ConferenceEntered,
         ConferenceIncomingChanged,
         ConferenceParticipantAddError,
@@ -50,16 +54,22 @@ namespace PeltaNo.Sky.Domain.ValueTypes
 
         CurrentConferenceChanged,
         CurrentConferenceMigrated,
+        CurrentCallStatisticsChanged,
+        CurrentUserChanged,
+        CurrentUserPropertiesChanged,
 
         DeviceChanged,
         Dialtone,
         Disconnected,
+        DisplayAlert,
         DoNotDisturb,
 
         LeaveConversation,
 
         LicenseError,
         LineCapabilitiesChanged,
+        LineChanged,
+        LineRinging,
 
         LocalPtzCapabilityChanged,
         LocalRinging,
@@ -71,8 +81,11 @@ namespace PeltaNo.Sky.Domain.ValueTypes
         /// errors.
         /// </summary>
         LoginError,
+        LoginCannotIdentify,
+        LoginFailure,
         LoginProxyIncompleteError,
         LoginProxyOtherError,
+        LoginSucceded,
         LoginTypesNotification,
 
         ManualDialFailed,
@@ -90,7 +103,9 @@ namespace PeltaNo.Sky.Domain.ValueTypes
         NonGroupContactConverted,
         NonGroupContactUnConverted,
         NewIncomingConference,
+        NoVideoTransmission,
 
+        ParticipantsRefreshed,
         PresentationEntriesAvailable,
         PresentationStateChanged,
 
@@ -123,6 +138,7 @@ namespace PeltaNo.Sky.Domain.ValueTypes
 
         StateTransition,
         Terminated,
+        TestCallEntryChanged,
 
         VideoMuted,
         VideoReady

@@ -11,6 +11,11 @@ namespace PeltaNo.Sky.Domain.ValueTypes
 
 		Sending,
 
-		Receiving
+		Receiving,
+
+		/// <summary>
+		/// The user must confirm before presenting starts.
+		/// </summary>
+		ConfirmStart
 	}
 }

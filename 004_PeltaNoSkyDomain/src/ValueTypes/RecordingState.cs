@@ -8,5 +8,10 @@ namespace PeltaNo.Sky.Domain.ValueTypes
 		None,
 		Starting,
 		Recording,
+
+		/// <summary>
+		/// The recorder is not reachable, so recording cannot be toggled.
+		/// </summary>
+		Disconnected,
 	}
 }
