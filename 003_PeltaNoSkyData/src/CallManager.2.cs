@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Management;
 using PeltaNo.Sky.Data.Seldetix;
@@ -43,7 +44,7 @@ namespace PeltaNo.Sky.Data
                 _microphoneMuted = response["details"]["micMuted"].Value;
 
                 //Send Event to application
-                _domainEventManager.Publish(DomainEventType.MicrophoneMutedChanged, _microphoneMuted);
+                _domainEventManager.Publish(DomainEventType.MicrophoneMuted, _microphoneMuted);
             }
 
             else if (e.Name == Events.CameraPrivacyModeNotification)
@@ -53,7 +54,7 @@ namespace PeltaNo.Sky.Data
                 _videoMuted = response["details"]["privacyMode"].Value;
 
                 //Send Event to application
-                _domainEventManager.Publish(DomainEventType.CameraMutedChanged, _videoMuted);
+                _domainEventManager.Publish(DomainEventType.VideoMuted, _videoMuted);
             }
 
             //Participant/Conference updated
@@ -74,10 +75,10 @@ namespace PeltaNo.Sky.Data
 
                 // Any status other than "STARTED" counts as not presenting.
                 _presentationState = presentationStatus == "STARTED"
-                    ? PresentationState.Presenting
-                    : PresentationState.NotPresenting;
+                    ? PresentationState.Sending
+                    : PresentationState.None;
 
-                if (_presentationState == PresentationState.NotPresenting)
+                if (_presentationState == PresentationState.None)
                 {
                     // The shared window entry is dropped when presenting ends, so later deletion
                     // notices are ignored.
@@ -85,7 +86,7 @@ namespace PeltaNo.Sky.Data
                 }
 
                 //Send Event to application
-                _domainEventManager.Publish(DomainEventType.PresentingChanged, _presentationState);
+                _domainEventManager.Publish(DomainEventType.PresentationStateChanged, _presentationState);
             }
 
             else if (e.Name == Events.PresEntryNotification)
@@ -158,17 +159,44 @@ namespace PeltaNo.Sky.Data
             {
                 // A failed start and a stop both end in not recording and publish null as the
                 // participant, so listeners cannot tell them apart.
-                _recordingState = RecordingState.NotRecording;
+                _recordingState = RecordingState.None;
 
                 _domainEventManager.Publish(DomainEventType.RecordingStateChanged, null);
             }
             else if (e.Name == Events.ConferenceRecordingStopped)
             {
-                _recordingState = RecordingState.NotRecording;
+                _recordingState = RecordingState.None;
 
                 _domainEventManager.Publish(DomainEventType.RecordingStateChanged, null);
             }
         }
 
+        /// <summary>
+        /// Answers to commands: the list of screens and windows that can be presented, asked for by
+        /// GetPresEntries. Window ids are hex window handles, as in presEntryNotification.
+        /// </summary>
+        private void SeldetixResponseReceived(object sender, SeldetixResponseArgs e)
+        {
+            if (e.Name == "getPresEntries")
+            {
+                var presentationEntryRootDto = JsonConvert.DeserializeObject<PresentationEntryRootDto>(e.Data);
+                var entries = new List<PresentationEntry>();
+                if (presentationEntryRootDto.result != null && presentationEntryRootDto.result.presEntries != null)
+                {
+                    foreach (var entryDto in presentationEntryRootDto.result.presEntries)
+                    {
+                        var entry = new PresentationEntry(null, entryDto.name) { PresentationEntryId = entryDto.id };
+                        long hwnd;
+                        if (long.TryParse(entryDto.id, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out hwnd))
+                        {
+                            entry.Hwnd = new IntPtr(hwnd);
+                        }
+                        entries.Add(entry);
+                    }
+                }
+
+                _domainEventManager.Publish(DomainEventType.PresentationEntriesAvailable, entries);
+            }
+        }
     }
 }

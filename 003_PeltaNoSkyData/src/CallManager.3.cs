@@ -4,11 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using PeltaNo.Seldetix.Cas.Protocol;
-using PeltaNo.Seldetix.Mxp.Protocol.VTC;
 using PeltaNo.Sky.Data.Seldetix;
-using PeltaNo.Sky.Domain.Instances;
-using PeltaNo.Sky.Domain.Resources;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Newtonsoft.Json;
@@ -53,7 +49,7 @@ namespace PeltaNo.Sky.Data
 					break;
 
 				case "STATE_LOCAL_RINGING":
-					_domainEventManager.Publish(DomainEventType.LineRingingCalling);
+					_domainEventManager.Publish(DomainEventType.LocalRinging);
 					break;
 
 				case "STATE_CONNECTED":
@@ -96,16 +92,16 @@ namespace PeltaNo.Sky.Data
 						_logger.Warn("Media channels not found");
 					}
 
-					_domainEventManager.Publish(DomainEventType.LineConnected);
+					_domainEventManager.Publish(DomainEventType.Connected);
 					_dialingCall = false;
 					break;
 
 				case "STATE_DIALTONE":
-					_domainEventManager.Publish(DomainEventType.LineDialTone);
+					_domainEventManager.Publish(DomainEventType.Dialtone);
 					break;
 
 				case "STATE_REMOTE_RINGING":
-					_domainEventManager.Publish(DomainEventType.LineRBT);
+					_domainEventManager.Publish(DomainEventType.RemoteRinging);
 					break;
 
 				case "STATE_DISCONNECTED":
@@ -184,7 +180,7 @@ namespace PeltaNo.Sky.Data
 						lineDisconnectedData.Message = _textResolver.Get(messageKey);
 					}
 
-					_domainEventManager.Publish(DomainEventType.LineDisconnected, lineDisconnectedData);
+					_domainEventManager.Publish(DomainEventType.Disconnected, lineDisconnectedData);
 					break;
 
 				case "STATE_TERMINATED":
@@ -195,23 +191,23 @@ namespace PeltaNo.Sky.Data
 						// the redirect event is only published when a dial string was stored.
 						if (subtypeTerminated == "REDIRECTED") {
 							if (_redirectDialString != null) {
-								_domainEventManager.Publish(DomainEventType.LineCallRedirect, _redirectDialString);
+								_domainEventManager.Publish(DomainEventType.Redirect, _redirectDialString);
 								_redirectDialString = null;
 							}
 							break;
 						}
 					}
 
-					_domainEventManager.Publish(DomainEventType.LineCallEnded);
+					_domainEventManager.Publish(DomainEventType.Terminated);
 
-					if (_recordingState != RecordingState.NotRecording) {
-						_recordingState = RecordingState.NotRecording;
-						_domainEventManager.Publish(DomainEventType.CallIndicationRecording);
+					if (_recordingState != RecordingState.None) {
+						_recordingState = RecordingState.None;
+						_domainEventManager.Publish(DomainEventType.RecordingStateChanged);
 					}
 
 					if (_cloudService.GuestName != null) {
 
-						if (_presentationState != PresentationState.NotPresenting) {
+						if (_presentationState != PresentationState.None) {
 							EndPresentation();
 						}
 
@@ -221,7 +217,7 @@ namespace PeltaNo.Sky.Data
 						ReceivingAudio = false;
 
 						_domainEventManager.Publish(DomainEventType.LineChanged);
-						_domainEventManager.Publish(DomainEventType.CallIndicationRxVideo, false);
+						_domainEventManager.Publish(DomainEventType.ReceivingRemoteVideo, false);
 
 						// Conference state is cleared before the logout starts so nothing reads
 						// the old conference while it runs.
@@ -239,8 +235,8 @@ namespace PeltaNo.Sky.Data
 					break;
 
 				case "VIDEO_H239_RX":
-					_presentationState = PresentationState.Remote;
-					_domainEventManager.Publish(DomainEventType.CallPresentationState, _presentationState);
+					_presentationState = PresentationState.Receiving;
+					_domainEventManager.Publish(DomainEventType.PresentationStateChanged, _presentationState);
 					break;
 
 				case "VIDEO_H239_RX_END":
@@ -258,7 +254,7 @@ namespace PeltaNo.Sky.Data
 
 				case "AUDIO_RX":
 					ReceivingAudio = true;
-					_domainEventManager.Publish(DomainEventType.CallIndicationRxAudio, true);
+					_domainEventManager.Publish(DomainEventType.ReceivingRemoteAudio, true);
 					break;
 
 				case "VIDEO_TX":
@@ -274,7 +270,7 @@ namespace PeltaNo.Sky.Data
 
 				case "VIDEO_RX":
 					ReceivingVideo = true;
-					_domainEventManager.Publish(DomainEventType.CallIndicationRxVideo, true);
+					_domainEventManager.Publish(DomainEventType.ReceivingRemoteVideo, true);
 					break;
 
 				case "DATA_TX":
@@ -289,7 +285,7 @@ namespace PeltaNo.Sky.Data
 
 				case "AUDIO_RX_END":
 					ReceivingAudio = false;
-					_domainEventManager.Publish(DomainEventType.CallIndicationRxAudio, false);
+					_domainEventManager.Publish(DomainEventType.ReceivingRemoteAudio, false);
 					break;
 
 				case "VIDEO_TX_END":
@@ -302,7 +298,7 @@ namespace PeltaNo.Sky.Data
 
 				case "VIDEO_RX_END":
 					ReceivingVideo = false;
-					_domainEventManager.Publish(DomainEventType.CallIndicationRxVideo, false);
+					_domainEventManager.Publish(DomainEventType.ReceivingRemoteVideo, false);
 					break;
 
 				case "DATA_TX_END":
@@ -315,11 +311,11 @@ namespace PeltaNo.Sky.Data
 					break;
 
 				case "BAD_NETWORK_DETECTED":
-					_domainEventManager.Publish(DomainEventType.BadNetworkDetected);
+					_domainEventManager.Publish(DomainEventType.NetworkQualityPoor);
 					break;
 
 				case "GOOD_NETWORK_DETECTED":
-					_domainEventManager.Publish(DomainEventType.GoodNetworkDetected);
+					_domainEventManager.Publish(DomainEventType.NetworkQualityGood);
 					break;
 
 				default:

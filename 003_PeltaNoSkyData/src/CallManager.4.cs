@@ -51,7 +51,7 @@ namespace PeltaNo.Sky.Data
                         command.AddParameter("participantId", selfParticipant.ParticipantId);
                         _cloudService.SendCommand(command);
                     }
-                    // Returning here also skips the trailing CallStatusChanged publish, so
+                    // Returning here also skips the trailing CurrentConferenceChanged publish, so
                     // consumers never see the stray conference.
                     return;
                 }
@@ -63,10 +63,10 @@ namespace PeltaNo.Sky.Data
                 // update our current conference if the conference is active
                 if (conference.IsActive)
                 {
-                    // CallStarted is published inside the lock on every event for an active
+                    // ConferenceEntered is published inside the lock on every event for an active
                     // conference, including plain updates.
                     _currentConference = conference;
-                    _domainEventManager.Publish(DomainEventType.CallStarted);
+                    _domainEventManager.Publish(DomainEventType.ConferenceEntered);
                 }
                 else if (_currentConference != null && _currentConference.ConferenceId == conference.ConferenceId && self != null && self.Status == "SEARCHING")
                 {
@@ -155,7 +155,7 @@ namespace PeltaNo.Sky.Data
                     }
                     else
                     {
-                        // When not in a call, the search event ends here and CallStatusChanged is
+                        // When not in a call, the search event ends here and CurrentConferenceChanged is
                         // not published.
                         return;
                     }
@@ -190,21 +190,21 @@ namespace PeltaNo.Sky.Data
                         eventArg = participant;
                         if (e.Name == Seldetix.Events.ConferenceParticipantDidNotJoin)
                         {
-                            eventType = DomainEventType.DistantParticipantNotJoined;
+                            eventType = DomainEventType.ConferenceParticipantDidNotJoin;
                         }
                         else if (e.Name == Seldetix.Events.ConferenceParticipantJoined)
                         {
-                            eventType = DomainEventType.DistantParticipantJoined;
+                            eventType = DomainEventType.ConferenceParticipantJoined;
                         }
                         else if (e.Name == Seldetix.Events.ConferenceParticipantLeft)
                         {
-                            eventType = DomainEventType.DistantParticipantLeft;
+                            eventType = DomainEventType.ConferenceParticipantLeft;
                         }
                     }
                     // check to see if we're entering another conference, in which case we need to fire a call ended
                     else if (oldConference != null && oldConference.ConferenceId != conference.ConferenceId)
                     {
-                        eventType = DomainEventType.CallEndedBecauseOfOtherCall;
+                        eventType = DomainEventType.CurrentConferenceMigrated;
                         _dialingCall = false;
                     }
                 }
@@ -216,7 +216,7 @@ namespace PeltaNo.Sky.Data
                 _domainEventManager.Publish(eventType.Value, eventArg);
             }
             // always publish a conference changed event, so consumers can then get the specific call state
-            _domainEventManager.Publish(DomainEventType.CallStatusChanged, _currentConference);
+            _domainEventManager.Publish(DomainEventType.CurrentConferenceChanged, _currentConference);
         }
         #endregion
     }

@@ -1,11 +1,6 @@
 using System;
 using NLog;
-using PeltaNo.Sky.Data.Exceptions;
-using PeltaNo.Sky.Data.Repositories;
 using PeltaNo.Sky.Data.Serialization.Dto;
-using PeltaNo.Sky.Domain;
-using PeltaNo.Sky.Domain.Exceptions;
-using PeltaNo.Sky.Domain.Extensions;
 using PeltaNo.Sky.Domain.Services;
 using Newtonsoft.Json;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using PeltaNo.Sky.Data.Seldetix;
-using PeltaNo.Sky.Domain;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
@@ -34,7 +33,6 @@ namespace PeltaNo.Sky.Data
         private TimeSpan _lastCallDuration;
         private Timer _fakeTransmittingVideoTimer;
         private readonly object _fakeTransmittingVideoTimerLock;
-        private string _redirectDialString;
 
         private PresentationEntry _presentationEntry;
 
@@ -176,7 +174,7 @@ namespace PeltaNo.Sky.Data
                 // gives Video.
                 if (video != null && h239 != null && video == "DISABLED")
                 {
-                    return (h239 == "DISABLED") ? CallType.Voice : CallType.VoiceVideoWithVoicePlus;
+                    return (h239 == "DISABLED") ? CallType.Voice : CallType.VoicePlus;
                 }
                 return CallType.Video;
             }
@@ -254,7 +252,7 @@ namespace PeltaNo.Sky.Data
         /// </summary>
         public void MigrateToNewConference()
         {
-            if (_presentationState != PresentationState.Idle)
+            if (_presentationState != PresentationState.None)
             {
                 StopPresenting();
             }
@@ -293,10 +291,10 @@ namespace PeltaNo.Sky.Data
                 // Video calls send no "channels" parameter. Voice-plus adds the presentation
                 // channel only when the current user has voice-plus calling enabled, so a disabled
                 // user falls back to audio only.
-                if (type == CallType.Voice || type == CallType.VoiceVideoWithVoicePlus)
+                if (type == CallType.Voice || type == CallType.VoicePlus)
                 {
                     string channels = "AUDIO";
-                    if (type == CallType.VoiceVideoWithVoicePlus && _cloudService.CurrentUser.VoicePlusCallingEnabled)
+                    if (type == CallType.VoicePlus && _cloudService.CurrentUser.VoicePlusCallingEnabled)
                     {
                         channels += ",PRESENTATION";
                     }
@@ -349,7 +347,7 @@ namespace PeltaNo.Sky.Data
             }
 
             _queuedDialString = dialString;
-            _domainEventManager.Publish(DomainEventType.QueueCall);
+            _domainEventManager.Publish(DomainEventType.CallQueued);
         }
 
         /// <summary>A queued call needs "makeCall" to be delayed.</summary>
@@ -498,9 +496,8 @@ namespace PeltaNo.Sky.Data
 
             if (conference.IsSelfModerator)
             {
-                // The moderator mutes everyone only when their own mute-all state is exactly
-                // False. Any other state unmutes everyone.
-                MuteAll(conference.MyMuteAllState == MuteEnabledState.False);
+                // The moderator unmutes everyone only when all are muted; otherwise mutes all.
+                MuteAll(conference.MyMuteAllState != MuteAllState.Moderator_AllMuted);
             }
             else
             {
@@ -571,16 +568,16 @@ namespace PeltaNo.Sky.Data
             string actionString = null;
             switch (cameraCommand.Action)
             {
-            case CameraAction.Up:
+            case CameraAction.MoveUp:
                 actionString = "FECC_ACTION_UP";
                 break;
-            case CameraAction.Down:
+            case CameraAction.MoveDown:
                 actionString = "FECC_ACTION_DOWN";
                 break;
-            case CameraAction.Left:
+            case CameraAction.MoveLeft:
                 actionString = "FECC_ACTION_LEFT";
                 break;
-            case CameraAction.Right:
+            case CameraAction.MoveRight:
                 actionString = "FECC_ACTION_RIGHT";
                 break;
             case CameraAction.ZoomIn:
@@ -620,7 +617,7 @@ namespace PeltaNo.Sky.Data
         public void StartPresenting(PresentationEntry entry)
         {
             _presentationEntry = entry;
-            _presentationState = PresentationState.Starting;
+            _presentationState = PresentationState.StartSending;
 
             _domainEventManager.Publish(DomainEventType.PresentationStateChanged, _presentationState);
 
@@ -649,8 +646,8 @@ namespace PeltaNo.Sky.Data
             {
                 // The recording state is set to unknown and the controls refreshed before the
                 // command is sent, and only when there is a conference.
-                _recordingState = RecordingState.RecordingUnknown;
-                _domainEventManager.Publish(DomainEventType.UpdateCallControls);
+                _recordingState = RecordingState.Starting;
+                _domainEventManager.Publish(DomainEventType.RecordingStateChanged);
 
                 var command = new Command("conferenceStartRecording");
                 command.AddParameter("conferenceId", conference.ConferenceId);
@@ -704,7 +701,7 @@ namespace PeltaNo.Sky.Data
                     return;
                 }
                 _doNotDisturb = value;
-                _domainEventManager.Publish(DomainEventType.DoNotDisturbChanged);
+                _domainEventManager.Publish(DomainEventType.DoNotDisturb);
             }
         }
 
@@ -766,7 +763,7 @@ namespace PeltaNo.Sky.Data
             // This is reached only when the input itself is null and nothing matched it.
             if (dialString == null)
             {
-                _domainEventManager.Publish(DomainEventType.DisplayInvalidManualDialError);
+                _domainEventManager.Publish(DomainEventType.ManualDialFailed);
                 return;
             }
 
@@ -824,7 +821,7 @@ namespace PeltaNo.Sky.Data
         private void EndPresentation()
         {
             _presentationEntry = null;
-            _presentationState = PresentationState.Idle;
+            _presentationState = PresentationState.None;
             _domainEventManager.Publish(DomainEventType.PresentationStateChanged, _presentationState);
         }
 

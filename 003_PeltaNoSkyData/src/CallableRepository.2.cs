@@ -1,10 +1,6 @@
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.Entities;
 using System;
-using PeltaNo.Sky.Data.Seldetix.Messages;
-using PeltaNo.Seldetix.Data;
-using PeltaNo.Seldetix.Data.Commands;
-using PeltaNo.Sky.Data.Credentials;
 using PeltaNo.Sky.Data.Seldetix;
 using Command = PeltaNo.Sky.Data.Seldetix.Command;
 

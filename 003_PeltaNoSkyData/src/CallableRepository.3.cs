@@ -5,6 +5,7 @@ using PeltaNo.Sky.Data.Serialization;
 using PeltaNo.Sky.Data.Serialization.Dto;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.Services;
+using PeltaNo.Sky.Domain.ValueTypes;
 using Newtonsoft.Json;
 
 namespace PeltaNo.Sky.Data
@@ -20,7 +21,7 @@ namespace PeltaNo.Sky.Data
             {
                 dynamic rawObject = JsonConvert.DeserializeObject(e.Data);
                 ContactDto contactDto = JsonConvert.DeserializeObject<ContactDto>(rawObject["details"]["contact"].ToString());
-                ProcessContactNotification(this, contactDto, rawObject);
+                ProcessContactNotification(contactDto, rawObject);
             }
             else if (e.Name == Seldetix.Events.ContactsNotification)
             {
@@ -30,7 +31,7 @@ namespace PeltaNo.Sky.Data
                 IEnumerable<ContactDto> contactsDto = JsonConvert.DeserializeObject<IEnumerable<ContactDto>>(rawObject["details"]["contacts"].ToString());
                 foreach (var contactDto in contactsDto)
                 {
-                    ProcessContactNotification(this, contactDto, rawObject);
+                    ProcessContactNotification(contactDto, rawObject);
                 }
             }
             else if (e.Name == Seldetix.Events.HistoryEntryNotification)
@@ -62,6 +63,103 @@ namespace PeltaNo.Sky.Data
                 {
                     DeleteRecent(recent);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Reads the lists the sync commands answer with and the outcome of the contact, meeting and
+        /// favorite commands; the repository counts as loaded once contacts and history have arrived.
+        /// </summary>
+        private void SeldetixResponseReceived(object sender, SeldetixResponseArgs e)
+        {
+            if (e.Name == "syncContacts" || e.Name == "getContacts")
+            {
+                ContactsRootDto contactsRootDto = JsonConvert.DeserializeObject<ContactsRootDto>(e.Data);
+                if (contactsRootDto.result != null && contactsRootDto.result.contacts != null)
+                {
+                    var serializer = new ContactSerializer(cloudService.CurrentUser.PresenceOnlyOnFavorites);
+                    foreach (var contactDto in contactsRootDto.result.contacts)
+                    {
+                        Callable callable = serializer.DeserializeToCallable(contactDto);
+                        if (callable != null)
+                        {
+                            AddCallable(callable);
+                        }
+                    }
+                }
+                this.callablesLoaded = true;
+                PublishIfLoaded();
+            }
+            else if (e.Name == "syncHistory" || e.Name == "getHistory")
+            {
+                HistoryRootDto historyRootDto = JsonConvert.DeserializeObject<HistoryRootDto>(e.Data);
+                if (historyRootDto.result != null && historyRootDto.result.history != null)
+                {
+                    var recentSerializer = new RecentSerializer(cloudService.CurrentUser.PresenceOnlyOnFavorites);
+                    foreach (var historyDto in historyRootDto.result.history)
+                    {
+                        Recent recent = recentSerializer.DeserializeToRecent(historyDto);
+                        SetCallableIfNone(recent);
+                        UpdateRecent(recent);
+                    }
+                }
+                this.recentsLoaded = true;
+                PublishIfLoaded();
+            }
+            else if (e.Name == "saveContact" || e.Name == "deleteContact")
+            {
+                if (CloudService.CheckForCommandFailure(e.Data))
+                {
+                    this.domainEventManager.Publish(DomainEventType.SaveContactFailed, this._textResolver.Get("SaveContactFailed"));
+                }
+                else
+                {
+                    this.domainEventManager.Publish(DomainEventType.SaveContactSucceeded);
+                }
+            }
+            else if (e.Name == "saveMeeting" || e.Name == "deleteMeeting")
+            {
+                if (CloudService.CheckForCommandFailure(e.Data))
+                {
+                    this.domainEventManager.Publish(DomainEventType.SaveMeetingFailed, this._textResolver.Get("SaveMeetingFailed"));
+                }
+                else
+                {
+                    this.domainEventManager.Publish(DomainEventType.SaveMeetingSucceeded);
+                }
+            }
+            else if (e.Name == "setFavorite")
+            {
+                this.domainEventManager.Publish(CloudService.CheckForCommandFailure(e.Data) ? DomainEventType.SetFavoriteFailed : DomainEventType.SetFavoriteSucceeded);
+            }
+        }
+
+        private void PublishIfLoaded()
+        {
+            if (this.callablesLoaded && this.recentsLoaded)
+            {
+                this.domainEventManager.Publish(DomainEventType.CallablesLoaded);
+            }
+        }
+
+        /// <summary>
+        /// On sign-out the lists, the loaded flags and Self are dropped; the next sign-in syncs them again.
+        /// </summary>
+        private void AuthenticationStateChanged(object sender, EventArgs e)
+        {
+            if (cloudService.CurrentState != AuthenticationState.Initializing)
+            {
+                return;
+            }
+
+            lock (this.lockObject)
+            {
+                this.contacts.Clear();
+                this.meetings.Clear();
+                this.recents.Clear();
+                this.callablesLoaded = false;
+                this.recentsLoaded = false;
+                this.self = null;
             }
         }
     }

@@ -3,6 +3,7 @@ using PeltaNo.Sky.Data.Serialization;
 using PeltaNo.Sky.Data.Serialization.Dto;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.Services;
+using PeltaNo.Sky.Domain.ValueTypes;
 
 namespace PeltaNo.Sky.Data
 {
@@ -20,6 +21,12 @@ namespace PeltaNo.Sky.Data
             if (callable == null)
             {
                 return;
+            }
+            // The engine flags the test-call entry; MakeTestCall dials it.
+            if (dto.testCall)
+            {
+                cloudService.TestCallContact = callable as Contact;
+                this.domainEventManager.Publish(DomainEventType.TestCallEntryChanged);
             }
 
             // Any type other than created, updated or deleted is ignored without error.

@@ -4,13 +4,72 @@ using System.Linq;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
-using PeltaNo.Sky.Domain;
 
 namespace PeltaNo.Sky.Data
 {
     public partial class CallableRepository : ICallableRepository, IDisposable
     {
 		#region Handlers
+
+        /// <summary>
+        /// A callable already known by id is updated instead, so a repeated sync adds no duplicate.
+        /// </summary>
+        private void AddCallable(Callable callable)
+        {
+            var contact = callable as Contact;
+            if (contact != null)
+            {
+                if (this.contacts.Any(x => x.CallableId == contact.CallableId))
+                {
+                    UpdateCallable(callable);
+                    return;
+                }
+				lock (this.lockObject)
+				{
+					this.contacts.Add(contact);
+				}
+				this.domainEventManager.Publish(DomainEventType.ContactChanged, new ContactChangedEventArgs(ChangeType.Added, contact));
+            }
+            else
+            {
+                var meeting = (Meeting)callable;
+                if (this.meetings.Any(x => x.CallableId == meeting.CallableId))
+                {
+                    UpdateCallable(callable);
+                    return;
+                }
+				lock (this.lockObject)
+				{
+					this.meetings.Add(meeting);
+				}
+				this.domainEventManager.Publish(DomainEventType.MeetingChanged, new MeetingChangedEventArgs(ChangeType.Added, meeting));
+            }
+
+            // Recents of this party that had no callable get the new one.
+            foreach (var recent in this.recents.Where(x => x.InnerCallable == null && x.SipId != null && x.SipId == callable.SipId))
+            {
+                recent.ReplaceCallable(callable);
+                this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Updated, recent));
+            }
+        }
+
+        /// <summary>
+        /// Attaches the known contact or meeting with the recent's SIP id, when the entry brought none.
+        /// </summary>
+        private void SetCallableIfNone(Recent recent)
+        {
+            if (recent.InnerCallable != null || recent.SipId == null)
+            {
+                return;
+            }
+
+            Callable callable = this.contacts.FirstOrDefault(x => x.SipId == recent.SipId)
+                                ?? (Callable)this.meetings.FirstOrDefault(x => x.SipId == recent.SipId);
+            if (callable != null)
+            {
+                recent.ReplaceCallable(callable);
+            }
+        }
 
         private void UpdateCallable(Callable callable)
         {
@@ -28,7 +87,7 @@ namespace PeltaNo.Sky.Data
 					{
 						this.contacts[index] = contact;
 					}
-					this.domainEventManager.Publish(DomainEventType.ContactChanged, new ContactChangedEventArgs(ChangeType.Update, contact));
+					this.domainEventManager.Publish(DomainEventType.ContactChanged, new ContactChangedEventArgs(ChangeType.Updated, contact));
                     UpdateRecents(contact);
                 }
                 else
@@ -48,7 +107,7 @@ namespace PeltaNo.Sky.Data
 					{
 						this.meetings[index] = meeting;
 					}
-					this.domainEventManager.Publish(DomainEventType.MeetingChanged, new MeetingChangedEventArgs(ChangeType.Update, meeting));
+					this.domainEventManager.Publish(DomainEventType.MeetingChanged, new MeetingChangedEventArgs(ChangeType.Updated, meeting));
                     UpdateRecents(meeting);
                 }
                 else
@@ -70,7 +129,7 @@ namespace PeltaNo.Sky.Data
 					{
 						this.contacts.Remove(existingContact);
 					}
-					this.domainEventManager.Publish(DomainEventType.ContactChanged, new ContactChangedEventArgs(ChangeType.Delete, existingContact));
+					this.domainEventManager.Publish(DomainEventType.ContactChanged, new ContactChangedEventArgs(ChangeType.Deleted, existingContact));
                     // Recents for a deleted contact stay in the list and only lose their callable,
                     // so they are published as Update, not Delete.
                     var recentsToRemove = this.recents.Where(x => x.InnerCallable != null && x.SipId == contact.SipId);
@@ -78,7 +137,7 @@ namespace PeltaNo.Sky.Data
                     {
                         item.RemoveCallable();
 
-                        this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Update, item));
+                        this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Updated, item));
                     }
                 }
             }
@@ -92,7 +151,7 @@ namespace PeltaNo.Sky.Data
 					{
 						this.meetings.Remove(existingMeeting);
 					}
-					this.domainEventManager.Publish(DomainEventType.MeetingChanged, new MeetingChangedEventArgs(ChangeType.Delete, existingMeeting));
+					this.domainEventManager.Publish(DomainEventType.MeetingChanged, new MeetingChangedEventArgs(ChangeType.Deleted, existingMeeting));
                 }
             }
         }
@@ -115,7 +174,7 @@ namespace PeltaNo.Sky.Data
 				{
 					this.recents.Remove(prevRecent);
 				}
-				this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Delete, prevRecent));
+				this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Deleted, prevRecent));
             }
 			lock (this.lockObject)
 			{
@@ -123,11 +182,11 @@ namespace PeltaNo.Sky.Data
 				// on.
 				this.recents.Insert(0, recent);
 			}
-			this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Add, recent));
+			this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Added, recent));
 			// This is an exact, case-sensitive match. It fires in addition to the Add event above.
 			if (recent.CallType == "missed")
 			{
-				this.domainEventManager.Publish(DomainEventType.MissedRecentAdded, recent);
+				this.domainEventManager.Publish(DomainEventType.MissedCall, recent);
 			}
 		}
 
@@ -145,7 +204,7 @@ namespace PeltaNo.Sky.Data
 				{
 					this.recents[index] = recent;
 				}
-				this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Update, recent));
+				this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Updated, recent));
             }
             else
             {
@@ -162,7 +221,7 @@ namespace PeltaNo.Sky.Data
 				{
 					this.recents.Remove(existingRecent);
 				}
-				this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Delete, existingRecent));
+				this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Deleted, existingRecent));
                 // The history is cleared only after publishing, so Delete handlers still see it.
                 existingRecent.OlderRecents.Clear();
             }
@@ -175,7 +234,7 @@ namespace PeltaNo.Sky.Data
             foreach (var recent in this.recents.Where(x => x.SipId == callable.SipId))
             {
                 recent.ReplaceCallable(callable);
-                this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Update, recent));
+                this.domainEventManager.Publish(DomainEventType.RecentChanged, new RecentChangedEventArgs(ChangeType.Updated, recent));
             }
         }
 

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Dynamic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.Services;
+using PeltaNo.Sky.Domain.ValueTypes;
 using PeltaNo.Sky.Data.Seldetix;
 
 namespace PeltaNo.Sky.Data
@@ -35,6 +37,7 @@ namespace PeltaNo.Sky.Data
 
         private bool callablesLoaded;
         private bool recentsLoaded;
+        private Contact self;
 
         private readonly Object lockObject;
 
@@ -115,6 +118,47 @@ namespace PeltaNo.Sky.Data
         {
             return this.roRecents;
         }
+
+        /// <summary>
+        /// The signed-in user: their own entry among the contacts, or one made from their properties.
+        /// </summary>
+        public Contact Self
+        {
+            get
+            {
+                UserProperties user = this.cloudService.CurrentUser;
+                if (this.self == null || this.self.CallableId != user.ContactId)
+                {
+                    lock (this.lockObject)
+                    {
+                        this.self = this.contacts.FirstOrDefault(x => x.CallableId == user.ContactId)
+                                    ?? new Contact(user.ContactId, user.Name, user.SipId) { DialString = "contact:self" };
+                    }
+                }
+                return this.self;
+            }
+        }
+
+        /// <summary>
+        /// Finds the contact a participant dialled in as ("contact:&lt;id&gt;", a SIP id, or "contact:self").
+        /// </summary>
+        public Contact FindContact(Participant participant)
+        {
+            if (participant == null || participant.DialString == null)
+            {
+                return null;
+            }
+            if (participant.IsSelf || participant.DialString == "contact:self")
+            {
+                return this.Self;
+            }
+
+            var id = participant.DialString.Replace("contact:", null).Replace("sip:", null);
+            lock (this.lockObject)
+            {
+                return this.contacts.FirstOrDefault(x => x.CallableId == id || x.SipId == id);
+            }
+        }
         #endregion
 
         #region IAsyncRepository Members
@@ -131,6 +175,65 @@ namespace PeltaNo.Sky.Data
 
         #endregion
         #region Seldetix Command Callers
+        /// <summary>
+        /// The dial string is the new contact's SIP id; the contact arrives with the engine's
+        /// contact notification.
+        /// </summary>
+        public void CreateContact(string name, string dialString)
+        {
+            dynamic contactData = new ExpandoObject();
+            contactData.name = name;
+            contactData.sip_id = dialString;
+            contactData.category = Categories.Personal;
+            contactData.contactType = ContactTypes.Standard;
+
+            Command command = new Command("saveContact");
+            command.AddParameter("contact", contactData);
+            this.cloudService.SendCommand(command);
+        }
+
+        public void SaveContact(Contact contact, string name, string dialString)
+        {
+            dynamic contactData = new ExpandoObject();
+            contactData.id = contact.CallableId;
+            contactData.name = name;
+            contactData.sip_id = dialString;
+            contactData.email = contact.Email;
+            contactData.description = contact.Description;
+            contactData.extension = contact.Extension;
+            contactData.favorite = contact.Favorite;
+
+            Command command = new Command("saveContact");
+            command.AddParameter("id", contact.CallableId);
+            command.AddParameter("contact", contactData);
+            this.cloudService.SendCommand(command);
+        }
+
+        public void DeleteContact(string contactId)
+        {
+            Command command = new Command("deleteContact");
+            command.AddParameter("id", contactId);
+            this.cloudService.SendCommand(command);
+        }
+
+        public void AddToFavorites(string callableId)
+        {
+            SetFavorite(callableId, true);
+        }
+
+        public void RemoveFromFavorites(string callableId)
+        {
+            SetFavorite(callableId, false);
+        }
+
+        private void SetFavorite(string callableId, bool favorite)
+        {
+            Command command = new Command("setFavorite");
+            command.AddParameter("id", callableId);
+            command.AddParameter("favorite", favorite);
+            this.cloudService.SendCommand(command);
+        }
+
         /// <summary>
         /// Only sends the command; the local recents list is left as it is here.
         /// </summary>
@@ -157,6 +260,7 @@ namespace PeltaNo.Sky.Data
             {
                 this.recents.Clear();
             }
+            this.domainEventManager.Publish(DomainEventType.RecentsCleared);
         }
         /// <summary>
         /// A null meetingId leaves out the "id" parameter, so the same "saveMeeting" command then

@@ -105,7 +105,7 @@ namespace PeltaNo.Sky.Data
             _cloudService.SendCommand(command);
             // The event is published right after SendCommand, without waiting for any server
             // acknowledgement.
-            _domainEventManager.Publish(DomainEventType.OutboundChatMessageSent, chatMessage);
+            _domainEventManager.Publish(DomainEventType.ChatMessageSent, chatMessage);
 
             return chatMessage;
         }
@@ -268,7 +268,7 @@ namespace PeltaNo.Sky.Data
                 // ParseConversationNotification can return a null Conversation and null entries in
                 // Participants. Subscribers must allow for both.
                 var conversationParticipants = ParseConversationNotification(e.Data);
-                _domainEventManager.Publish(DomainEventType.ConversationParticipantsReceived, conversationParticipants);
+                _domainEventManager.Publish(DomainEventType.ConversationParticipants, conversationParticipants);
                 return;
             }
 
@@ -286,10 +286,10 @@ namespace PeltaNo.Sky.Data
                     AffectedContacts = result.Participants,
                     ChangeType = type == "joined" 
                                     ? ChangeType.Added 
-                                    : ChangeType.Removed
+                                    : ChangeType.Deleted
                 };
 
-                _domainEventManager.Publish(DomainEventType.ConversationParticipantChanged, change);
+                _domainEventManager.Publish(DomainEventType.ConversationParticipantsChanged, change);
                 return;
             }
 
@@ -299,7 +299,7 @@ namespace PeltaNo.Sky.Data
                 string id = eventData.details.id.Value;
 
                 var callable = GetCallable(id);
-                _domainEventManager.Publish(DomainEventType.PresenceConversationRemoved, callable);
+                _domainEventManager.Publish(DomainEventType.LeaveConversation, callable);
             }
         }
 
@@ -324,7 +324,7 @@ namespace PeltaNo.Sky.Data
                 {
                     _groupContacts.Clear();
                     _nonGroupContacts.Clear();
-                    _domainEventManager.Publish(DomainEventType.BuddyListReset);
+                    _domainEventManager.Publish(DomainEventType.ClearAllChatMessages);
 
                     var command = new Command("syncConversations");
                     _cloudService.SendCommand(command);
@@ -362,7 +362,7 @@ namespace PeltaNo.Sky.Data
                             continue;
                         }
 
-                        _domainEventManager.Publish(DomainEventType.PresenceConversationRemoved, callable);
+                        _domainEventManager.Publish(DomainEventType.LeaveConversation, callable);
                     }
 
                     break;
@@ -475,7 +475,7 @@ namespace PeltaNo.Sky.Data
                     }
 
                     outboundMessage.Recipient = callable;
-                    _domainEventManager.Publish(DomainEventType.OutboundChatMessageReceived, outboundMessage);
+                    _domainEventManager.Publish(DomainEventType.ChatMessageSent, outboundMessage);
                     return;
                 }
 
@@ -495,7 +495,7 @@ namespace PeltaNo.Sky.Data
                     if (inboundMessage.Recipient != null
                         && inboundMessage.Sender != null)
                     {
-                        _domainEventManager.Publish(DomainEventType.InboundChatMessageReceived, inboundMessage);
+                        _domainEventManager.Publish(DomainEventType.ChatMessageReceived, inboundMessage);
                     }
 
                     // NOTE: This is a temporary fix. 
@@ -519,7 +519,7 @@ namespace PeltaNo.Sky.Data
                         Recipient = GetRecipient(message)
                     };
 
-                    _domainEventManager.Publish(DomainEventType.ChatMessageFailed, failedMessage);
+                    _domainEventManager.Publish(DomainEventType.ChatMessageNotSent, failedMessage);
                 }
             }
 
@@ -561,7 +561,7 @@ namespace PeltaNo.Sky.Data
                 if (inboundMessage.Recipient != null
                     && inboundMessage.Sender != null)
                 {
-                    _domainEventManager.Publish(DomainEventType.InboundChatMessageReceived, inboundMessage);
+                    _domainEventManager.Publish(DomainEventType.ChatMessageReceived, inboundMessage);
                 }
             }
 
@@ -642,11 +642,11 @@ namespace PeltaNo.Sky.Data
 
                 switch (state)
                 {
-                    // Only logout clears the caches. Other non-authenticated states keep them.
-                    case AuthenticationState.LoggingOut:
+                    // Only Offline clears the caches. Other non-authenticated states keep them.
+                    case AuthenticationState.Offline:
                         _groupContacts.Clear();
                         _nonGroupContacts.Clear();
-                        _domainEventManager.Publish(DomainEventType.BuddyListReset);
+                        _domainEventManager.Publish(DomainEventType.ClearAllChatMessages);
                         break;
                 }
             }
@@ -676,7 +676,7 @@ namespace PeltaNo.Sky.Data
                             GroupContact = groupContact
                         };
 
-                        _domainEventManager.Publish(DomainEventType.NonGroupContactToGroupContactConverted, args2);
+                        _domainEventManager.Publish(DomainEventType.NonGroupContactConverted, args2);
                     }
                 }
                 else if (args.ChangeType == ChangeType.Updated)
@@ -690,7 +690,7 @@ namespace PeltaNo.Sky.Data
                         _groupContacts.Add(groupContact);
                     }
                 }
-                else if (args.ChangeType == ChangeType.Removed)
+                else if (args.ChangeType == ChangeType.Deleted)
                 {
                     // Check if the removed contact is in our list of groupContacts, in that case remove it and add it to the list of nonGroupContacts
                     if (_groupContacts.Contains(groupContact))
@@ -706,7 +706,7 @@ namespace PeltaNo.Sky.Data
                             GroupContact = groupContact
                         };
 
-                        _domainEventManager.Publish(DomainEventType.GroupContactToNonGroupContactConverted, args2);
+                        _domainEventManager.Publish(DomainEventType.NonGroupContactUnConverted, args2);
                     }
                 }
             }

@@ -1,9 +1,5 @@
-using CredentialManagement;
 using PeltaNo.Seldetix;
-using PeltaNo.Seldetix.Online.Data;
-using PeltaNo.Seldetix.Online.Data.Model;
 using PeltaNo.Sky.Data.Seldetix;
-using PeltaNo.Sky.Domain;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Newtonsoft.Json;
@@ -59,8 +55,8 @@ namespace PeltaNo.Sky.Data
                 if (notification != Notifications.LoadSuccessful)
                 {
                     _logger.Info("Event '{0}' received with value '{1}", Events.StartupLicenseNotification, notification);
-                    SetAuthenticationState(AuthenticationState.NotLoggedIn);
-                    _domainEventManager.Publish(DomainEventType.NoLicense, _textResolver.Get("NoLicense"));
+                    SetAuthenticationState(AuthenticationState.LicenseError);
+                    _domainEventManager.Publish(DomainEventType.LicenseError, _textResolver.Get("NoLicense"));
                 }
             }
             else if (name == Events.ApplicationNotification)
@@ -78,6 +74,10 @@ namespace PeltaNo.Sky.Data
                     };
                     command.AddParameter("userSettings", parameters);
                     SendCommand(command);
+                }
+                else if ((string)metadata.details.notification.Value == Notifications.InitCompleted)
+                {
+                    SetAuthenticationState(AuthenticationState.NotAuthenticated);
                 }
             }
             else if (name == Events.AuthenticationNotification)
@@ -135,7 +135,7 @@ namespace PeltaNo.Sky.Data
                         }
                     }
                     // A missing reason code or missing credentials sets LoginFailed under the lock
-                    // and publishes no LoginFailed event; only the other codes produce a
+                    // and publishes no LoginError event; only the other codes produce a
                     // user-facing message.
                     if ((errorReasonCode == null) ||
                         (errorReasonCode == "MISSING_CREDENTIALS"))
@@ -164,7 +164,7 @@ namespace PeltaNo.Sky.Data
                             }
                         }
                         var loginErrorMessage = GetCredentialNotValidErrorMessage(errorReasonCode);
-                        _domainEventManager.Publish(DomainEventType.LoginFailed, loginErrorMessage);
+                        _domainEventManager.Publish(DomainEventType.LoginError, loginErrorMessage);
                     }
                 }
                 else if (id == Notifications.AuthenticationSuccessful)
@@ -194,7 +194,7 @@ namespace PeltaNo.Sky.Data
                 _logger.Error("Provisioning error: '{0}'", error);
                 Task.Run(() => { _seldetix.Logout(); });
                 SetAuthenticationState(AuthenticationState.LoginFailed);
-                _domainEventManager.Publish(DomainEventType.LoginFailed, _textResolver.Get(resourceKey));
+                _domainEventManager.Publish(DomainEventType.LoginError, _textResolver.Get(resourceKey));
             }
             else if (name == Events.EndpointNotification)
             {
@@ -236,11 +236,11 @@ namespace PeltaNo.Sky.Data
                                     _domainEventManager.Publish(DomainEventType.LoginSucceded);
                                 }
                                 // The settings and sync commands go out once per transition into
-                                // LoggedIn; repeated STATUS_REGISTERED events while already logged
+                                // Authenticated; repeated STATUS_REGISTERED events while already logged
                                 // in send nothing.
-                                if (_authenticationState != AuthenticationState.LoggedIn)
+                                if (_authenticationState != AuthenticationState.Authenticated)
                                 {
-                                    SetAuthenticationState(AuthenticationState.LoggedIn);
+                                    SetAuthenticationState(AuthenticationState.Authenticated);
 
                                     var command = new Command("getCoreSettings");
                                     SendCommand(command);
@@ -266,9 +266,9 @@ namespace PeltaNo.Sky.Data
                             break;
                         case "UNINIT":
                             _isTunneling = false;
-                            // Losing initialisation only forces offline from LoggedIn; in other
+                            // Losing initialisation only forces offline from Authenticated; in other
                             // states only the tunnel flag is reset.
-                            if (_authenticationState == AuthenticationState.LoggedIn)
+                            if (_authenticationState == AuthenticationState.Authenticated)
                             {
                                 SetOffline();
                             }
@@ -284,7 +284,7 @@ namespace PeltaNo.Sky.Data
                                 {
                                     Task.Run(() => { _seldetix.Logout(); });
                                     SetAuthenticationState(AuthenticationState.LoginFailed);
-                                    _domainEventManager.Publish(DomainEventType.LoginFailed, _textResolver.Get("LoginErrorSignedOut"));
+                                    _domainEventManager.Publish(DomainEventType.LoginError, _textResolver.Get("LoginErrorSignedOut"));
                                 }
                                 else if (subtype == "MCS_SERVER_SHUTDOWN")
                                 {
@@ -315,25 +315,25 @@ namespace PeltaNo.Sky.Data
                     switch ((string)edata.details.supportedLoginTypes.Value)
                     {
                         case "ssoOnly":
-                            _loginType = LoginType.Sso;
+                            _loginType = LoginType.SsoOnly;
                             break;
                         case "ssoAndPassword":
-                            _loginType = LoginType.Sso;
+                            _loginType = LoginType.SsoOnly;
                             break;
                         case "passwordOnly":
-                            _loginType = LoginType.Password;
+                            _loginType = LoginType.PasswordOnly;
                             break;
                         default:
-                            _loginType = LoginType.Password;
+                            _loginType = LoginType.PasswordOnly;
                             break;
                     }
 
-                    _domainEventManager.Publish(DomainEventType.SupportedLoginTypes, _loginType);
+                    _domainEventManager.Publish(DomainEventType.LoginTypesNotification, _loginType);
                 }
                 else if (notification == "couldNotGetSupportedLogInTypes" || notification == "invalidServerVersion")
                 {
-                    _loginType = LoginType.Password;
-                    _domainEventManager.Publish(DomainEventType.SupportedLoginTypes, _loginType);
+                    _loginType = LoginType.PasswordOnly;
+                    _domainEventManager.Publish(DomainEventType.LoginTypesNotification, _loginType);
                 }
                 else
                 {

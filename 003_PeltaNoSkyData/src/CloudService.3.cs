@@ -6,11 +6,11 @@ using System.Text;
 using PeltaNo.Seldetix;
 using PeltaNo.Sky.Data.Seldetix;
 using PeltaNo.Sky.Data.Serialization.Dto;
-using PeltaNo.Sky.Domain;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Newtonsoft.Json;
 using NLog;
+using CallStatistics = PeltaNo.Seldetix.CallStatistics;
 
 namespace PeltaNo.Sky.Data
 {
@@ -31,7 +31,7 @@ namespace PeltaNo.Sky.Data
         {
             // Only the proxy cases change the action; every other message keeps the login-failed
             // action.
-            var actionLinkType = DomainEventType.LoginFailed;
+            var actionLinkType = DomainEventType.LoginFailure;
             string errorMessage = null;
 
             // Only server connection failures carry a reason code; every other notification is
@@ -48,19 +48,19 @@ namespace PeltaNo.Sky.Data
                     {
                         case "HTTP_PROXY_MISSING_ADDRESS":
                             errorMessage = "ServerProxyMissingHostOrPort";
-                            actionLinkType = DomainEventType.ProxyConfigurationOpen;
+                            actionLinkType = DomainEventType.LoginCannotIdentify;
                             break;
                         case "HTTP_PROXY_INVALID_ADDRESS":
                             errorMessage = "ServerProxyInvalidHostOrPort";
-                            actionLinkType = DomainEventType.ProxyConfigurationEdit;
+                            actionLinkType = DomainEventType.LoginCannotIdentify;
                             break;
                         case "HTTP_PROXY_MISSING_CREDENTIALS":
                             errorMessage = "ServerProxyMissingUsernameOrPassword";
-                            actionLinkType = DomainEventType.ProxyConfigurationEdit;
+                            actionLinkType = DomainEventType.LoginCannotIdentify;
                             break;
                         case "HTTP_PROXY_INVALID_CREDENTIALS":
                             errorMessage = "ServerProxyInvalidUsernameOrPassword";
-                            actionLinkType = DomainEventType.ProxyConfigurationEdit;
+                            actionLinkType = DomainEventType.LoginCannotIdentify;
                             break;
                         default:
                             // SSO reason codes are passed through unchanged as the message key, so
@@ -130,19 +130,25 @@ namespace PeltaNo.Sky.Data
                             logMessage.AppendFormat(" paramName='{0}'", json["result"]["paramName"].Value);
                         }
                         _logger.Warn(logMessage.ToString());
+                        SetAuthenticationState(AuthenticationState.LoginFailed);
                         // The user always sees the same generic text, while the detailed reason
                         // goes only to the log.
-                        _domainEventManager.Publish(DomainEventType.LoginFailed, _textResolver.Get("LoginFailed"));
+                        _domainEventManager.Publish(DomainEventType.LoginError, _textResolver.Get("LoginFailed"));
+                    }
+                    else
+                    {
+                        // Accepted: registration (STATUS_REGISTERED) completes the login.
+                        SetAuthenticationState(AuthenticationState.PendingProvisioning);
                     }
                     break;
                 case "getCoreSettings":
                     GetCoreSettings(data);
                     break;
                 case "determineSupportedLogInTypes":
-                    // A failed login-type check falls back to the PeltaNo login type.
+                    // A failed login-type check falls back to the password login type.
                     if (shouldDeleteKeywords)
                     {
-                        _domainEventManager.Publish(DomainEventType.LoginTypeChanged, LoginType.PeltaNo);
+                        _domainEventManager.Publish(DomainEventType.LoginTypesNotification, LoginType.PasswordOnly);
                     }
                     break;
             }
@@ -195,7 +201,7 @@ namespace PeltaNo.Sky.Data
 
             // Listeners are told here, before the upload, usage, survey and help URL fields below
             // are set, so a handler that reads those still sees the previous values.
-            _domainEventManager.Publish(DomainEventType.CoreSettingsRetrieved, null);
+            _domainEventManager.Publish(DomainEventType.CurrentUserChanged, null);
 
             _coronerUpload = coreSettings.coronerUpload;
             _collectUsageData = coreSettings.enableSendClientStats;

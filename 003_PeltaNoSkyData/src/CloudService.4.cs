@@ -8,7 +8,7 @@ namespace PeltaNo.Sky.Data
 	public partial class CloudService : ILogin, IDisposable
 	{
 
-		private static bool CheckForCommandFailure(string data)
+		internal static bool CheckForCommandFailure(string data)
 		{
 			dynamic response = JsonConvert.DeserializeObject(data);
 			// Only an explicit false returnValue counts as failure; a missing command, result or

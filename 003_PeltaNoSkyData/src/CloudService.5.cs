@@ -3,14 +3,9 @@ using PeltaNo.Seldetix;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
-using PeltaNo.Sky.Framework.Mvvm;
-using PeltaNo.Sky.Presentation;
 using NLog;
-using PeltaNo.Sky.Domain.Entities.Restrictions;
-using PeltaNo.Sky.Domain.Extensions;
 using PeltaNo.Sky.Data.Seldetix;
 using PeltaNo.Sky.Data.Video;
-using PeltaNo.Sky.Framework;
 
 namespace PeltaNo.Sky.Data
 {
@@ -35,7 +30,7 @@ namespace PeltaNo.Sky.Data
 
         /// <summary>
         /// Does nothing when the state is unchanged, so AuthenticationStateChanged and the
-        /// AuthenticationStateChange domain event fire only on a real transition. The field is
+        /// AuthenticationStateChanged domain event fire only on a real transition. The field is
         /// assigned before either notification so handlers read the new value.
         /// </summary>
         private void SetAuthenticationState(AuthenticationState state) 
@@ -45,7 +40,7 @@ namespace PeltaNo.Sky.Data
             _logger.Info("Authentication state set to '{0}'", state);
             _authenticationState = state;
             AuthenticationStateChanged(this, EventArgs.Empty);
-            _domainEventManager.Publish(DomainEventType.AuthenticationStateChange, _authenticationState);
+            _domainEventManager.Publish(DomainEventType.AuthenticationStateChanged, _authenticationState);
         }
 
         internal string[] GetVideoCaptureDevices()

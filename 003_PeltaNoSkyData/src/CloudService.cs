@@ -14,6 +14,7 @@ using PeltaNo.Sky.Data.Seldetix;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
 using NLog;
+using CallStatistics = PeltaNo.Seldetix.CallStatistics;
 
 namespace PeltaNo.Sky.Data
 {
@@ -56,7 +57,7 @@ namespace PeltaNo.Sky.Data
             _textResolver = textResolver;
             _currentUserProperties = new UserProperties();
             _lockObject = new object();
-            _authenticationState = AuthenticationState.Initialized;
+            _authenticationState = AuthenticationState.Initializing;
             // The adapter is only created when LoadSeldetixAdapter is set; otherwise _seldetix
             // stays null, and members that use it without a null check (Start, Logout, Encrypt,
             // Dispose) will throw.
@@ -79,7 +80,7 @@ namespace PeltaNo.Sky.Data
         [HandleProcessCorruptedStateExceptions]
         public void Dispose()
         {
-            if (_authenticationState == AuthenticationState.Closed)
+            if (_authenticationState == AuthenticationState.ShutDown)
             {
                 return;
             }
@@ -87,10 +88,10 @@ namespace PeltaNo.Sky.Data
             lock (_lockObject)
             {
                 _shuttingDown = true;
-                // Waits while the state is Initialized, polling every 200 ms while holding the
-                // lock. Because Logout sets Initialized under the same lock, this loop only ends
+                // Waits while the state is Initializing, polling every 200 ms while holding the
+                // lock. Because Logout sets Initializing under the same lock, this loop only ends
                 // if another thread changes the state without taking this lock.
-                while (_authenticationState == AuthenticationState.Initialized)
+                while (_authenticationState == AuthenticationState.Initializing)
                 {
                     Thread.Sleep(200);
                 }
@@ -112,9 +113,9 @@ namespace PeltaNo.Sky.Data
                 finally
                 {
                     // Runs even when Dispose throws, so the adapter is dropped and the state
-                    // becomes Closed either way; a second Dispose then returns at once.
+                    // becomes ShutDown either way; a second Dispose then returns at once.
                     _seldetix = null;
-                    SetAuthenticationState(AuthenticationState.Closed);
+                    SetAuthenticationState(AuthenticationState.ShutDown);
                 }
             }
         }
@@ -188,7 +189,7 @@ namespace PeltaNo.Sky.Data
 
             // Recorded before LoginImpl, so it keeps this value even if the login then throws.
             GuestLoggedInWithVideo = !voiceOnly;
-            _loginType = LoginType.Standard;
+            _loginType = LoginType.PasswordOnly;
             LoginImpl(settings, guestName, guestDialString);
         }
 
@@ -208,7 +209,7 @@ namespace PeltaNo.Sky.Data
                 _guestName = null;
                 _guestDialString = null;
 
-                SetAuthenticationState(AuthenticationState.Canceling);
+                SetAuthenticationState(AuthenticationState.LoginCancelled);
             }
         }
 
@@ -219,14 +220,14 @@ namespace PeltaNo.Sky.Data
                 // Logout is allowed from any state; an unexpected state is only logged, and the
                 // session data is reset regardless.
                 if (_authenticationState != AuthenticationState.Authenticated &&
-                    _authenticationState != AuthenticationState.LoggingOut)
+                    _authenticationState != AuthenticationState.Offline)
                 {
                     _logger.Info("Logout() called when state is '{0}'", _authenticationState);
                 }
 
-                // The state moves to Initialized before the engine logout is issued, while the
+                // The state moves to Initializing before the engine logout is issued, while the
                 // lock is still held.
-                SetAuthenticationState(AuthenticationState.Initialized);
+                SetAuthenticationState(AuthenticationState.Initializing);
 
                 _seldetix.Logout();
 
@@ -268,14 +269,15 @@ namespace PeltaNo.Sky.Data
         {
             lock (_lockObject)
             {
-                // A cancelled attempt is reset to Unauthenticated so a new login can start right
-                // away; from any other state except Unauthenticated the call throws.
-                if (_authenticationState == AuthenticationState.Canceling)
+                // A cancelled or failed attempt is reset to NotAuthenticated so a new login can start
+                // right away; from any other state except NotAuthenticated the call throws.
+                if (_authenticationState == AuthenticationState.LoginCancelled ||
+                    _authenticationState == AuthenticationState.LoginFailed)
                 {
-                    SetAuthenticationState(AuthenticationState.Unauthenticated);
+                    SetAuthenticationState(AuthenticationState.NotAuthenticated);
                 }
 
-                if (_authenticationState != AuthenticationState.Unauthenticated)
+                if (_authenticationState != AuthenticationState.NotAuthenticated)
                 {
                     throw new InvalidOperationException();
                 }
@@ -340,7 +342,7 @@ namespace PeltaNo.Sky.Data
                 }
 
                 Command cmd;
-                if (_loginType != LoginType.SingleSignOn)
+                if (_loginType != LoginType.SsoOnly)
                 {
                     cmd = new Command("performAuthentication");
                     cmd.AddParameter("username", userName);
@@ -354,9 +356,10 @@ namespace PeltaNo.Sky.Data
                 }
 
                 _lastAttemptedUserName = userName;
+                SetAuthenticationState(AuthenticationState.LoggingIn);
 
                 if (_serverRequired &&
-                    _loginType != LoginType.SingleSignOn)
+                    _loginType != LoginType.SsoOnly)
                 {
                     var server = settings.Server;
                     if (guestDialString != null)
@@ -375,7 +378,7 @@ namespace PeltaNo.Sky.Data
                 }
 
                 // sso doesn't send proxy data
-                if (_loginType != LoginType.SingleSignOn)
+                if (_loginType != LoginType.SsoOnly)
                 {
                     dynamic httpProxy = GetProxyData(settings);
                     if (httpProxy != null)
@@ -395,7 +398,7 @@ namespace PeltaNo.Sky.Data
             string host;
             int port;
 
-            if (settings.ProxySettings == ProxySettings.AutoDetect)
+            if (settings.ProxySettings == ProxySettings.System)
             {
                 // The address is only a probe: if the system proxy returns the same URI, no proxy
                 // applies and null is returned.
@@ -523,8 +526,8 @@ namespace PeltaNo.Sky.Data
         {
             var cmd = new Command("stopCapturerVideo");
             SendCommand(cmd);
-            // The capture stop command is sent before the state changes to LoggingOut.
-            SetAuthenticationState(AuthenticationState.LoggingOut);
+            // The capture stop command is sent before the state changes to Offline.
+            SetAuthenticationState(AuthenticationState.Offline);
         }
     }
 }

@@ -81,16 +81,16 @@ namespace PeltaNo.Sky.Data
 
 			this.issueTypes = new Dictionary<DiagnosticIssueType, string>()
 				                  {
-					                  {DiagnosticIssueType.NoVideoRx, "NO_VIDEO_RX"},
-					                  {DiagnosticIssueType.NoAudioRx, "NO_AUDIO_RX"},
-					                  {DiagnosticIssueType.NoVideoTx, "NO_VIDEO_TX"},
-					                  {DiagnosticIssueType.NoAudioTx, "NO_AUDIO_TX"},
-					                  {DiagnosticIssueType.NoPresentationRx, "NO_PRESENTATION_RX"},
-					                  {DiagnosticIssueType.NoPresentationTx, "NO_PRESENTATION_TX"},
-					                  {DiagnosticIssueType.UnableToSignIn, "UNABLE_TO_SIGN_IN"},
-					                  {DiagnosticIssueType.UnableToMakeACall, "UNABLE_TO_MAKE_A_CALL"},
-					                  {DiagnosticIssueType.InteroperabilityIssue, "INTEROPERABILITY_ISSUE"},
-					                  {DiagnosticIssueType.Unspecified, "UNSPECIFIED"},
+					                  {DiagnosticIssueType.VideoRx, "NO_VIDEO_RX"},
+					                  {DiagnosticIssueType.AudioRx, "NO_AUDIO_RX"},
+					                  {DiagnosticIssueType.VideoTx, "NO_VIDEO_TX"},
+					                  {DiagnosticIssueType.AudioTx, "NO_AUDIO_TX"},
+					                  {DiagnosticIssueType.PresentationRx, "NO_PRESENTATION_RX"},
+					                  {DiagnosticIssueType.PresentationTx, "NO_PRESENTATION_TX"},
+					                  {DiagnosticIssueType.SignIn, "UNABLE_TO_SIGN_IN"},
+					                  {DiagnosticIssueType.Call, "UNABLE_TO_MAKE_A_CALL"},
+					                  {DiagnosticIssueType.Interoperability, "INTEROPERABILITY_ISSUE"},
+					                  {DiagnosticIssueType.Other, "UNSPECIFIED"},
 				                  };
 		}
 
@@ -277,13 +277,13 @@ namespace PeltaNo.Sky.Data
 				// at most one of these two events.
 				if (response["details"]["report"] != null)
 				{
-					this.domainEventManager.Publish(DomainEventType.CoronerNoDumpProduced, null);
+					this.domainEventManager.Publish(DomainEventType.CoronerSucceeded, null);
 				}
 				else
 				{
 					if (response["details"]["failed"] != null)
 					{
-						this.domainEventManager.Publish(DomainEventType.CoronerFailedToProduceDump, null);
+						this.domainEventManager.Publish(DomainEventType.CoronerFailed, null);
 					}
 				}
 				
@@ -291,14 +291,14 @@ namespace PeltaNo.Sky.Data
 				// as the event payload.
 				if (response["details"]["uploadId"] != null)
 				{
-					this.domainEventManager.Publish(DomainEventType.CoronerUploadingFinished, response["details"]["uploadId"].Value);
+					this.domainEventManager.Publish(DomainEventType.CoronerUploadSucceeded, response["details"]["uploadId"].Value);
 				
 				}
 				else
 				{
 					if (response["details"]["uploadFailed"] != null)
 					{
-						this.domainEventManager.Publish(DomainEventType.CoronerUploadingFailed, null);
+						this.domainEventManager.Publish(DomainEventType.CoronerUploadFailed, null);
 					}
 				}
 			}
@@ -371,6 +371,7 @@ namespace PeltaNo.Sky.Data
 
 			// This raises the event on the thread that delivered the stats from cloudService.
 			this.CallStatisticsReceived(this, statsData);
+			this.domainEventManager.Publish(DomainEventType.CurrentCallStatisticsChanged, statsData);
 
 		}
 

@@ -106,7 +106,7 @@ namespace PeltaNo.Sky.Data
                     settings.ProxySettings = loadedSettings.ProxySettings;
                     // The UseWebProxySettings flag overrides the stored ProxySettings value.
                     if (loadedSettings.UseWebProxySettings)
-                        settings.ProxySettings = ProxySettings.UseWebSettings;
+                        settings.ProxySettings = ProxySettings.Manual;
                     else
                         settings.ProxySettings = loadedSettings.ProxySettings;
                     settings.WebProxyUserName = loadedSettings.WebProxyUserName;

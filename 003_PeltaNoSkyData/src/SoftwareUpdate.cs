@@ -69,7 +69,7 @@ namespace PeltaNo.Sky.Data
                 var status = (string)json["details"]["status"].Value;
                 if (status == "FAILED")
                 {
-                    _domainEventManager.Publish(DomainEventType.UpdateProcessFailed, null);
+                    _domainEventManager.Publish(DomainEventType.SoftwareUpdateDownloadFailed, null);
                 }
                 else if (status == "IN_PROGRESS")
                 {
@@ -79,7 +79,7 @@ namespace PeltaNo.Sky.Data
                     // of 0 gives an undefined result rather than an exception, since the division
                     // is not integer.
                     int percentage = (int)(1.0 * downloaded / total * 100);
-                    _domainEventManager.Publish(DomainEventType.UpdateProgress, percentage);
+                    _domainEventManager.Publish(DomainEventType.SoftwareUpdateDownloadProgress, percentage);
                 }
             }
             else if (e.Name == Events.SoftwareUpdateReady)
@@ -87,7 +87,7 @@ namespace PeltaNo.Sky.Data
                 // The ready event carries the path of the downloaded update file, which is passed
                 // on as the event payload.
                 var updateFilePath = (string)json["details"]["updateFilePath"].Value;
-                _domainEventManager.Publish(DomainEventType.UpdateReady, updateFilePath);
+                _domainEventManager.Publish(DomainEventType.SoftwareUpdateDownloadCompleted, updateFilePath);
             }
         }
 

@@ -17,7 +17,6 @@ using PeltaNo.Sky.Data.Seldetix;
 using PeltaNo.Sky.Data.Video;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
-using PeltaNo.Sky.Presentation.Services;
 
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
@@ -150,7 +149,7 @@ namespace PeltaNo.Sky.Data
                     var newAuthenticationState = e.Data as AuthenticationState?;
 
                     // Checks the state, and takes appropriate actions.
-                    if ((newAuthenticationState == AuthenticationState.Disconnected) && (Initialized == true))
+                    if ((newAuthenticationState == AuthenticationState.Offline) && (Initialized == true))
                     {
                         DisconnectVideo();
                     }
@@ -212,8 +211,8 @@ namespace PeltaNo.Sky.Data
                 // The order sets the index used elsewhere: _imageList[0] is always the local
                 // camera channel, as the F12 handler relies on.
                 _imageList.Add(new ImageInfo { Source = VideoSource.Local, Images = new List<Image> { localImage } });
-                _imageList.Add(new ImageInfo { Source = VideoSource.RemotePeople, Images = new List<Image> { remoteImage } });
-                _imageList.Add(new ImageInfo { Source = VideoSource.RemotePresentation, Images = new List<Image> { presentationImage } });
+                _imageList.Add(new ImageInfo { Source = VideoSource.Remote, Images = new List<Image> { remoteImage } });
+                _imageList.Add(new ImageInfo { Source = VideoSource.Presentation, Images = new List<Image> { presentationImage } });
 
                 // The images must exist before InitializeDirectXContext, which ends by pointing
                 // each channel at its D3DImage when hardware is used.
@@ -537,7 +536,7 @@ namespace PeltaNo.Sky.Data
         /// </summary>
         private void EmulateRemoteFrontBufferAvailableChange(bool available)
         {
-            var info = _imageList.Find(i => i.Source == VideoSource.RemotePeople);
+            var info = _imageList.Find(i => i.Source == VideoSource.Remote);
             var d3dImage = info == null ? null : info.Di;
             if (d3dImage == null)
             {
@@ -883,8 +882,8 @@ namespace PeltaNo.Sky.Data
             // Flags are tested with HasFlag, so All matches every source only if it includes all
             // three flag bits.
             if (((source == VideoSource.Local) && _consoleOutputSource.HasFlag(ConsoleOutputSources.Local))
-                || ((source == VideoSource.RemotePeople) && _consoleOutputSource.HasFlag(ConsoleOutputSources.Remote))
-                || ((source == VideoSource.RemotePresentation) && _consoleOutputSource.HasFlag(ConsoleOutputSources.Presentation)))
+                || ((source == VideoSource.Remote) && _consoleOutputSource.HasFlag(ConsoleOutputSources.Remote))
+                || ((source == VideoSource.Presentation) && _consoleOutputSource.HasFlag(ConsoleOutputSources.Presentation)))
             {
                 return true;
             }
@@ -1127,11 +1126,11 @@ namespace PeltaNo.Sky.Data
             {
                 frameSource = FrameSource.LocalPeople;
             }
-            else if (info.Source == VideoSource.RemotePeople)
+            else if (info.Source == VideoSource.Remote)
             {
                 frameSource = FrameSource.RemotePeople;
             }
-            else if (info.Source == VideoSource.RemotePresentation)
+            else if (info.Source == VideoSource.Presentation)
             {
                 frameSource = FrameSource.RemotePresentation;
             }

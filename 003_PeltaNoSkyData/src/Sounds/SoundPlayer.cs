@@ -27,7 +27,7 @@ namespace PeltaNo.Sky.Data.Sounds
             // here.
             soundsFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Sounds");
             dict = new Dictionary<Sound, System.Media.SoundPlayer>();
-            AddToDictionary(Sound.Dialing, "dtmf-dial.wav");
+            AddToDictionary(Sound.Dialtone, "dtmf-dial.wav");
             AddToDictionary(Sound.Busy, "dtmf-busy.wav");
             AddToDictionary(Sound.Ringing, "dtmf-ring.wav");
         }

@@ -34,14 +34,14 @@ namespace PeltaNo.Sky.Data.Video
             string msg = null;
             switch (e.Type)
             {
-                case DomainEventType.LocalNoCameraAvailability:
+                case DomainEventType.CameraAvailabilityChanged:
                     msg = string.Format("Local --> Webcam availability changed to '{0}'", !_deviceRepository.NoCameraAvailable);
                     break;
 
-                case DomainEventType.LocalVideoCaptureDeviceChanged:
+                case DomainEventType.DeviceChanged:
                     // The device-changed event is also raised for non-video devices, so only video
                     // changes are logged.
-                    if ((e.Data as DeviceType?) == DeviceType.Video)
+                    if ((e.Data as DeviceType?) == DeviceType.VideoCapture)
                     {
                         Device device = _deviceRepository.VideoCaptureDevice;
                         msg = string.Format("Local --> Webcam changed to '{0}', format '{1}'", device == null ? "(None)" : device.DeviceName,
@@ -49,21 +49,21 @@ namespace PeltaNo.Sky.Data.Video
                     }
                     break;
 
-                case DomainEventType.LocalVideoCaptureFailed:
+                case DomainEventType.LocalVideoCaptureFailedToStart:
                     msg = "Local --> Video capture failed to start";
                     break;
 
-                case DomainEventType.LocalVideoCaptureSuccess:
+                case DomainEventType.LocalVideoCaptureStarted:
                     msg = "Local --> Video capture successfully started";
                     break;
 
-                case DomainEventType.RemoteVideoActive:
-                    // RemoteVideoActive and LocalMute are expected to carry a bool; any other
+                case DomainEventType.ReceivingRemoteVideo:
+                    // ReceivingRemoteVideo and VideoMuted are expected to carry a bool; any other
                     // payload throws on the cast.
                     msg = (bool) e.Data ? "Remote --> Receiving video" : "Remote --> Stopped receiving video";
                     break;
 
-                case DomainEventType.LocalMute:
+                case DomainEventType.VideoMuted:
                     msg = (bool) e.Data ? "Local --> Video muted" : "Local --> Video unmuted";
                     break;
             }

@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using Newtonsoft.Json.Linq;
+using PeltaNo.Sky.Domain.ValueTypes;
+using Xunit;
+
+namespace PeltaNo.Sky.Tests.Data
+{
+	public class DiagnosticsTests
+	{
+		[Fact]
+		public void DiagnosticCommandsGoToTheEngineAsDebugStrings()
+		{
+			using (var layer = new DataLayer())
+			{
+				layer.SignIn();
+				layer.Diagnostics.SendDiagnosticCommand(DiagnosticCommand.IncreaseIDR);
+				Assert.True((bool)layer.Result("processDebugString")["returnValue"]);
+
+				Assert.Throws<ArgumentException>(() => layer.Diagnostics.SendDiagnosticCommand(DiagnosticCommand.RequestIntraFrame));
+			}
+		}
+
+		[Fact]
+		public void AProblemReportIsWrittenWithItsIssue()
+		{
+			using (var layer = new DataLayer())
+			{
+				layer.SignIn();
+				string report = Path.Combine(layer.Folder, "report.json");
+
+				layer.Diagnostics.StartCoroner(report, DiagnosticIssueType.VideoRx, "no picture");
+
+				Assert.True(layer.Events.Has(DomainEventType.CoronerStarted));
+				Assert.True(layer.Events.Has(DomainEventType.CoronerSucceeded));
+				JToken issue = JObject.Parse(File.ReadAllText(report))["issueContext"];
+				Assert.Equal("NO_VIDEO_RX", (string)issue["reason"]);
+				Assert.Equal("no picture", (string)issue["description"]);
+			}
+		}
+
+		[Fact]
+		public void AProblemReportThatCannotBeWrittenIsReported()
+		{
+			using (var layer = new DataLayer())
+			{
+				layer.SignIn();
+				layer.Diagnostics.StartCoroner(Path.Combine(layer.Folder, "missing", "report.json"), DiagnosticIssueType.Other, null);
+
+				Assert.True(layer.Events.Has(DomainEventType.CoronerFailed));
+				Assert.False(layer.Events.Has(DomainEventType.CoronerSucceeded));
+			}
+		}
+
+		[Fact]
+		public void TheUpdateCheckFindsNoNewerVersionAndADownloadReportsItsFailure()
+		{
+			using (var layer = new DataLayer())
+			{
+				layer.SignIn();
+				Assert.False(layer.Update.IsNewerVersionAvailable(new Version(1, 0)));
+
+				layer.Update.StartDownload();
+
+				Assert.True(layer.Events.Has(DomainEventType.SoftwareUpdateDownloadFailed));
+			}
+		}
+
+		[Fact]
+		public void WithoutACameraTheChoiceIsStillSavedAndAnnounced()
+		{
+			using (var layer = new DataLayer())
+			{
+				layer.SignIn();
+				Assert.Empty(layer.Devices.GetAvailableDevices(DeviceType.VideoCapture));
+				Assert.True(layer.Devices.NoCameraAvailable);
+				Assert.Null(layer.Devices.VideoCaptureDevice);
+				Assert.Equal("(Unknown)", layer.Devices.VideoCaptureDeviceFormat);
+
+				layer.Devices.SetVideoCaptureDevice(layer.Devices.AutoDeviceId);
+
+				Assert.Equal(string.Empty, layer.SettingsRepository.Settings.VideoCaptureDeviceId);
+				Assert.Equal(DeviceType.VideoCapture, layer.Events.Last(DomainEventType.DeviceChanged));
+			}
+		}
+	}
+}

@@ -1,0 +1,299 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using System.Threading;
+using PeltaNo.Seldetix;
+using Xunit;
+
+namespace PeltaNo.Sky.Tests.Seldetix
+{
+	/// <summary>
+	/// Commands go in through the adapter; the events and responses come back through its
+	/// callbacks, read from the engine's native strings.
+	/// </summary>
+	public class SeldetixAdapterTests : IDisposable
+	{
+		private readonly SeldetixAdapter adapter = new SeldetixAdapter(AppContext.BaseDirectory);
+		private readonly List<KeyValuePair<string, JsonNode>> events = new List<KeyValuePair<string, JsonNode>>();
+		private readonly Dictionary<string, JsonNode> responses = new Dictionary<string, JsonNode>();
+		private readonly string user = "ann" + Guid.NewGuid().ToString("N") + "@example.com";
+
+		public SeldetixAdapterTests()
+		{
+			adapter.EventReceived += (name, data) => events.Add(new KeyValuePair<string, JsonNode>(name, JsonNode.Parse(data)["details"]));
+			adapter.ResponseReceived += (name, data) => responses[name] = JsonNode.Parse(data)["result"];
+			adapter.Start();
+		}
+
+		public void Dispose()
+		{
+			adapter.Dispose();
+		}
+
+		private JsonNode Send(string command, JsonObject parameters = null)
+		{
+			events.Clear();
+			adapter.ProcessCommand(new JsonObject { ["command"] = command, ["params"] = parameters ?? new JsonObject() }.ToJsonString());
+			return responses[command];
+		}
+
+		private JsonNode Event(string name)
+		{
+			return events.Last(e => e.Key == name).Value;
+		}
+
+		private List<string> CallStates()
+		{
+			return events.Where(e => e.Key == "callNotification").Select(e => (string)e.Value["type"]).ToList();
+		}
+
+		private void SignIn()
+		{
+			Send("performAuthentication", new JsonObject { ["username"] = user, ["encpasswd"] = adapter.Encrypt("secret"), ["authType"] = null });
+			Send("setUserSettings", new JsonObject { ["userSettings"] = new JsonObject { ["enableInstantMsg"] = true, ["useInstantMsgEncryption"] = true } });
+		}
+
+		private string Dial(string dialString = "bob@example.com")
+		{
+			Send("makeCall", new JsonObject { ["lineNum"] = 0, ["calledDisplayString"] = "Bob", ["dialString"] = dialString });
+			return (string)Event("conferenceUpdated")["conference"]["id"];
+		}
+
+		[Fact]
+		public void StartNeverReportsTheLicenceLoadedAndAsksForUserSettings()
+		{
+			Assert.NotEqual("loadSuccessful", (string)Event("startupLicenseNotification")["notification"]);
+			Assert.Equal(new[] { "requestUserSettings", "initCompleted" }, events.Where(e => e.Key == "applicationNotification").Select(e => (string)e.Value["notification"]));
+		}
+
+		[Fact]
+		public void SignInAnswersWithTheUsersPropertiesAndLogoutSignsOut()
+		{
+			events.Clear();
+			adapter.ProcessCommand(new JsonObject { ["command"] = "performAuthentication", ["params"] = new JsonObject { ["username"] = user, ["encpasswd"] = adapter.Encrypt("secret") } }.ToJsonString());
+
+			Assert.Equal("authenticationSuccessful", (string)Event("authenticationNotification")["notification"]);
+			Assert.Equal("STATUS_REGISTERED", (string)Event("endpointNotification")["type"]);
+			Assert.DoesNotContain("error", responses["performAuthentication"].ToJsonString());
+			JsonNode settings = Send("getCoreSettings")["coreSettings"];
+			Assert.Equal(user.Split('@')[0], (string)settings["sip_displayName"]);
+			Assert.Equal(user, (string)settings["sip_alias"]);
+			Assert.NotNull(settings["clusterInboundPSTNCfg"]);
+
+			events.Clear();
+			adapter.Logout();
+			Assert.Contains(events, e => e.Key == "startupLicenseNotification");
+			Assert.False((bool)Send("getCoreSettings")["returnValue"]);
+		}
+
+		[Theory]
+		[InlineData("", "secret")]
+		[InlineData("bob", "")]
+		public void SignInWithAnEmptyUserOrPasswordIsRefused(string name, string password)
+		{
+			Send("performAuthentication", new JsonObject { ["username"] = name, ["encpasswd"] = adapter.Encrypt(password) });
+
+			Assert.Equal("credentialNotValid", (string)Event("authenticationNotification")["notification"]);
+			Assert.Equal("INVALID_CREDENTIALS", (string)Event("authenticationNotification")["errorReasonCode"]);
+			Assert.DoesNotContain(events, e => e.Key == "endpointNotification");
+		}
+
+		[Fact]
+		public void DialledCallConnectsAndDropEndsItIntoHistory()
+		{
+			SignIn();
+			string conferenceId = Dial();
+
+			Assert.Equal(new[] { "STATE_DIALTONE", "STATE_REMOTE_RINGING", "STATE_CONNECTED" }, CallStates().Take(3));
+			Assert.Equal("SEARCHING", (string)Event("conferenceCreated")["conference"]["participants"][1]["status"]);
+			Assert.True((bool)Event("conferenceUpdated")["conference"]["isActive"]);
+
+			Send("dropCall", new JsonObject { ["lineNum"] = 0 });
+			Assert.Equal(new[] { "STATE_DISCONNECTED", "STATE_TERMINATED" }, CallStates());
+			Assert.Equal(conferenceId, (string)Event("conferenceDestroyed")["conference"]["id"]);
+			JsonNode entry = Event("historyEntryNotification")["historyEntry"];
+			Assert.Equal("outgoing", (string)entry["call_type"]);
+			Assert.Equal("bob@example.com", (string)entry["remote_party"]);
+		}
+
+		[Fact]
+		public void CallCommandsWithoutACallAreRefused()
+		{
+			SignIn();
+
+			Assert.False((bool)Send("makeCall", new JsonObject { ["dialString"] = "" })["returnValue"]);
+			Assert.False((bool)Send("dropCall")["returnValue"]);
+			Assert.False((bool)Send("sendDTMF", new JsonObject { ["dtmf"] = "1" })["returnValue"]);
+			Assert.False((bool)Send("noSuchCommand")["returnValue"]);
+		}
+
+		[Theory]
+		[InlineData("setMicMuted", "{\"micMuted\":true}", "micMutedNotification", "\"micMuted\":true")]
+		[InlineData("setCameraPrivacyMode", "{\"privacyMode\":true}", "cameraPrivacyModeNotification", "\"privacyMode\":true")]
+		[InlineData("startPresentation", "{\"lineNum\":0,\"presEntryId\":\"1\"}", "presentationNotification", "\"status\":\"STARTED\"")]
+		[InlineData("conferenceStartRecording", "{\"conferenceId\":\"CONF\"}", "conferenceRecordingStarted", "\"isRecording\":true")]
+		[InlineData("conferenceMuteAll", "{\"conferenceId\":\"CONF\",\"muted\":true}", "conferenceUpdated", "\"muteAll\":true")]
+		public void InCallControlsChangeTheCallAndReportIt(string command, string parameters, string eventName, string reported)
+		{
+			SignIn();
+			string conferenceId = Dial();
+
+			Send(command, JsonNode.Parse(parameters.Replace("CONF", conferenceId)).AsObject());
+			Assert.Contains(reported, Event(eventName).ToJsonString());
+		}
+
+		[Fact]
+		public void DtmfIsSentOnTheCall()
+		{
+			SignIn();
+			Dial();
+
+			Send("sendDTMF", new JsonObject { ["lineNum"] = 0, ["dtmf"] = "12", ["dtmfMode"] = "auto" });
+			Assert.Equal("12#", (string)Send("sendDTMF", new JsonObject { ["dtmf"] = "#" })["dtmf"]);
+		}
+
+		[Fact]
+		public void ContactsMeetingsAndFavoritesAreKeptForTheUser()
+		{
+			SignIn();
+			string id = (string)Send("saveContact", new JsonObject { ["contact"] = new JsonObject { ["name"] = "Bob", ["sip_id"] = "bob@example.com" } })["id"];
+			Assert.Equal("created", (string)Event("contactNotification")["type"]);
+			Send("setFavorite", new JsonObject { ["id"] = id, ["favorite"] = true });
+			Assert.True((bool)Event("contactNotification")["contact"]["favorite"]);
+			Send("saveMeeting", new JsonObject { ["meeting"] = new JsonObject { ["name"] = "Weekly", ["pin"] = "42" } });
+			string meetingId = (string)Event("contactNotification")["contact"]["id"];
+			Send("deleteMeeting", new JsonObject { ["id"] = meetingId });
+			Assert.Equal("deleted", (string)Event("contactNotification")["type"]);
+
+			adapter.Logout();
+			SignIn();
+			Send("syncContacts");
+			JsonNode contact = Event("contactsNotification")["contacts"].AsArray().Single();
+			Assert.Equal("Bob", (string)contact["name"]);
+			Assert.True((bool)contact["favorite"]);
+			Assert.False((bool)Send("deleteContact", new JsonObject { ["id"] = meetingId })["returnValue"]);
+		}
+
+		[Fact]
+		public void HistoryIsSyncedAndDeleted()
+		{
+			SignIn();
+			Dial();
+			Send("dropCall");
+			string id = (string)Event("historyEntryNotification")["historyEntry"]["id"];
+
+			Send("syncHistory");
+			Assert.Equal(id, (string)Event("historyEntryNotification")["historyEntry"]["id"]);
+			Send("deleteHistoryEntry", new JsonObject { ["id"] = id });
+			Assert.Equal("deleted", (string)Event("historyEntryNotification")["type"]);
+			Send("syncHistory");
+			Assert.DoesNotContain(events, e => e.Key == "historyEntryNotification");
+		}
+
+		[Fact]
+		public void SentChatMessageIsStoredAndReturnedAsHistory()
+		{
+			SignIn();
+			Assert.True((bool)Send("sendInstantMsg", new JsonObject { ["destinationUri"] = "contact:7", ["message"] = "hi" })["returnValue"]);
+
+			Send("getConversation", new JsonObject { ["id"] = "contact:7", ["limit"] = 10 });
+			JsonNode history = Event("getConversationNotification");
+			Assert.Equal("hi", (string)history["messages"][0]["message"]);
+			Assert.Equal("contact:self", (string)history["messages"][0]["sourceUri"]);
+			Assert.Equal("NoMoreMessages", (string)history["error"]);
+
+			adapter.Logout();
+			SignIn();
+			Send("getCoreSettings");
+			Assert.Equal("contact:7", (string)Event("syncConversationsNotification")["conversations"][0]["id"]);
+		}
+
+		[Fact]
+		public void IncomingCallRingsAndIsAnswered()
+		{
+			SignIn();
+			events.Clear();
+			SeldetixCoreJSON.IncomingCall(user, "Carol", "contact:9");
+
+			JsonNode searching = Event("conferenceSelfParticipantSearching");
+			Assert.Equal("started", (string)searching["type"]);
+			Assert.Equal((string)searching["conference"]["participants"][1]["id"], (string)searching["selfParticipant"]["invitedByParticipantId"]);
+			Assert.Equal(new[] { "STATE_INCOMING" }, CallStates());
+			Send("answerCall", new JsonObject { ["lineNum"] = 0 });
+			Assert.Equal("STATE_CONNECTED", CallStates().First());
+		}
+
+		[Fact]
+		public void InboundChatMessageArrivesEncryptedForTheClient()
+		{
+			SignIn();
+			events.Clear();
+			SeldetixCoreJSON.InboundChatMessage(user, "contact:9", "hello ø");
+
+			JsonNode message = Event("onInstantMsgReceived")["messages"][0];
+			Assert.Equal("contact:9", (string)message["sourceUri"]);
+			Assert.Equal("contact:self", (string)message["destinationUri"]);
+			Assert.Equal("hello ø", adapter.Decrypt((string)message["message"]));
+		}
+
+		[Fact]
+		public void RemotePresentationArrivesAsFramesOfTheRequestedSize()
+		{
+			SignIn();
+			Dial();
+			Send("requestVideoFormat", new JsonObject { ["stream"] = "presentation", ["width"] = 64, ["height"] = 48, ["fps"] = 15 });
+			using (FrameData none = adapter.GetFrameData(FrameSource.RemotePresentation, FrameType.Argb))
+			{
+				Assert.False(none.HasData);
+			}
+
+			events.Clear();
+			SeldetixCoreJSON.RemotePresentation(user, true);
+			Assert.Equal(new[] { "VIDEO_H239_RX" }, CallStates());
+			using (FrameData frame = adapter.GetFrameData(FrameSource.RemotePresentation, FrameType.Yuv))
+			{
+				Assert.True(frame.Changed && frame.ValidSize && frame.HasData);
+				Assert.Equal(64, frame.Width);
+				Assert.Equal(48, frame.Height);
+				Assert.InRange(frame.i420Data.ToInt64(), 1, int.MaxValue);
+				Assert.Equal(16, Marshal.ReadByte(frame.i420Data));
+			}
+		}
+
+		[Fact]
+		public void LocalFrameIsReadAsBlankArgbAndChangesOnlyOnce()
+		{
+			using (FrameData frame = adapter.GetFrameData(FrameSource.LocalPeople, FrameType.Argb))
+			{
+				Assert.True(frame.Changed && frame.HasData && frame.ValidSize);
+				Assert.Equal(32, frame.Width);
+				byte[] pixels = new byte[frame.Width * frame.Height * 4];
+				Marshal.Copy(frame.ArgbData, pixels, 0, pixels.Length);
+				Assert.Equal(new byte[] { 0, 0, 0, 255 }, pixels.Skip(pixels.Length - 4));
+			}
+			using (FrameData again = adapter.GetFrameData(FrameSource.LocalPeople, FrameType.Argb))
+			{
+				Assert.False(again.Changed);
+				Assert.True(again.HasData);
+			}
+		}
+
+		[Fact]
+		public void CallStatisticsArriveDuringAVideoCall()
+		{
+			var received = new ManualResetEventSlim();
+			CallStatistics statistics = null;
+			adapter.CallStatsReceived += s => { statistics = s; received.Set(); };
+			SignIn();
+			Send("requestVideoFormat", new JsonObject { ["stream"] = "people", ["width"] = 320, ["height"] = 180, ["fps"] = 30 });
+			Dial();
+
+			Assert.True(received.Wait(5000));
+			Assert.Equal(320, statistics.videoRX.videoWidth);
+			Assert.Equal(180, statistics.videoRX.videoHeight);
+			Assert.Equal("", statistics.audioTX.codec);
+		}
+	}
+}
