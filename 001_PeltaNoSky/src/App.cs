@@ -5,8 +5,6 @@ namespace PeltaNo.Sky
     using GalaSoft.MvvmLight.Threading;
     using PeltaNo.Sky.Data;
     using PeltaNo.Sky.Domain.Services;
-    using PeltaNo.Sky.Domain.ValueTypes.Call;
-    using PeltaNo.Sky.Domain.ValueTypes.Settings;
     using PeltaNo.Sky.Presentation;
     using Microsoft.Win32;
     using NLog;
@@ -270,7 +268,7 @@ namespace PeltaNo.Sky
                     // The value is the executable path plus "/autostart", matching the check in
                     // OnStartup. DeleteValue with false does not throw when the value is absent.
                     if (startupOnLogin.Value)
-                        key.SetValue("PeltaNo", string.Format("{0} {1}", Assembly.GetExecutingAssembly().Location, "/autostart"));
+                        key.SetValue("PeltaNo", string.Format("{0} {1}", Environment.ProcessPath, "/autostart"));
                     else
                         key.DeleteValue("PeltaNo", false);
                 }

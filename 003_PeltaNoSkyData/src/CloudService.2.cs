@@ -75,7 +75,8 @@ namespace PeltaNo.Sky.Data
                     command.AddParameter("userSettings", parameters);
                     SendCommand(command);
                 }
-                else if ((string)metadata.details.notification.Value == Notifications.InitCompleted)
+                else if ((string)metadata.details.notification.Value == Notifications.InitCompleted &&
+                         _authenticationState == AuthenticationState.Initializing)
                 {
                     SetAuthenticationState(AuthenticationState.NotAuthenticated);
                 }

@@ -200,8 +200,9 @@ namespace PeltaNo.Sky.Data
             lock (_lockObject)
             {
                 // Once authenticated there is nothing to cancel; Logout is the way out from that
-                // state.
-                if (_authenticationState == AuthenticationState.Authenticated)
+                // state. Without a licence there is no sign-in to cancel either.
+                if (_authenticationState == AuthenticationState.Authenticated ||
+                    _authenticationState == AuthenticationState.LicenseError)
                     return;
 
                 _seldetix.Logout();

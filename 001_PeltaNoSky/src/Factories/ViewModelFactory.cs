@@ -56,7 +56,12 @@ namespace PeltaNo.Sky.Factories
         {
             // Windsor matches the dictionary keys to constructor parameter names. A key that
             // matches no parameter is not used.
-            return _kernel.Resolve<T>(arguments);
+            var namedArguments = new Arguments();
+            foreach (DictionaryEntry entry in arguments)
+            {
+                namedArguments.AddNamed((string)entry.Key, entry.Value);
+            }
+            return _kernel.Resolve<T>(namedArguments);
         }
 
         /// <summary>
@@ -68,7 +73,7 @@ namespace PeltaNo.Sky.Factories
         public T Create<T>(object arguments) where T : ViewModelBase
         {
             // Windsor reads the object's property names as constructor parameter names.
-            return _kernel.Resolve<T>(arguments);
+            return _kernel.Resolve<T>(Arguments.FromProperties(arguments));
         }
 
         /// <summary>

@@ -29,9 +29,9 @@ namespace PeltaNo.Sky.Installers
 			container.Register(Component.For<ISoundPlayer>().ImplementedBy<SoundPlayer>());
 			container.Register(Component.For<ICallableRepository>().ImplementedBy<CallableRepository>());
 			container.Register(Component.For<IChatService>().ImplementedBy<ChatService>());
-			// The repository receives the app data root as its settingsFolder constructor argument
+			// The repository receives the app data root as its appDataRootFolder constructor argument
 			// instead of resolving it from the container.
-			container.Register(Component.For<ISettingsRepository>().ImplementedBy<SettingsRepository>().DependsOn(new { settingsFolder = Product.AppDataRootFolder }));
+			container.Register(Component.For<ISettingsRepository>().ImplementedBy<SettingsRepository>().DependsOn(new { appDataRootFolder = Product.AppDataRootFolder }));
 			container.Register(Component.For<ICallManager>().ImplementedBy<CallManager>());
 			container.Register(Component.For<ISoftwareUpdate>().ImplementedBy<SoftwareUpdate>());
 			container.Register(Component.For<IVideoService>().ImplementedBy<VideoService>());

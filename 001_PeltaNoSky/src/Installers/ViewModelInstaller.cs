@@ -26,14 +26,14 @@ namespace PeltaNo.Sky.Installers
 			// Same folder that ExceptionHandlingService writes and rotates its log files in.
 			string logFolder = Path.Combine(Product.AppDataRootFolder, "report");
 
-			// Every view model gets the report folder as its logFolder argument, all its settable
-			// properties become required dependencies, and releasing it calls Cleanup.
+			// Every view model gets the report folder as its logFolder argument, its settable
+			// properties are left to the view model, and releasing it calls Cleanup.
 			container.Register(
 				Classes.FromAssemblyContaining<ShellViewModel>()
 				       .InSameNamespaceAs<ShellViewModel>()
 				       .LifestyleTransient()
 				       .Configure(x => x.DependsOn(new { logFolder })
-				                        .Properties(PropertyFilter.RequireAll)
+				                        .Properties(PropertyFilter.IgnoreAll)
 				                        .OnDestroy(Cleanup)));
 		}
 

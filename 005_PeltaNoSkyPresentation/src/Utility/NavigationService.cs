@@ -188,7 +188,7 @@ namespace PeltaNo.Sky.Presentation.Utility
             {
                 // Process.Start hands the URI to the shell's default handler for its scheme, such
                 // as the browser or the mail client.
-                Process.Start(hyperlink.NavigateUri.ToString());
+                Process.Start(new ProcessStartInfo(hyperlink.NavigateUri.ToString()) { UseShellExecute = true });
             }
             catch (Exception x)
             {

@@ -228,22 +228,22 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 var textResource = string.Empty;
                 switch (currentConference.MyMuteAllState)
                 {
-                    case MuteAllState.Enabled:
+                    case MuteAllState.Moderator_NoneMuted:
                         textResource = "MuteAllParticipants";
                         break;
-                    case MuteAllState.Disabled:
+                    case MuteAllState.Moderator_AllMuted:
                         textResource = "UnmuteAllParticipants";
                         break;
-                    case MuteAllState.SelfUnMuted:
+                    case MuteAllState.Moderator_SomeMuted:
                         textResource = "SomeParticipantsUnmutedMuteAll";
                         break;
-                    case MuteAllState.ModeratorMuteEnabled:
+                    case MuteAllState.Participant_CanToggleOff:
                         textResource = "ModeratorMutedAllUnmuteToBeHeard";
                         break;
-                    case MuteAllState.ModeratorMuteDisabled:
+                    case MuteAllState.Participant_CanToggleOn:
                         textResource = "ModeratorMutedAllMuteToBeSilent";
                         break;
-                    case MuteAllState.ModeratorControl:
+                    case MuteAllState.Participant_CannotToggle:
                         textResource = "ModeratorControlsMuteForAll";
                         break;
                 }
@@ -264,17 +264,17 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 
                 switch (currentConference.MyMuteAllState)
                 {
-                    case MuteAllState.Enabled:
+                    case MuteAllState.Moderator_NoneMuted:
                         return Utility.Images.AllUnmuted;
-                    case MuteAllState.Disabled:
+                    case MuteAllState.Moderator_AllMuted:
                         return Utility.Images.AllMuted;
-                    case MuteAllState.SelfUnMuted:
+                    case MuteAllState.Moderator_SomeMuted:
                         return Utility.Images.AllSomeMuted;
-                    case MuteAllState.ModeratorMuteEnabled:
+                    case MuteAllState.Participant_CanToggleOff:
                         return Utility.Images.ModeratorMuted;
-                    case MuteAllState.ModeratorMuteDisabled:
+                    case MuteAllState.Participant_CanToggleOn:
                         return Utility.Images.ModeratorUnmuted;
-                    case MuteAllState.ModeratorControl:
+                    case MuteAllState.Participant_CannotToggle:
                     {
                         return currentConference.IsMuteAllActive
                             ? Utility.Images.ModeratorMuted
@@ -479,7 +479,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     return false;
                 }
 
-                if (_callManager.CallType == CallType.Audio)
+                if (_callManager.CallType == CallType.Voice)
                 {
                     return false;
                 }
@@ -650,27 +650,27 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             switch (e.Type)
             {
-                case DomainEventType.LoginModeChanged:
+                case DomainEventType.CurrentConferenceChanged:
                     UpdateConferenceProperties();
                     JoinP2PChat();
                     break;
-                case DomainEventType.ParticipantAdded:
+                case DomainEventType.ConferenceParticipantJoined:
                     UpdateConferenceProperties();
                     break;
-                case DomainEventType.ParticipantRemoved:
+                case DomainEventType.ConferenceParticipantLeft:
                     UpdateConferenceProperties();
                     break;
-                case DomainEventType.ContactUpdated:
+                case DomainEventType.ContactChanged:
                     OnContactChanged(e.Data as ContactChangedEventArgs);
                     break;
-                case DomainEventType.OutgoingCallInProgress:
+                case DomainEventType.RemoteRinging:
                     RaisePropertyChanged(() => CallQualityButtonVisible);
                     _awaitingConference = true;
                     break;
-                case DomainEventType.Ended:
+                case DomainEventType.Disconnected:
                     OnDisconnected();
                     break;
-                case DomainEventType.OutboundChatMessageHandled:
+                case DomainEventType.ChatMessageSent:
                     // Only live messages, not history, that are sent to the current chat target
                     // while chat is active reveal the chat area.
                     var outboundMessage = (OutboundChatMessage)e.Data;
@@ -687,32 +687,32 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 case DomainEventType.ConferenceProperties:
                     RaisePropertyChanged(() => ConferenceImage);
                     break;
-                case DomainEventType.ConferenceStarted:
+                case DomainEventType.ConferenceEntered:
                     if (_awaitingConference)
                     {
                         _awaitingConference = false;
                     }
 
                     break;
-                // A poor local CPU clears the network-quality flag, so the call-quality button
+                // A good network clears the network-quality flag, so the call-quality button
                 // then depends on tunneling alone.
-                case DomainEventType.LocalCpuPoor:
+                case DomainEventType.NetworkQualityGood:
                     IsNetworkQualityPoor = false;
                     break;
-                case DomainEventType.PoorNetworkQuality:
+                case DomainEventType.NetworkQualityPoor:
                     IsNetworkQualityPoor = true;
                     break;
-                case DomainEventType.Mute:
+                case DomainEventType.MicrophoneMuted:
                     RaisePropertyChanged(() => MicrophoneMuted);
                     break;
-                case DomainEventType.PresentationState:
+                case DomainEventType.PresentationStateChanged:
                     RaisePropertyChanged(() => CurrentPresentation);
                     if (_callManager.CurrentPresentation == PresentationState.None)
                     {
                         PresentationDescription = null;
                     }
                     break;
-                case DomainEventType.Presentation:
+                case DomainEventType.PresentationEntriesAvailable:
                     ClearPresentationEntries();
                     // Existing entry view models are released before the new list is built, so the
                     // factory frees each one exactly once.
@@ -724,15 +724,15 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     }
                     PresentationEntriesVisible = true;
                     break;
-                case DomainEventType.RecordingState:
+                case DomainEventType.RecordingStateChanged:
                     switch (_callManager.CurrentRecordingState)
                     {
                         case RecordingState.Starting:
                             _recordingButtonTooltipText = Localization.TextResolver.Get("RecordingStarting");
                             break;
-                        case RecordingState.Started:
+                        case RecordingState.Recording:
                             {
-                                // Started expects e.Data to be the recording participant. A null
+                                // Recording expects e.Data to be the recording participant. A null
                                 // value here would throw.
                                 var participant = e.Data as Participant;
                                 if (participant.IsSelf)
@@ -747,9 +747,9 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                                 }
                             }
                             break;
-                        case RecordingState.Stopped:
+                        case RecordingState.None:
                             _recordingButtonTooltipText = Localization.TextResolver.Get("StartRecording2");
-                            // When Stopped carries a string, it is shown as an error after the
+                            // When None carries a string, it is shown as an error after the
                             // tooltip resets.
                             var warning = e.Data as string;
                             if (warning != null)
@@ -762,20 +762,20 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     RaisePropertyChanged(() => RecordingButtonTooltipText);
                     break;
 
-                case DomainEventType.VideoMute:
+                case DomainEventType.VideoMuted:
                     RaisePropertyChanged(() => VideoMuted);
                     break;
-                case DomainEventType.CameraControlPermission:
+                case DomainEventType.LocalPtzCapabilityChanged:
                     RaisePropertyChanged(() => LocalPtzButtonVisible);
                     break;
-                case DomainEventType.ConferencePropertiesChanged:
+                case DomainEventType.LineChanged:
                     RaisePropertyChanged(() => MuteMicrophoneVisible);
                     RaisePropertyChanged(() => CanMuteMicrophone);
                     RaisePropertyChanged(() => MuteVideoButtonVisible);
                     UpdateRemotePtzEnabled();
                     RaisePropertyChanged(() => RemotePtzButtonVisible);
                     break;
-                case DomainEventType.MultisenseSignIn:
+                case DomainEventType.CurrentUserChanged:
                     RaisePropertyChanged(() => LoggedInUser);
                     break;
             }
@@ -914,12 +914,12 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         }
         
         /// <summary>
-        /// Any state other than Stopped, including Starting, is treated as stop, so a second press
+        /// Any state other than None, including Starting, is treated as stop, so a second press
         /// while starting cancels the recording.
         /// </summary>
         private void Record()
         {
-            if (_callManager.CurrentRecordingState == RecordingState.Stopped)
+            if (_callManager.CurrentRecordingState == RecordingState.None)
             {
                 _callManager.StartRecording();
             }
@@ -1000,13 +1000,13 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 if (conference != null)
                 {
                     var participant = conference.Participants.FirstOrDefault(x => x.DialString == message.SourceDialString);
-                    if (participant != null || (_chatCallable is Meeting && message.ChatMessageType == ChatMessageType.Group))
+                    if (participant != null || (_chatCallable is Meeting && message.ChatMessageType == ChatMessageType.VMR))
                     {
                         // The participant may be null here in the meeting group case, and the
                         // second condition then decides the match.
                         var contact = _callableRepository.FindContact(participant);
                         if (((contact != null && contact == _chatCallable)) ||
-                            (_chatCallable is Meeting && message.ChatMessageType == ChatMessageType.Group && message.Recipient == _chatCallable))
+                            (_chatCallable is Meeting && message.ChatMessageType == ChatMessageType.VMR && message.Recipient == _chatCallable))
                         {
                             if (CanSendReceiveChatMessages)
                             {
@@ -1039,7 +1039,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private PresentationEntryViewModel PresentationEntry2ViewModel(PresentationEntry entry)
         {
-            var result = _viewModelFactory.Create<PresentationEntryViewModel>(new { entry });      
+            var result = _viewModelFactory.Create<PresentationEntryViewModel>(new { presentationEntry = entry });      
             if (!entry.IsDesktopWindow)
             {
                 result.SetApplicationIcon(GetAppIcon(entry.Hwnd));
@@ -1340,7 +1340,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         private void UpdateRemotePtzEnabled()
         {
             _remotePtzEnabled = _callManager.TransmittingData == true &&
-                               _callManager.CallType == CallType.AudioVideo &&
+                               _callManager.CallType == CallType.Video &&
                                IsP2P;
         }
 

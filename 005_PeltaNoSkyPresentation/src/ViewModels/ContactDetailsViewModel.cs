@@ -137,7 +137,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
     /// <param name="e">Event data.</param>
     private void DomainEvent(DomainEventArgs e)
     {
-      if (e.Type == DomainEventType.ContactError)
+      if (e.Type == DomainEventType.SaveContactFailed)
       {
         // A repository error is shown through the same text that blocks saving, and it stays until
         // the next edit runs Validate.

@@ -117,25 +117,25 @@ namespace PeltaNo.Sky.Presentation.ViewModels
     {
       // Any of these four events ends the operation; other event types are ignored and leave the
       // state as it is.
-      if (e.Type == DomainEventType.CoronerStopped || e.Type == DomainEventType.CoronerError || e.Type == DomainEventType.CoronerFeedbackReceived || e.Type == DomainEventType.CoronerNotSaved)
+      if (e.Type == DomainEventType.CoronerSucceeded || e.Type == DomainEventType.CoronerFailed || e.Type == DomainEventType.CoronerUploadSucceeded || e.Type == DomainEventType.CoronerUploadFailed)
       {
         StringBuilder resultText = new StringBuilder();
 
         // The color is reset to black first so that only the error result shows red.
         this.FinalResultTextColor = Brushes.Black;
 
-        if (e.Type == DomainEventType.CoronerStopped)
+        if (e.Type == DomainEventType.CoronerSucceeded)
         {
           resultText.AppendLine(TextResolver.Get("SaveDiagnosticDataOnYourDesktopInFile"));
           resultText.AppendLine();
           resultText.AppendLine(Path.GetFileName(this.fileName));
         }
-        else if (e.Type == DomainEventType.CoronerError)
+        else if (e.Type == DomainEventType.CoronerFailed)
         {
           this.FinalResultTextColor = Brushes.Red;
           resultText.Append(TextResolver.Get("Error"));
         }
-        else if (e.Type == DomainEventType.CoronerFeedbackReceived)
+        else if (e.Type == DomainEventType.CoronerUploadSucceeded)
         {
           resultText.AppendLine(TextResolver.Get("RecordIncidentId"));
           resultText.AppendLine();
@@ -147,7 +147,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
           resultText.AppendLine();
           resultText.AppendLine(Path.GetFileName(this.fileName));
         }
-        else if (e.Type == DomainEventType.CoronerNotSaved)
+        else if (e.Type == DomainEventType.CoronerUploadFailed)
         {
           resultText.AppendLine(TextResolver.Get("FailedToUploadDiagnosticData"));
           resultText.AppendLine();

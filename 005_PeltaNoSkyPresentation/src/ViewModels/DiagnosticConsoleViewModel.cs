@@ -99,7 +99,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
     {
       // The send command's availability follows callManager.InCall, so the buttons are
       // re-evaluated after a login event.
-      if (e.Type == DomainEventType.Login || e.Type == DomainEventType.LoginCall)
+      if (e.Type == DomainEventType.Connected || e.Type == DomainEventType.Disconnected)
       {
         // Without this, WPF keeps the enabled state it computed earlier until it next requeries on
         // its own.

@@ -98,7 +98,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         private void DialVoice()
         {
             // PSTN calls are placed with an empty name and the number as typed.
-            callManager.MakeCall(CallType.PSTN, string.Empty, NumberToDial);
+            callManager.MakeCall(CallType.Voice, string.Empty, NumberToDial);
             RequestClose(this, EventArgs.Empty);
         }
 

@@ -312,11 +312,11 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             switch (e.Type)
             {
-                case DomainEventType.NotificationAuthState:                    
+                case DomainEventType.AuthenticationStateChanged:                    
                     // Dropping the cached list after service authentication makes the next access
                     // fetch contacts again.
                     var state = e.Data as AuthenticationState?;
-                    if (state != null && state == AuthenticationState.Service)
+                    if (state != null && state == AuthenticationState.Authenticated)
                     {
                         _invitationContacts = null;
                     }                    

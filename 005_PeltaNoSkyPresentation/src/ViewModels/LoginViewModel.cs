@@ -125,7 +125,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
             Task.Run(() =>
             {
                 // Phase1 only asks which login types the user name supports; the answer comes back
-                // as a LoginTypeChanged event, which switches to Phase2.
+                // as a LoginTypesNotification event, which switches to Phase2.
                 if (_loginPhase == LoginPhase.Phase1)
                 {
                     UserNameEnabled = false;
@@ -260,7 +260,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             try
             {
-                Process.Start(_login.AccountValidationUrl);
+                Process.Start(new ProcessStartInfo(_login.AccountValidationUrl) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -276,7 +276,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             try
             {
-                Process.Start(_login.PasswordRecoveryUrl);
+                Process.Start(new ProcessStartInfo(_login.PasswordRecoveryUrl) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -341,14 +341,14 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private void DomainEvent(DomainEventArgs e)
         {
-            if (e.Type == DomainEventType.LoginStateChanged)
+            if (e.Type == DomainEventType.AuthenticationStateChanged)
             {
                 // e.Data is assumed to hold an AuthenticationState for this event type; any other
                 // payload makes the cast throw.
                 var newState = (AuthenticationState) e.Data;
-                // Success and NotReady clear every hint and error and return to the user-name
+                // Authenticated and Initializing clear every hint and error and return to the user-name
                 // step; other states only refresh the Password binding.
-                if (newState == AuthenticationState.Succeeded || newState == AuthenticationState.NotReady)
+                if (newState == AuthenticationState.Authenticated || newState == AuthenticationState.Initializing)
                 {
                     ResetToPhase1();
                     LoginError = null;
@@ -363,7 +363,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     RaisePropertyChanged(() => Password);
                 }
             }
-            else if (e.Type == DomainEventType.LoginTypeChanged)
+            else if (e.Type == DomainEventType.LoginTypesNotification)
             {
                 var loginType = (LoginType) e.Data;
                 // Any login-type reply moves to Phase2, so the next Login call authenticates
@@ -382,7 +382,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     // see if we can avoid this silly hack and instead attempt to login using the
                     // password if we have it but still login using the SSO if the login type is SSO.
 
-                    if (loginType == LoginType.Sso || !string.IsNullOrEmpty(_settings.Password))
+                    if (loginType == LoginType.SsoOnly || !string.IsNullOrEmpty(_settings.Password))
                     {
                         Login();
                         return;
@@ -391,7 +391,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
                 // An SSO login type starts the login straight away, so the password box stays
                 // hidden and the user only sees the complete-SSO text.
-                if (loginType == LoginType.Sso)
+                if (loginType == LoginType.SsoOnly)
                 {
                     CompleteSSOTextVisible = true;
                     CancelUserNameButtonVisible = false;
@@ -423,11 +423,11 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 {
                     // If the error is a connection failure, and a proxy is actually needed for it to work, adjust the message
                     bool proxyLikelyRequired = false;
-                    if (_settings.ProxySettings == ProxySettings.UseManualSettings)
+                    if (_settings.ProxySettings == ProxySettings.Manual)
                     {
                         proxyLikelyRequired = true;
                     }
-                    else if (_settings.ProxySettings == ProxySettings.UseSystemSettings)
+                    else if (_settings.ProxySettings == ProxySettings.System)
                     {
                         // The probe URI only asks the system proxy configuration whether a proxy
                         // applies; no request is sent to it.
@@ -491,7 +491,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
                 // A dial string that arrives while the user is signed out and not authenticating
                 // switches the screen to the guest tab.
-                if (!_isAuthenticating && _login.CurrentState != AuthenticationState.Succeeded)
+                if (!_isAuthenticating && _login.CurrentState != AuthenticationState.Authenticated)
                 {
                     _settings.GuestUserSelected = true;
                     RaisePropertyChanged(() => GuestUserSelected);

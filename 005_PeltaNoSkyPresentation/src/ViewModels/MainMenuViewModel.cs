@@ -199,27 +199,27 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 case DomainEventType.AuthenticationStateChanged:
                     // e.Data is cast without a check, so for this event type it must hold an
                     // AuthenticationState or the cast throws.
-                    if ((AuthenticationState) e.Data == AuthenticationState.LoggedIn)
+                    if ((AuthenticationState) e.Data == AuthenticationState.Authenticated)
                     {
                         CheckForUpdatesVisible = false;
                     }
                     break;
 
-                // CallChanged refreshes only End Call. The other commands do not have their
+                // CurrentConferenceChanged refreshes only End Call. The other commands do not have their
                 // CanExecute re-raised from this class.
-                case DomainEventType.CallChanged:
+                case DomainEventType.CurrentConferenceChanged:
                     EndCallCommand.RaiseCanExecuteChanged();
                     break;
 
-                case DomainEventType.DoNotDisturbChanged:
+                case DomainEventType.DoNotDisturb:
                     RaisePropertyChanged(() => DoNotDisturb);
                     break;
 
-                case DomainEventType.MicrophoneMutedChanged:
+                case DomainEventType.MicrophoneMuted:
                     RaisePropertyChanged(() => MuteMicrophoneCommandText);
                     break;
 
-                case DomainEventType.VideoMutedChanged:
+                case DomainEventType.VideoMuted:
                     RaisePropertyChanged(() => MuteVideoCommandText);
                     break;
 
@@ -349,14 +349,14 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             // CurrentUser is read only after the LoggedIn check, because the && stops evaluation
             // when the user is not logged in.
-            return login.CurrentState == AuthenticationState.LoggedIn && !login.CurrentUser.IsGuest;
+            return login.CurrentState == AuthenticationState.Authenticated && !login.CurrentUser.IsGuest;
         }
 
         private void ChangePassword()
         {
             try
             {
-                Process.Start(login.CurrentUser.ChangePasswordUrl);
+                Process.Start(new ProcessStartInfo(login.CurrentUser.ChangePasswordUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -373,14 +373,14 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             // Account links are enabled only when signed in and the user's URL is non-empty, so
             // Process.Start never receives an empty link from the menu.
-            return login.CurrentState == AuthenticationState.LoggedIn && !string.IsNullOrEmpty(login.CurrentUser.ChangePasswordUrl);
+            return login.CurrentState == AuthenticationState.Authenticated && !string.IsNullOrEmpty(login.CurrentUser.ChangePasswordUrl);
         }
 
         private void ViewRecordings()
         {
             try
             {
-                Process.Start(login.CurrentUser.RecordingUrl);
+                Process.Start(new ProcessStartInfo(login.CurrentUser.RecordingUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -395,7 +395,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private bool CanViewRecordings()
         {
-            return login.CurrentState == AuthenticationState.LoggedIn && !string.IsNullOrEmpty(login.CurrentUser.RecordingUrl);
+            return login.CurrentState == AuthenticationState.Authenticated && !string.IsNullOrEmpty(login.CurrentUser.RecordingUrl);
         }
 
         //**Recents
@@ -415,7 +415,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private bool CanClearRecents()
         {
-            return login.CurrentState == AuthenticationState.LoggedIn && !login.CurrentUser.IsGuest;
+            return login.CurrentState == AuthenticationState.Authenticated && !login.CurrentUser.IsGuest;
         }
 
         //**Actions
@@ -423,7 +423,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             try
             {
-                Process.Start(login.CurrentUser.ManageAccountUrl);
+                Process.Start(new ProcessStartInfo(login.CurrentUser.ManageAccountUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -438,7 +438,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private bool CanManage()
         {
-            return login.CurrentState == AuthenticationState.LoggedIn && !string.IsNullOrEmpty(login.CurrentUser.ManageAccountUrl);
+            return login.CurrentState == AuthenticationState.Authenticated && !string.IsNullOrEmpty(login.CurrentUser.ManageAccountUrl);
         }
 
         private void Logout()
@@ -456,7 +456,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             // Logout is allowed while signed in and not in a call. While a logout is already under
             // way, it stays enabled.
-            return (login.CurrentState == AuthenticationState.LoggedIn && !callManager.InCall) || login.CurrentState == AuthenticationState.LoggingOut;
+            return (login.CurrentState == AuthenticationState.Authenticated && !callManager.InCall) || login.CurrentState == AuthenticationState.Offline;
         }
 
         private void DialNumber()
@@ -531,13 +531,13 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private void ToggleRecord()
         {
-            // Off starts recording and On stops it. Any other state does nothing, and
+            // None starts recording and Recording stops it. Any other state does nothing, and
             // CanToggleRecord already rules out Disconnected.
-            if (callManager.CurrentRecordingState == RecordingState.Off)
+            if (callManager.CurrentRecordingState == RecordingState.None)
             {
                 callManager.StartRecording();
             }
-            else if (callManager.CurrentRecordingState == RecordingState.On)
+            else if (callManager.CurrentRecordingState == RecordingState.Recording)
             {
                 callManager.StopRecording();
             }
@@ -561,9 +561,9 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         public string RecordingCommandText
         {
-            // Disconnected shows the same Start text as Off, so only On, or any other state, shows
+            // Disconnected shows the same Start text as None, so only Recording, or any other state, shows
             // Stop.
-            get { return callManager.CurrentRecordingState == RecordingState.Off || callManager.CurrentRecordingState == RecordingState.Disconnected ? TextResolver.Get("StartRecording") : TextResolver.Get("StopRecording"); }
+            get { return callManager.CurrentRecordingState == RecordingState.None || callManager.CurrentRecordingState == RecordingState.Disconnected ? TextResolver.Get("StartRecording") : TextResolver.Get("StopRecording"); }
         }
 
         public bool RecordingEnabled
@@ -686,7 +686,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             try
             {
-                Process.Start(login.HelpUrl);
+                Process.Start(new ProcessStartInfo(login.HelpUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -712,7 +712,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             try
             {
-                Process.Start(login.CurrentUser.ReleaseNotesUrl);
+                Process.Start(new ProcessStartInfo(login.CurrentUser.ReleaseNotesUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -736,7 +736,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             try
             {
-                Process.Start(login.CurrentUser.LegalNoticesUrl);
+                Process.Start(new ProcessStartInfo(login.CurrentUser.LegalNoticesUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -481,7 +481,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 				SystemSounds.Beep.Play();
 				return;
 			}
-			_callManager.MakeCall(CallType.Regular, displayName, dialString);
+			_callManager.MakeCall(CallType.Video, displayName, dialString);
 		}
 
 		private SkyMenuItemViewModel CreateMenuItem(SkyMenuType type, string name, ImageSource imageSource, ImageSource selectedImageSource) {
@@ -666,7 +666,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					_chatService.JoinConversation(callable);
 				}
 				viewModel = CreateNewChatViewModel(callable);
-				// Remembered so a later StartConversationSuccess reset keeps this chat.
+				// Remembered so a later ClearAllChatMessages reset keeps this chat.
 				_sharedChat = viewModel;
 			}
 			msg.Callback(viewModel);
@@ -687,19 +687,19 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 		public void DomainEvent(DomainEventArgs e) {
 			switch (e.Type) {
 
-				case DomainEventType.RepositoryInitComplete:
+				case DomainEventType.CallablesLoaded:
 					CreateCallableViewModels();
 					break;
 
-				case DomainEventType.GroupChatAvailable:
+				case DomainEventType.ChatEnabled:
 					IsChatEnabled = true;
 					break;
 
-				case DomainEventType.GroupChatUnavailable:
+				case DomainEventType.ChatDisabled:
 					IsChatEnabled = false;
 					break;
 				
-				case DomainEventType.InConference: {
+				case DomainEventType.CurrentConferenceChanged: {
 						// A null conference means the call ended, so every item is cleared;
 						// otherwise the flag is recomputed from the participants.
 						var viewModels = _meetingViewModels.Concat(_contactViewModels).Concat(_recentViewModels);
@@ -719,7 +719,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					GetMenuItemViewModel(SkyMenuType.Chats).IsVisible = false;
 					break;
 
-				case DomainEventType.PropertiesChanged:
+				case DomainEventType.CurrentUserChanged:
 					SetMenuVisibilityFromSettings();
 					// Recordings are enabled only for a non-blank URL; the command's CanExecute
 					// reads this field.
@@ -733,7 +733,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					RaisePropertyChanged(() => LoggedInUser);
 					break;
 
-				case DomainEventType.NotOutCall: {
+				case DomainEventType.Terminated: {
 						foreach (var viewModel in _meetingViewModels.Concat(_contactViewModels).Concat(_recentViewModels)) {
 							viewModel.InConference = false;
 						}
@@ -757,22 +757,22 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					RecentChanged((RecentChangedEventArgs) e.Data);
 					break;
 
-				case DomainEventType.LoginStateChanged:
+				case DomainEventType.AuthenticationStateChanged:
 					var state = (AuthenticationState) e.Data;
 					// Reset on every login state change so the next session asks for history
 					// again.
 					_endOfMessagesSignalReceived = false;
-					// Starting login drops every list; NotLoggedIn additionally returns to the
+					// Starting login drops every list; NotAuthenticated additionally returns to the
 					// Directory menu and clears filters and badges so nothing from the previous
 					// user remains.
-					if (state == AuthenticationState.Starting) {
+					if (state == AuthenticationState.LoggingIn) {
 						CleanupViewModels();
 						LoadingIndicatorsVisible = true;
 						ChatLoadingIndicatorVisible = true;
 					} else {
 						LoadingIndicatorsVisible = false;
 					}
-					if (state == AuthenticationState.NotLoggedIn) {
+					if (state == AuthenticationState.NotAuthenticated) {
 						SelectedMenuItem = GetMenuItemViewModel(SkyMenuType.Directory);
 						CleanupViewModels(Chats);
 						ClearFilterTexts();
@@ -786,16 +786,16 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					CleanupViewModels(_recentViewModels);
 					break;
 
-				case DomainEventType.OnMissedCall:
+				case DomainEventType.MissedCall:
 					_missedCallCount++;
 					GetMenuItemViewModel(SkyMenuType.Recents).BadgeCount = _missedCallCount;
 					break;
 
-				case DomainEventType.RefreshingFavorites:
+				case DomainEventType.SetFavoriteSucceeded:
 					UpdateFavoriteFilterButtonsVisibility();
 					break;
 
-				case DomainEventType.MeetingDeleted:
+				case DomainEventType.SaveMeetingSucceeded:
 					this.MeetingDetailsViewModel = null;
 					_shell.HideMeetingPopupMenu();
 					var meetingId = e.Data as string;
@@ -814,7 +814,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					}
 					break;
 
-				case DomainEventType.ContactDeleted:
+				case DomainEventType.SaveContactSucceeded:
 					this.ContactDetailsViewModel = null;
 					_shell.HideContactsPopupMenu();
 					var contactId = e.Data as string;
@@ -836,7 +836,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					OnChatMessageSent(e);
 					break;
 
-				case DomainEventType.FailedChatMessage:
+				case DomainEventType.ChatMessageNotSent:
 					var message = (FailedChatMessage) e.Data;
 					var chat = Chats.FirstOrDefault(x => x.Callable == message.Sender);
 					if (chat == null) {
@@ -849,7 +849,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					OnChatMessageReceived(e.Data);
 					break;
 
-				case DomainEventType.EndOfMessageHistoryDetected: {
+				case DomainEventType.ChatNoMoreMessages: {
 					// The flag is kept so chats created later start with the same state.
 					_endOfMessagesSignalReceived = true;
 					Chats.ForEach(c => c.EndOfMessagesSignalDetected = true);
@@ -867,7 +867,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					chatVm.StartOfConversationReached = true;
 					break;
 				}
-				case DomainEventType.StartConversationSuccess:
+				case DomainEventType.ClearAllChatMessages:
 					// The shared chat, created before login succeeded for an in-call request,
 					// survives this reset: it is removed first so CleanupViewModels does not
 					// release it, then put back.
@@ -896,7 +896,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					break;
 				}
 				
-				case DomainEventType.ConversationParticipantChange: {
+				case DomainEventType.ConversationParticipantsChanged: {
 					var change = (ConversationParticipantChange) e.Data;
 					var viewModel = Chats.FirstOrDefault(x => x.Callable == change.Conversation);
 					if (viewModel == null) {
@@ -906,7 +906,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 						// A bad entry is logged and skipped so the rest of the change still
 						// applies.
 						try {
-							if (change.ChangeType == ChangeType.Add) {
+							if (change.ChangeType == ChangeType.Added) {
 								viewModel.AddParticipant(contact);
 							} else {
 								viewModel.RemoveParticipant(contact);
@@ -917,15 +917,15 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					});
 					break;
 				}
-				case DomainEventType.LeftConversation:
+				case DomainEventType.LeaveConversation:
 					OnLeaveConversation(e);
 					break;
 
-				case DomainEventType.CallStateChanged:
+				case DomainEventType.ConferenceEntered:
 					PlaceCallCommand.RaiseCanExecuteChanged();
 					break;
 
-				case DomainEventType.NonGroupContactConvertedToGroup:
+				case DomainEventType.NonGroupContactConverted:
 					// Point the existing chat at the converted contact, so the chat recent list displays the correct view.
 					var conversionA = (NonGroupContactConversion)e.Data;
 					var chatViewModel = Chats.FirstOrDefault(x => x.Callable == conversionA.NonGroupContact);
@@ -935,7 +935,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					}
 					break;
 
-				case DomainEventType.GroupContactConvertedToNonGroup:
+				case DomainEventType.NonGroupContactUnConverted:
 					// Point the existing chat at the converted contact, so the chat recent list displays the correct view.
 					var conversionB = (NonGroupContactConversion)e.Data;
 					var chatViewModelB = Chats.FirstOrDefault(x => x.Callable == conversionB.GroupContact);
@@ -1266,7 +1266,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 		private void ContactChanged(ContactChangedEventArgs e) {
 			var container = _contactViewModels;
 
-			if (e.ChangeType == ChangeType.Add) {
+			if (e.ChangeType == ChangeType.Added) {
 				var addedViewModel = _viewModelFactory.Create<CallableViewModel>(new { Callable = e.Contact });
 
 				container.Add(addedViewModel);
@@ -1298,7 +1298,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 					int i = container.IndexOf(changedContact);
 					container.RemoveAt(i);
 					CallableViewModel newViewModel = null;
-					if (e.ChangeType == ChangeType.Change) {
+					if (e.ChangeType == ChangeType.Updated) {
 						newViewModel = _viewModelFactory.Create<CallableViewModel>(new { Callable = e.Contact });
 						// An open details panel is moved to the new item rather than closed, and
 						// the old item gives it up so releasing it does not release the panel.
@@ -1331,11 +1331,11 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 						_favoriteViewModels.Remove(changedContact);
 					}
 					// newViewModel is set whenever ChangeType is Change, so it is never null here.
-					if (e.ChangeType == ChangeType.Change && newViewModel.Callable.Favorite) {
+					if (e.ChangeType == ChangeType.Updated && newViewModel.Callable.Favorite) {
 						_favoriteViewModels.Add(newViewModel);
 					}
 				}
-				if (e.ChangeType == ChangeType.Change) {
+				if (e.ChangeType == ChangeType.Updated) {
 					var chat = Chats.FirstOrDefault(x => x.Callable.CallableId == e.Contact.CallableId);
 					if (chat != null) {
 						chat.Callable = e.Contact;
@@ -1349,7 +1349,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 						ScrollToLastChatMessage();
 					}
 				}
-				if (e.ChangeType == ChangeType.Remove) {
+				if (e.ChangeType == ChangeType.Deleted) {
 					var chat = Chats.FirstOrDefault(x => x.Callable.CallableId == e.Contact.CallableId);
 					if (chat != null) {
 						Chats.Remove(chat);
@@ -1365,7 +1365,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 		private void MeetingChanged(MeetingChangedEventArgs e) {
 			var container = _meetingViewModels;
 
-			if (e.ChangeType == ChangeType.Add) {
+			if (e.ChangeType == ChangeType.Added) {
 				var addedViewModel = _viewModelFactory.Create<CallableViewModel>(new { Callable = e.Meeting });
 
 				container.Add(addedViewModel);
@@ -1383,7 +1383,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 				int i = container.IndexOf(changedMeeting);
 				container.RemoveAt(i);
 				CallableViewModel newViewModel = null;
-				if (e.ChangeType == ChangeType.Change) {
+				if (e.ChangeType == ChangeType.Updated) {
 					newViewModel = _viewModelFactory.Create<CallableViewModel>(new { Callable = (Meeting)e.Meeting });
 					if (changedMeeting.MeetingDetailsViewModel != null) { // keep the MeetingDetails open that was already open
 						newViewModel.MeetingDetailsViewModel = changedMeeting.MeetingDetailsViewModel;
@@ -1416,7 +1416,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 				if (changedMeeting != null) {
 					_favoriteViewModels.Remove(changedMeeting);
 				}
-				if (e.ChangeType == ChangeType.Change && newViewModel.Callable.Favorite) {
+				if (e.ChangeType == ChangeType.Updated && newViewModel.Callable.Favorite) {
 					_favoriteViewModels.Add(newViewModel);
 				}
 			}
@@ -1428,7 +1428,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 		private void RecentChanged(RecentChangedEventArgs e) {
 			var container = _recentViewModels;
 
-			if (e.ChangeType == ChangeType.Add) {
+			if (e.ChangeType == ChangeType.Added) {
 				var addedViewModel = _viewModelFactory.Create<CallableViewModel>(new { Callable = e.Recent });
 
 				var conference = _callManager.GetCurrentConference();
@@ -1449,7 +1449,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 				if (changedRecent != null) {
 					int i = container.IndexOf(changedRecent);
 					container.RemoveAt(i);
-					if (e.ChangeType == ChangeType.Change) {
+					if (e.ChangeType == ChangeType.Updated) {
 						var newViewModel = _viewModelFactory.Create<CallableViewModel>(new { Callable = e.Recent });
 						if (changedRecent.ContactDetailsViewModel != null) { // keep the RecentDetails open that was already open
 							newViewModel.ContactDetailsViewModel = changedRecent.ContactDetailsViewModel;
@@ -1502,7 +1502,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 
 		private void LaunchInternationalUrl() {
 			try {
-				Process.Start(_login.CurrentUser.InternationalUrl);
+				Process.Start(new ProcessStartInfo(_login.CurrentUser.InternationalUrl) { UseShellExecute = true });
 			} catch (Exception exception) {
 				var sb = new StringBuilder();
 				sb.AppendLine(TextResolver.Get("UrlOpenError"));
@@ -1563,7 +1563,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 		private void PlaceCall() {
 			var contact = _selectedChat.Callable;
 			_calledFromChat = true;
-			_callManager.MakeCall(CallType.Regular, contact.DisplayName, contact.DialString);
+			_callManager.MakeCall(CallType.Video, contact.DisplayName, contact.DialString);
 		}
 
 		private bool CanPlaceCall() {
@@ -2145,7 +2145,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 
 					case SkyMenuType.Recents:
 						RecentMenuVisible = true;
-						// Opening Recents resets the missed-call count that OnMissedCall
+						// Opening Recents resets the missed-call count that MissedCall
 						// accumulates.
 						_missedCallCount = 0;
 						GetMenuItemViewModel(SkyMenuType.Recents).BadgeCount = 0;
@@ -2615,7 +2615,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 
 		private void LaunchUrl(string url) {
 			try {
-				Process.Start(url);
+				Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 			} catch (Exception exception) {
 				var sb = new StringBuilder();
 				sb.Append(TextResolver.Get("UrlError", url));

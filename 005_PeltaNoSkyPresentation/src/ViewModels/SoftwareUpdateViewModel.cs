@@ -116,7 +116,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
             {
                 // Requires DownloadCompleted to have set the path first; before that the path is
                 // null and Process.Start throws, which lands in the catch.
-                Process.Start(_installerFilePath);
+                Process.Start(new ProcessStartInfo(_installerFilePath) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -136,17 +136,17 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private void DomainEvent(DomainEventArgs e)
         {
-            if (e.Type == DomainEventType.NotificationSwDownloadCompleted)
+            if (e.Type == DomainEventType.SoftwareUpdateDownloadCompleted)
             {
                 // Completion data is expected to be the installer path string; any other type
                 // throws an InvalidCastException.
                 DownloadCompleted((string)e.Data);
             }
-            else if (e.Type == DomainEventType.NotificationSwDownloadFailed)
+            else if (e.Type == DomainEventType.SoftwareUpdateDownloadFailed)
             {
                 DownloadFailed();
             }
-            else if (e.Type == DomainEventType.NotificationSwDownloadProgress)
+            else if (e.Type == DomainEventType.SoftwareUpdateDownloadProgress)
             {
                 // Progress data must be a boxed int; it is widened to double for binding.
                 CurrentProgressValue = (int)e.Data;

@@ -16,7 +16,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using GalaSoft.MvvmLight.Messaging;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon.Core;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
@@ -334,9 +334,9 @@ namespace PeltaNo.Sky.Presentation.Views
 
             if (settingsRepository.Settings.TooltipOnMinimizedInsteadOfClosed)
             {
-               taskTrayIcon.ShowBalloonTip(TextResolver.AppName,
+               taskTrayIcon.ShowNotification(TextResolver.AppName,
                                            TextResolver.Get("ClosingMinimizesTrayIconTooltip"),
-                                           BalloonIcon.Info);
+                                           NotificationIcon.Info);
                settingsRepository.Settings.TooltipOnMinimizedInsteadOfClosed = false;
             }
 
@@ -539,7 +539,7 @@ namespace PeltaNo.Sky.Presentation.Views
             miniSkyMenu.Visibility = Visibility.Visible;
             AddToStoryboardShowMiniSkyMenu(storyboard);
          }
-         if (remotePresenting && callManager.CallType == CallType.Point2Point)
+         if (remotePresenting && callManager.CallType == CallType.Video)
          {
             AddToStoryboardShowPresentationResizer(storyboard);
          }
@@ -595,7 +595,7 @@ namespace PeltaNo.Sky.Presentation.Views
          {
             AddToStoryboardHideMiniSkyMenu(storyboard);
          }
-         if (callManager.CallType == CallType.Point2Point)
+         if (callManager.CallType == CallType.Video)
          {
             AddToStoryboardHidePresentationResizer(storyboard);
          }
@@ -639,6 +639,14 @@ namespace PeltaNo.Sky.Presentation.Views
                explicitClose = true;
                Close();
             }
+            break;
+
+         case "EnterFullScreen":
+            fullScreenHelper.EnterFullScreen();
+            break;
+
+         case "ExitFullScreen":
+            fullScreenHelper.ExitFullScreen();
             break;
          }
       }
@@ -696,7 +704,7 @@ namespace PeltaNo.Sky.Presentation.Views
          storyboard.Duration = duration;
          AddToStoryboardHideCallMenu(storyboard);
          AddToStoryboardHideMiniSkyMenu(storyboard);
-         if (callManager.CallType == CallType.Point2Point)
+         if (callManager.CallType == CallType.Video)
          {
             AddToStoryboardHidePresentationResizer(storyboard);
          }
@@ -951,7 +959,7 @@ namespace PeltaNo.Sky.Presentation.Views
          if (WindowState == WindowState.Minimized || !IsActive)
          {
             taskTrayIcon.Tag = null;
-            taskTrayIcon.ShowBalloonTip(TextResolver.Get("IncomingCall2"), balloonTipText, BalloonIcon.Info);
+            taskTrayIcon.ShowNotification(TextResolver.Get("IncomingCall2"), balloonTipText, NotificationIcon.Info);
             ((IShell)this).Activate();
          }
          skyMenu.HidePopupMenus();
@@ -979,7 +987,7 @@ namespace PeltaNo.Sky.Presentation.Views
             return;
          }
          connected = true;
-         taskTrayIcon.HideBalloonTip();
+         taskTrayIcon.ClearNotifications();
          HideIncomingCallDialog();
          HideOutgoingCallDialog();
          if (!isGuest)
@@ -1074,7 +1082,7 @@ namespace PeltaNo.Sky.Presentation.Views
             throw new InvalidOperationException();
          }
          remotePresenting = true;
-         if (callManager.CallType != CallType.Point2Point)
+         if (callManager.CallType != CallType.Video)
          {
             // Our remote presentation appears in the middle like remote video
             // appears in point-to-point calls.
@@ -1307,7 +1315,7 @@ namespace PeltaNo.Sky.Presentation.Views
          WindowPosition windowPosition = null;
          remotePresenting = false;
 
-         if (callManager.CallType != CallType.Point2Point)
+         if (callManager.CallType != CallType.Video)
          {
             videoService.StopRendering(VideoSource.Presentation);
             remoteVideoGrid.Background = Brushes.Transparent;
@@ -1483,7 +1491,7 @@ namespace PeltaNo.Sky.Presentation.Views
       public void ShowChatMessageBalloon(InboundChatMessage message)
       {
          taskTrayIcon.Tag = message;
-         taskTrayIcon.ShowBalloonTip(message.Sender.Name, message.Text, BalloonIcon.Info);
+         taskTrayIcon.ShowNotification(message.Sender.Name, message.Text, NotificationIcon.Info);
       }
 
       public bool IsSkyMenuVisible
@@ -1585,7 +1593,7 @@ namespace PeltaNo.Sky.Presentation.Views
       public void ShowMissedCallBalloon(string text)
       {
          taskTrayIcon.Tag = null;
-         taskTrayIcon.ShowBalloonTip(TextResolver.Get("MissedCall2"), text, BalloonIcon.Info);
+         taskTrayIcon.ShowNotification(TextResolver.Get("MissedCall2"), text, NotificationIcon.Info);
       }
 
       /// <summary>
@@ -1608,7 +1616,7 @@ namespace PeltaNo.Sky.Presentation.Views
 
       public void HideBalloonTip()
       {
-         taskTrayIcon.HideBalloonTip();
+         taskTrayIcon.ClearNotifications();
       }
 
       public bool IsMiniCallViewEnabled

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using PeltaNo.Sky.Data;
+using PeltaNo.Sky.Data.Seldetix;
 using Newtonsoft.Json.Linq;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
@@ -44,11 +45,9 @@ namespace PeltaNo.Sky.Tests.Data
 			Update = new SoftwareUpdate(Cloud, Events);
 			Diagnostics = new DiagnosticService(Cloud, Events);
 			SettingsRepository.Load();
+			// The engine answers at once: its licence never loads, so the client stays behind the check.
 			Cloud.Start();
-			WaitFor(() => Cloud.CurrentState == AuthenticationState.NotAuthenticated, "engine ready");
 		}
-
-		public string UserName { get; private set; }
 
 		public Settings Settings(string userName, string password)
 		{
@@ -56,14 +55,6 @@ namespace PeltaNo.Sky.Tests.Data
 			settings.UserName = userName;
 			settings.Password = password;
 			return settings;
-		}
-
-		public void SignIn(string userName = null)
-		{
-			UserName = userName ?? "ann" + Guid.NewGuid().ToString("N").Substring(0, 6) + "@example.com";
-			Cloud.Login(Settings(UserName, "secret"));
-			WaitFor(() => Cloud.CurrentState == AuthenticationState.Authenticated, "signed in");
-			WaitFor(() => Events.Has(DomainEventType.CurrentUserChanged), "user properties");
 		}
 
 		/// <summary>
@@ -77,12 +68,28 @@ namespace PeltaNo.Sky.Tests.Data
 			}
 		}
 
+		public bool Answered(string command)
+		{
+			lock (responses)
+			{
+				return responses.Any(x => x.Key == command);
+			}
+		}
+
+		/// <summary>
+		/// Hands CallManager an engine event as the cloud service passes it on.
+		/// </summary>
+		public void Feed(string name, string details)
+		{
+			Calls.SeldetixEventReceived(Cloud, new SeldetixEventArgs(name, "{\"event\":\"" + name + "\",\"details\":" + details + "}"));
+		}
+
 		public static void WaitFor(Func<bool> condition, string what)
 		{
 			var watch = Stopwatch.StartNew();
 			while (!condition())
 			{
-				if (watch.Elapsed > TimeSpan.FromSeconds(10))
+				if (watch.Elapsed > TimeSpan.FromSeconds(2))
 				{
 					Assert.Fail("Timed out waiting for " + what);
 				}

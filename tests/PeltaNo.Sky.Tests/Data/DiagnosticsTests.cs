@@ -13,7 +13,6 @@ namespace PeltaNo.Sky.Tests.Data
 		{
 			using (var layer = new DataLayer())
 			{
-				layer.SignIn();
 				layer.Diagnostics.SendDiagnosticCommand(DiagnosticCommand.IncreaseIDR);
 				Assert.True((bool)layer.Result("processDebugString")["returnValue"]);
 
@@ -26,7 +25,6 @@ namespace PeltaNo.Sky.Tests.Data
 		{
 			using (var layer = new DataLayer())
 			{
-				layer.SignIn();
 				string report = Path.Combine(layer.Folder, "report.json");
 
 				layer.Diagnostics.StartCoroner(report, DiagnosticIssueType.VideoRx, "no picture");
@@ -44,7 +42,6 @@ namespace PeltaNo.Sky.Tests.Data
 		{
 			using (var layer = new DataLayer())
 			{
-				layer.SignIn();
 				layer.Diagnostics.StartCoroner(Path.Combine(layer.Folder, "missing", "report.json"), DiagnosticIssueType.Other, null);
 
 				Assert.True(layer.Events.Has(DomainEventType.CoronerFailed));
@@ -57,7 +54,6 @@ namespace PeltaNo.Sky.Tests.Data
 		{
 			using (var layer = new DataLayer())
 			{
-				layer.SignIn();
 				Assert.False(layer.Update.IsNewerVersionAvailable(new Version(1, 0)));
 
 				layer.Update.StartDownload();
@@ -71,7 +67,6 @@ namespace PeltaNo.Sky.Tests.Data
 		{
 			using (var layer = new DataLayer())
 			{
-				layer.SignIn();
 				Assert.Empty(layer.Devices.GetAvailableDevices(DeviceType.VideoCapture));
 				Assert.True(layer.Devices.NoCameraAvailable);
 				Assert.Null(layer.Devices.VideoCaptureDevice);

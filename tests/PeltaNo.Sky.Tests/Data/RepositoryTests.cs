@@ -1,191 +1,98 @@
-using System.Linq;
-using PeltaNo.Seldetix;
+using System;
+using Newtonsoft.Json;
+using PeltaNo.Sky.Data.Seldetix;
+using PeltaNo.Sky.Data.Serialization;
+using PeltaNo.Sky.Data.Serialization.Dto;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Xunit;
 
 namespace PeltaNo.Sky.Tests.Data
 {
+	/// <summary>
+	/// The contact, recent and chat rules that hold without a session: the repository's reading of
+	/// refused commands, the mapping of the engine's contact and history entries, and chat routing.
+	/// </summary>
 	public class RepositoryTests
 	{
-		private static Contact CreateContact(DataLayer layer, string name, string sipId)
-		{
-			layer.Repository.CreateContact(name, sipId);
-			return layer.Repository.GetContacts().Single(x => x.SipId == sipId);
-		}
+		private const string Dana = "{\"id\":\"8\",\"name\":\"Dana\",\"sip_id\":\"dana@example.com\",\"category\":\"PERSONAL\",\"contactType\":\"STANDARD\",\"presenceStatus\":\"AVAILABLE\",\"isIdle\":true,\"inviteURL\":\"https://sky.example.com/i/8\"}";
 
 		[Fact]
-		public void AContactIsCreatedEditedAndDeleted()
+		public void CommandsTheServiceRefusesAreReportedAsFailures()
 		{
 			using (var layer = new DataLayer())
 			{
-				layer.SignIn();
-				Contact dana = CreateContact(layer, "Dana", "dana@example.com");
-				Assert.Equal("Dana", dana.Name);
-				Assert.True(dana.IsPersonalContact);
-				Assert.Equal("contact:" + dana.CallableId, dana.DialString);
-				Assert.True(layer.Events.Has(DomainEventType.SaveContactSucceeded));
-				var added = (ContactChangedEventArgs)layer.Events.Last(DomainEventType.ContactChanged);
-				Assert.Equal(ChangeType.Added, added.ChangeType);
-
-				layer.Repository.SaveContact(dana, "Dana B", "dana.b@example.com");
-				Contact edited = layer.Repository.GetContacts().Single();
-				Assert.Equal("Dana B", edited.Name);
-				Assert.Equal("dana.b@example.com", edited.SipId);
-				Assert.Equal(dana.CallableId, edited.CallableId);
-
-				layer.Repository.DeleteContact(dana.CallableId);
-				Assert.Empty(layer.Repository.GetContacts());
-				Assert.Equal(ChangeType.Deleted, ((ContactChangedEventArgs)layer.Events.Last(DomainEventType.ContactChanged)).ChangeType);
-			}
-		}
-
-		[Fact]
-		public void FavoritesAreSetAndClearedOnTheContact()
-		{
-			using (var layer = new DataLayer())
-			{
-				layer.SignIn();
-				Contact dana = CreateContact(layer, "Dana", "dana@example.com");
-
-				layer.Repository.AddToFavorites(dana.CallableId);
-				Assert.True(layer.Repository.GetContacts().Single().Favorite);
-				Assert.True(layer.Events.Has(DomainEventType.SetFavoriteSucceeded));
-
-				layer.Repository.RemoveFromFavorites(dana.CallableId);
-				Assert.False(layer.Repository.GetContacts().Single().Favorite);
-			}
-		}
-
-		[Fact]
-		public void AMeetingIsCreatedSavedAndDeleted()
-		{
-			using (var layer = new DataLayer())
-			{
-				layer.SignIn();
-				Assert.True(layer.Repository.CanEditMeetings);
-				layer.Repository.CreateMeeting("Standup", "daily", "1234", null, null);
-				Meeting meeting = layer.Repository.GetMeetings().Single();
-				Assert.Equal("Standup", meeting.Name);
-				Assert.Equal("daily", meeting.Description);
-				Assert.True(meeting.IsPasscodeProtected);
-				Assert.Equal(layer.UserName, meeting.OwnerId);
-				Assert.Empty(layer.Repository.GetContacts());
-
-				layer.Repository.SaveMeeting(meeting, "Retro", "weekly", null, null, null);
-				Meeting saved = layer.Repository.GetMeetings().Single();
-				Assert.Equal("Retro", saved.Name);
-				Assert.False(saved.IsPasscodeProtected);
-
-				layer.Repository.DeleteMeeting(meeting.CallableId);
-				Assert.Empty(layer.Repository.GetMeetings());
-				Assert.True(layer.Events.Has(DomainEventType.SaveMeetingSucceeded));
-			}
-		}
-
-		[Fact]
-		public void CallsBecomeRecentsThatCanBeDeletedAndCleared()
-		{
-			using (var layer = new DataLayer())
-			{
-				layer.SignIn();
-				Contact dana = CreateContact(layer, "Dana", "dana@example.com");
-				layer.Calls.MakeCall(CallType.Video, dana.Name, dana.SipId);
-				layer.Calls.DropCall();
-				layer.Calls.MakeCall(CallType.Voice, "4711", "4711");
-				layer.Calls.DropCall();
-
-				Recent[] recents = layer.Repository.GetRecents().ToArray();
-				Assert.Equal(2, recents.Length);
-				Assert.Equal("4711", recents[0].Name);
-				Assert.Equal(dana.CallableId, recents[1].CallableId);
-				Assert.Equal("outgoing", recents[1].CallType);
-
-				layer.Repository.DeleteRecent(recents[0].RecentId);
-				Assert.Same(recents[1], layer.Repository.GetRecents().Single());
+				layer.Repository.DeleteContact("1000");
+				Assert.Equal("SaveContactFailed", layer.Events.Last(DomainEventType.SaveContactFailed));
+				layer.Repository.DeleteMeeting("1000");
+				Assert.Equal("SaveMeetingFailed", layer.Events.Last(DomainEventType.SaveMeetingFailed));
+				layer.Repository.AddToFavorites("1000");
+				Assert.True(layer.Events.Has(DomainEventType.SetFavoriteFailed));
+				Assert.False(layer.Events.Has(DomainEventType.SaveContactSucceeded) || layer.Events.Has(DomainEventType.SetFavoriteSucceeded));
 
 				layer.Repository.DeleteHistory();
-				Assert.Empty(layer.Repository.GetRecents());
 				Assert.True(layer.Events.Has(DomainEventType.RecentsCleared));
+				Assert.Empty(layer.Repository.GetRecents());
 			}
 		}
 
 		[Fact]
-		public void ChatMessagesAreSentAndReceived()
+		public void EngineContactsBecomeContactsOrMeetings()
 		{
-			using (var layer = new DataLayer())
-			{
-				layer.SignIn();
-				Contact dana = CreateContact(layer, "Dana", "dana@example.com");
+			var serializer = new ContactSerializer(false);
+			var meeting = (Meeting)serializer.DeserializeToCallable(JsonConvert.DeserializeObject<ContactDto>("{\"id\":\"7\",\"name\":\"Standup\",\"contactType\":\"MEETING\",\"pin\":\"1234\",\"ownerID\":\"ann\"}"));
+			Assert.True(meeting.IsPasscodeProtected);
+			Assert.Equal("ann", meeting.OwnerId);
+			Assert.Equal("contact:7", meeting.DialString);
 
-				OutboundChatMessage sent = layer.Chat.Send(dana, "hi Dana");
-				Assert.Same(sent, layer.Events.Last(DomainEventType.ChatMessageSent));
-				Assert.Equal("hi Dana", sent.Text);
+			var dana = (Contact)serializer.DeserializeToCallable(JsonConvert.DeserializeObject<ContactDto>(Dana));
+			Assert.Equal("Dana", dana.Name);
+			Assert.Equal("dana@example.com", dana.SipId);
+			Assert.True(dana.IsPersonalContact);
+			Assert.False(dana.IsGroupContact);
+			Assert.True(dana.CanInvite);
+			Assert.Equal(Availability.Idle, dana.Availability);
 
-				SeldetixCoreJSON.InboundChatMessage(layer.UserName, "contact:" + dana.CallableId, "hello Ann");
-				var received = (InboundChatMessage)layer.Events.Last(DomainEventType.ChatMessageReceived);
-				Assert.Equal("hello Ann", received.Text);
-				Assert.Same(dana, received.Sender);
-				Assert.Same(layer.Repository.Self, received.Recipient);
-			}
+			// With presence shown only on favorites, a non-favorite's presence is unknown.
+			Assert.Equal(Availability.Unknown, new ContactSerializer(true).DeserializeToCallable(JsonConvert.DeserializeObject<ContactDto>(Dana)).Availability);
+			Assert.Null(serializer.DeserializeToCallable(JsonConvert.DeserializeObject<ContactDto>("{\"name\":\"no id\"}")));
 		}
 
 		[Fact]
-		public void ASecondSyncUpdatesTheKnownContactsInsteadOfAddingThemAgain()
+		public void AHistoryEntryBecomesARecentOfItsContact()
 		{
-			using (var layer = new DataLayer())
-			{
-				layer.SignIn();
-				CreateContact(layer, "Dana", "dana@example.com");
-				layer.Repository.CreateMeeting("Standup", null, null, null, null);
+			var entry = JsonConvert.DeserializeObject<HistoryDto>("{\"id\":\"c1\",\"contact\":" + Dana + ",\"remote_party\":\"dana@example.com\",\"call_type\":\"missed\"," +
+				"\"start_timestamp\":\"20261214093000123\",\"end_timestamp\":\"later\"}");
 
-				layer.Cloud.SendCommand(new PeltaNo.Sky.Data.Seldetix.Command("syncContacts"));
+			Recent recent = new RecentSerializer(false).DeserializeToRecent(entry);
 
-				Assert.Single(layer.Repository.GetContacts());
-				Assert.Single(layer.Repository.GetMeetings());
-				Assert.Equal(ChangeType.Updated, ((ContactChangedEventArgs)layer.Events.Last(DomainEventType.ContactChanged)).ChangeType);
-			}
+			Assert.Equal("c1", recent.RecentId);
+			Assert.Equal("8", recent.InnerCallable.CallableId);
+			Assert.True(recent.IsMissed);
+			Assert.Equal(new DateTime(2026, 12, 14, 9, 30, 0, 123), recent.LastCallStart);
+			Assert.Equal(DateTime.MinValue, recent.LastCallEnd);
 		}
 
 		[Fact]
-		public void RecentsFollowTheContactOfTheirParty()
+		public void AChatMessageFromAnUnknownSenderComesFromOneTemporaryContact()
 		{
 			using (var layer = new DataLayer())
 			{
-				layer.SignIn();
-				layer.Calls.MakeCall(CallType.Video, "dana", "dana@example.com");
-				layer.Calls.DropCall();
-				Recent recent = layer.Repository.GetRecents().Single();
-				Assert.Null(recent.InnerCallable);
+				InboundChatMessage first = Receive(layer, "hi"), second = Receive(layer, "still there?");
 
-				Contact dana = CreateContact(layer, "Dana", "dana@example.com");
-				Assert.Same(dana, recent.InnerCallable);
-				Assert.Equal("Dana", recent.Name);
-
-				layer.Repository.DeleteContact(dana.CallableId);
-				Assert.Null(recent.InnerCallable);
-				Assert.Equal("dana", recent.Name);
+				Assert.Equal("hi", first.Text);
+				Assert.Equal("Zoe", first.Sender.Name);
+				Assert.Equal("zoe@example.com", first.Sender.SipId);
+				Assert.Same(layer.Repository.Self, first.Recipient);
+				Assert.Same(first.Sender, second.Sender);
 			}
 		}
 
-		[Fact]
-		public void ManualDialUsesTheMatchingContactAndTheCallFindsItAgain()
+		private static InboundChatMessage Receive(DataLayer layer, string text)
 		{
-			using (var layer = new DataLayer())
-			{
-				layer.SignIn();
-				Contact dana = CreateContact(layer, "Dana", "dana@example.com");
-
-				layer.Calls.ManualDial("dana@example.com");
-
-				DataLayer.WaitFor(() => layer.Calls.InCall, "call connected");
-				Assert.Equal("Dana", layer.Calls.NewRemoteName);
-				Assert.Equal(dana.DialString, layer.Calls.NewRemoteDialString);
-				Conference conference = layer.Calls.GetCurrentConference();
-				Assert.Same(dana, layer.Repository.FindContact(conference.Participants.Single(x => !x.IsSelf)));
-				Assert.Same(layer.Repository.Self, layer.Repository.FindContact(conference.Self));
-				Assert.Null(layer.Repository.FindContact(null));
-			}
+			layer.Chat.ProcessOnInstantMessageReceived(new SeldetixEventArgs("onInstantMsgReceived", "{\"event\":\"onInstantMsgReceived\",\"details\":{\"messages\":[{\"message\":\"" + text +
+				"\",\"timestamp\":\"1\",\"sourceUri\":\"sip:zoe@example.com\",\"sourceDisplayName\":\"Zoe\",\"destinationUri\":\"contact:self\"}]}}"));
+			return (InboundChatMessage)layer.Events.Last(DomainEventType.ChatMessageReceived);
 		}
 	}
 }

@@ -1,0 +1,14 @@
+namespace PeltaNo.Sky.Presentation.Utility
+{
+    /// <summary>
+    /// The monitor edge the task bar sits on.
+    /// </summary>
+    public enum TaskBarPlacement
+    {
+        None,
+        Top,
+        Right,
+        Left,
+        Bottom
+    }
+}
