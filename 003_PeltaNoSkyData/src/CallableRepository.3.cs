@@ -7,6 +7,7 @@ using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.Services;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace PeltaNo.Sky.Data
 {
@@ -114,7 +115,7 @@ namespace PeltaNo.Sky.Data
                 }
                 else
                 {
-                    this.domainEventManager.Publish(DomainEventType.SaveContactSucceeded);
+                    this.domainEventManager.Publish(DomainEventType.SaveContactSucceeded, (string)JObject.Parse(e.Data)["result"]?["id"]);
                 }
             }
             else if (e.Name == "saveMeeting" || e.Name == "deleteMeeting")
@@ -125,7 +126,7 @@ namespace PeltaNo.Sky.Data
                 }
                 else
                 {
-                    this.domainEventManager.Publish(DomainEventType.SaveMeetingSucceeded);
+                    this.domainEventManager.Publish(DomainEventType.SaveMeetingSucceeded, (string)JObject.Parse(e.Data)["result"]?["id"]);
                 }
             }
             else if (e.Name == "setFavorite")

@@ -717,6 +717,7 @@ namespace PeltaNo.Sky.Data
             // A fresh GUID as id keeps temporary contacts from matching any repository CallableId.
             var contact = new Contact(Guid.NewGuid().ToString(), name, sipId);
             contact.InGroup = false;
+            contact.DialString = sipId;
             contact.SupportsInstantMsg = true;
             contact.Availability = Availability.Unknown;
 

@@ -506,7 +506,13 @@ namespace PeltaNo.Seldetix
 					stored = new JsonObject { ["id"] = id, ["favorite"] = false, ["category"] = "PERSONAL", ["contactType"] = contactType, ["presenceStatus"] = "NOT_AVAILABLE", ["supportsInstantMsg"] = contactType == "STANDARD" };
 					if (contactType == "MEETING")
 					{
+						// A meeting gets its number, and a link on the user's domain when there is one.
 						stored["ownerID"] = user;
+						stored["extension"] = id;
+						if (user.Contains('@'))
+						{
+							stored["inviteURL"] = "http://" + user.Split('@')[1] + "/" + id;
+						}
 					}
 					store.contacts.Add(stored);
 				}
@@ -637,6 +643,14 @@ namespace PeltaNo.Seldetix
 				["callEscalationEnabled"] = true, ["kickEnabled"] = true, ["isPublicRoom"] = false, ["isActive"] = false, ["recordingEnabled"] = true, ["isRecording"] = false,
 				["muteAllEnabled"] = true, ["muteAll"] = false, ["participants"] = new JsonArray(call.self, call.remote)
 			};
+			// A call to a stored meeting is that meeting's conference.
+			JsonObject meeting = null;
+			Lock(() => meeting = store.contacts.FirstOrDefault(c => Str(c["contactType"]) == "MEETING" && (dialString == "contact:" + Str(c["id"]) || dialString == Str(c["sip_id"]) || dialString == Str(c["extension"]))));
+			if (meeting != null)
+			{
+				call.conference["extension"] = meeting["extension"]?.DeepClone();
+				call.conference["meeting"] = new JsonObject { ["id"] = Str(meeting["id"]), ["ownerID"] = Str(meeting["ownerID"]), ["moderatorID"] = Str(meeting["moderatorID"]), ["lecturerID"] = Str(meeting["lecturerID"]) };
+			}
 			calls.Add(call);
 			Event("conferenceCreated", new JsonObject { ["conference"] = call.conference.DeepClone() });
 			return call;

@@ -36,5 +36,13 @@ namespace PeltaNo.Sky.Domain.Entities
 		public Callable Sender { get; set; }
 
 		public Callable Recipient { get; set; }
+
+		/// <summary>
+		/// The text, which is what copying a message puts on the clipboard.
+		/// </summary>
+		public override string ToString()
+		{
+			return Text;
+		}
 	}
 }

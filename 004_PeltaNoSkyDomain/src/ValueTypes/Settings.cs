@@ -58,7 +58,10 @@ namespace PeltaNo.Sky.Domain.ValueTypes
 
 		public bool ClosingMinimizesInstead { get; set; }
 
-		public bool TooltipOnMinimizedInsteadOfClosed { get; set; }
+		/// <summary>
+		/// The first close to the tray tells the user so once; the Shell then clears it.
+		/// </summary>
+		public bool TooltipOnMinimizedInsteadOfClosed { get; set; } = true;
 
 		public bool CameraOn { get; set; }
 	}

@@ -346,9 +346,10 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 // e.Data is assumed to hold an AuthenticationState for this event type; any other
                 // payload makes the cast throw.
                 var newState = (AuthenticationState) e.Data;
-                // Authenticated and Initializing clear every hint and error and return to the user-name
-                // step; other states only refresh the Password binding.
-                if (newState == AuthenticationState.Authenticated || newState == AuthenticationState.Initializing)
+                // Authenticated, Initializing and a cancelled login clear every hint and error and return
+                // to the user-name step; other states only refresh the Password binding.
+                if (newState == AuthenticationState.Authenticated || newState == AuthenticationState.Initializing ||
+                    newState == AuthenticationState.LoginCancelled)
                 {
                     ResetToPhase1();
                     LoginError = null;

@@ -2152,7 +2152,8 @@ namespace PeltaNo.Sky.Presentation.Views
          {
             WindowState = WindowState.Normal;
          }
-         Activate();
+         // The window may be hidden in the tray, which a plain Activate does not undo.
+         ((IShell)this).Activate();
          if (inboundChatMessage == null)
          {
             return;

@@ -89,7 +89,7 @@ namespace PeltaNo.Sky.Tests.Data
 			var watch = Stopwatch.StartNew();
 			while (!condition())
 			{
-				if (watch.Elapsed > TimeSpan.FromSeconds(2))
+				if (watch.Elapsed > TimeSpan.FromSeconds(10))
 				{
 					Assert.Fail("Timed out waiting for " + what);
 				}

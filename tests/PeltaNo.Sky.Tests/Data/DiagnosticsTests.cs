@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Xunit;
@@ -17,6 +18,27 @@ namespace PeltaNo.Sky.Tests.Data
 				Assert.True((bool)layer.Result("processDebugString")["returnValue"]);
 
 				Assert.Throws<ArgumentException>(() => layer.Diagnostics.SendDiagnosticCommand(DiagnosticCommand.RequestIntraFrame));
+			}
+		}
+
+		[Fact]
+		public void EveryCommandTheConsoleOffersReachesTheEngine()
+		{
+			string root = AppContext.BaseDirectory;
+			while (!Directory.Exists(Path.Combine(root, "005_PeltaNoSkyPresentation")))
+			{
+				root = Path.GetDirectoryName(root);
+			}
+			string view = File.ReadAllText(Path.Combine(root, "005_PeltaNoSkyPresentation", "src", "Views", "DiagnosticConsoleView.xaml"));
+			MatchCollection offered = Regex.Matches(view, @"DiagnosticCommand\.(\w+)");
+			Assert.NotEmpty(offered);
+
+			using (var layer = new DataLayer())
+			{
+				foreach (Match command in offered)
+				{
+					layer.Diagnostics.SendDiagnosticCommand(Enum.Parse<DiagnosticCommand>(command.Groups[1].Value));
+				}
 			}
 		}
 

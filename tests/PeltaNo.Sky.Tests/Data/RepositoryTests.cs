@@ -83,6 +83,8 @@ namespace PeltaNo.Sky.Tests.Data
 				Assert.Equal("hi", first.Text);
 				Assert.Equal("Zoe", first.Sender.Name);
 				Assert.Equal("zoe@example.com", first.Sender.SipId);
+				// "Call" and "Make contact" in the chat dial the temporary contact by its SIP id.
+				Assert.Equal("zoe@example.com", first.Sender.DialString);
 				Assert.Same(layer.Repository.Self, first.Recipient);
 				Assert.Same(first.Sender, second.Sender);
 			}

@@ -26,6 +26,9 @@ namespace PeltaNo.Sky.Tests.Data
 			var repository = new SettingsRepository(folder);
 			repository.Load();
 			var settings = repository.Settings;
+			// A new user is told once that closing leaves the program in the tray.
+			Assert.True(settings.TooltipOnMinimizedInsteadOfClosed);
+			settings.TooltipOnMinimizedInsteadOfClosed = false;
 			settings.UserName = "ann@example.com";
 			settings.Password = "secret";
 			settings.Server = "sky.example.com";
@@ -49,6 +52,7 @@ namespace PeltaNo.Sky.Tests.Data
 			Assert.True(reloaded.Settings.StartupOnLogin);
 			Assert.True(reloaded.Settings.ClosingMinimizesInstead);
 			Assert.True(reloaded.Settings.GuestUserSelected);
+			Assert.False(reloaded.Settings.TooltipOnMinimizedInsteadOfClosed);
 		}
 
 		[Fact]
