@@ -64,10 +64,6 @@ namespace PeltaNo.Sky
         {
             base.OnStartup(e);
 
-            // OnStartup is async void, so WPF does not wait for it. Everything below runs only
-            // after the exception handling service has initialized.
-            await _exceptionHandlingService.Initialize();
-
             string dialString = null;
 
             // "/autostart" is recognized only as the sole argument, which is exactly what the Run
@@ -78,9 +74,9 @@ namespace PeltaNo.Sky
             }
             else
             {
-                // A single argument is taken as the dial link. Otherwise the value after "/dial"
-                // is used, or null when there is none.
-                var arg = e.Args.Length == 1 ? e.Args[0] : GetCommandLineParameterValue("/dial");
+                // A single argument other than "/d" (the video debug console, see Shell) is taken
+                // as the dial link. Otherwise the value after "/dial" is used, or null when there is none.
+                var arg = e.Args.Length == 1 && e.Args[0] != "/d" ? e.Args[0] : GetCommandLineParameterValue("/dial");
                 if (arg != null)
                 {
                     var tokens = arg.Split(new string[] { "//" }, StringSplitOptions.RemoveEmptyEntries);
@@ -112,6 +108,11 @@ namespace PeltaNo.Sky
                 Shutdown();
                 return;
             }
+
+            // OnStartup is async void, so WPF does not wait for it. Everything below runs only
+            // after the exception handling service has initialized. It keeps the logs of the
+            // previous session, so only the first instance may run it.
+            await _exceptionHandlingService.Initialize();
 
             // Only the first instance gets here, so a forwarding launch never opens the log file.
             ConfigureReleaseLogging();

@@ -26,6 +26,9 @@ namespace PeltaNo.Sky.Data
             // subtrees, and once into a typed ConferenceDto from the "conference" subtree.
             ConferenceDto conferenceDto = JsonConvert.DeserializeObject<ConferenceDto>(details["details"]["conference"].ToString());
             Conference conference = ConferenceSerializer.Deserialize(conferenceDto);
+            // The owner, moderator or lecturer of the meeting moderates it; guests never do.
+            string contactId = _cloudService.GuestName == null ? _cloudService.CurrentUser.ContactId : null;
+            conference.IsSelfModerator = !string.IsNullOrEmpty(contactId) && (contactId == conference.MeetingOwnerId || contactId == conference.MeetingModeratorId || contactId == conference.MeetingLecturerId);
             DomainEventType? eventType = null;
             object eventArg = null;
 

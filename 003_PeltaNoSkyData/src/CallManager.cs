@@ -628,7 +628,8 @@ namespace PeltaNo.Sky.Data
             {
                 command.AddParameter("bringToTop", false);
             }
-            command.AddParameter("presEntryId", entry.PresentationEntryId);
+            // A desktop is shared through the window laid over it, whose handle it was given.
+            command.AddParameter("presEntryId", entry.PresentationEntryId ?? entry.Hwnd.ToString("X"));
             _cloudService.SendCommand(command);
         }
 

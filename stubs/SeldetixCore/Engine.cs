@@ -281,6 +281,8 @@ namespace PeltaNo.Seldetix
 					Call ringing = name == "answerCall" ? calls.FirstOrDefault(c => !c.connected) : byId;
 					if (ok = ringing != null && !ringing.connected)
 					{
+						// The ringing ends: self stops searching and joins.
+						Event("conferenceSelfParticipantSearching", new JsonObject { ["type"] = "completed", ["conference"] = ringing.conference.DeepClone(), ["selfParticipant"] = ringing.self.DeepClone() });
 						if (call != null)
 						{
 							End(call, "DISCONNECTED_LOCAL");
@@ -321,7 +323,7 @@ namespace PeltaNo.Seldetix
 						Participants(byId).Remove(participant);
 						participant["status"] = "DISCONNECTED";
 						Event("conferenceParticipantLeft", new JsonObject { ["conference"] = byId.conference.DeepClone(), ["participant"] = participant.DeepClone() });
-						if (Participants(byId).Count == 1)
+						if (Participants(byId).Count == 1 && byId.conference["meeting"] == null)
 						{
 							End(byId, "DISCONNECTED_NORMAL");
 						}
@@ -350,10 +352,6 @@ namespace PeltaNo.Seldetix
 				case "setCameraPrivacyMode":
 					cameraPrivacy = Bool(p["privacyMode"]);
 					Event("cameraPrivacyModeNotification", new JsonObject { ["privacyMode"] = cameraPrivacy });
-					if (call != null && call.video)
-					{
-						CallEvent(cameraPrivacy ? "VIDEO_TX_END" : "VIDEO_TX");
-					}
 					break;
 				case "sendDTMF":
 					if (ok = call != null)
@@ -641,7 +639,7 @@ namespace PeltaNo.Seldetix
 			{
 				["id"] = id, ["dialstring"] = dialString, ["name"] = name, ["displayName"] = name, ["start_timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
 				["callEscalationEnabled"] = true, ["kickEnabled"] = true, ["isPublicRoom"] = false, ["isActive"] = false, ["recordingEnabled"] = true, ["isRecording"] = false,
-				["muteAllEnabled"] = true, ["muteAll"] = false, ["participants"] = new JsonArray(call.self, call.remote)
+				["muteAllEnabled"] = false, ["muteAll"] = false, ["participants"] = new JsonArray(call.self, call.remote)
 			};
 			// A call to a stored meeting is that meeting's conference.
 			JsonObject meeting = null;
@@ -650,6 +648,9 @@ namespace PeltaNo.Seldetix
 			{
 				call.conference["extension"] = meeting["extension"]?.DeepClone();
 				call.conference["meeting"] = new JsonObject { ["id"] = Str(meeting["id"]), ["ownerID"] = Str(meeting["ownerID"]), ["moderatorID"] = Str(meeting["moderatorID"]), ["lecturerID"] = Str(meeting["lecturerID"]) };
+				// The room is no participant: self is alone in it until others join. Mute all is a meeting's.
+				Participants(call).Remove(call.remote);
+				call.conference["muteAllEnabled"] = true;
 			}
 			calls.Add(call);
 			Event("conferenceCreated", new JsonObject { ["conference"] = call.conference.DeepClone() });
@@ -678,10 +679,7 @@ namespace PeltaNo.Seldetix
 		{
 			Call call = NewCall(dialString, name, true, true);
 			Event("conferenceSelfParticipantSearching", new JsonObject { ["type"] = "started", ["conference"] = call.conference.DeepClone(), ["selfParticipant"] = call.self.DeepClone() });
-			if (!calls.Any(c => c.connected))
-			{
-				CallEvent("STATE_INCOMING");
-			}
+			CallEvent("STATE_INCOMING");
 		}
 
 		private void Connect(Call call)
@@ -698,10 +696,9 @@ namespace PeltaNo.Seldetix
 			if (call.video)
 			{
 				CallEvent("VIDEO_RX");
-				if (!cameraPrivacy)
-				{
-					CallEvent("VIDEO_TX");
-				}
+				CallEvent("VIDEO_TX");
+				// The far-end camera control channel.
+				CallEvent("DATA_TX");
 			}
 			statsTimer = statsTimer ?? new Timer(_ => Stats(), null, 1000, 1000);
 		}
@@ -729,6 +726,23 @@ namespace PeltaNo.Seldetix
 		{
 			calls.Remove(call);
 			call.conference["isActive"] = false;
+			// Presentations and media end with the call.
+			if (call.presenting)
+			{
+				Event("presentationNotification", new JsonObject { ["status"] = "STOPPED" });
+				CallEvent("VIDEO_H239_TX_END");
+			}
+			if (call.remotePresenting)
+			{
+				CallEvent("VIDEO_H239_RX_END");
+			}
+			if (call.connected)
+			{
+				foreach (string media in call.video ? new[] { "AUDIO_TX", "AUDIO_RX", "VIDEO_TX", "VIDEO_RX", "DATA_TX" } : new[] { "AUDIO_TX", "AUDIO_RX" })
+				{
+					CallEvent(media + "_END");
+				}
+			}
 			if (call.connected || !calls.Any(c => c.connected))
 			{
 				CallEvent("STATE_DISCONNECTED", "subtype", subtype);

@@ -231,9 +231,10 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     break;
 
                 // Both events can change whether a test call is possible, so they share one
-                // refresh.
+                // refresh; the menu item shows once the entry exists.
                 case DomainEventType.TestCallEntryChanged:
                 case DomainEventType.CurrentUserPropertiesChanged:
+                    RaisePropertyChanged(() => TestCallEntryExists);
                     TestCallCommand.RaiseCanExecuteChanged();
                     break;
 
@@ -241,8 +242,6 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     RaisePropertyChanged(() => RecordingCommandText);
                     break;
 
-                // The TestCallEntryExists binding is refreshed on statistics changes rather than
-                // on TestCallEntryChanged, which updates only the command.
                 case DomainEventType.CurrentCallStatisticsChanged:
                     RaisePropertyChanged(() => TestCallEntryExists);
                     break;

@@ -70,6 +70,7 @@ namespace PeltaNo.Sky.Presentation.Views
       private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0;
       private const int WM_SIZING = 0x0214;
       private const int WM_EXITSIZEMOVE = 0x0232;
+      private const int WM_DISPLAYCHANGE = 0x007E;
 
       private delegate bool EnumMonitorsDelegate(
          IntPtr hMonitor, IntPtr hdcMonitor, ref Rect lprcMonitor, IntPtr dwData
@@ -302,6 +303,11 @@ namespace PeltaNo.Sky.Presentation.Views
                WindowResized(this, connected);
                _windowResized = false;
             }
+         }
+         // A changed display ends full screen (MainMenuViewModel).
+         if (msg == WM_DISPLAYCHANGE)
+         {
+            Messenger.Default.Send("DisplayChanged");
          }
          return IntPtr.Zero;
       }

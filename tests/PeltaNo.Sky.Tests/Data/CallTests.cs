@@ -98,6 +98,27 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		[Fact]
+		public void TheMeetingsOwnerMutesAllOthersAParticipantOnlyItself()
+		{
+			const string meeting = "{\"conference\":{\"id\":\"c2\",\"isActive\":true,\"muteAllEnabled\":true,\"meeting\":{\"id\":\"m1\",\"ownerID\":\"ann\"},\"participants\":[" +
+				"{\"id\":\"c2p0\",\"dialstring\":\"contact:self\",\"status\":\"CONNECTED\",\"isSelf\":true,\"muteEnabled\":true}," +
+				"{\"id\":\"c2p1\",\"dialstring\":\"contact:7\",\"status\":\"CONNECTED\",\"isSelf\":false}]}}";
+			using (var layer = new DataLayer())
+			{
+				layer.Cloud.CurrentUser.ContactId = "ann";
+				layer.Feed("conferenceUpdated", meeting);
+				Assert.True(layer.Calls.GetCurrentConference().IsSelfModerator);
+				layer.Calls.ToggleMuteAll();
+				Assert.True(layer.Answered("conferenceMuteAll"));
+
+				layer.Cloud.CurrentUser.ContactId = "bob";
+				layer.Feed("conferenceUpdated", meeting);
+				layer.Calls.ToggleMuteAll();
+				Assert.True(layer.Answered("conferenceMuteParticipant"));
+			}
+		}
+
+		[Fact]
 		public void ControlsThatNeedNoCallAreAnswered()
 		{
 			using (var layer = new DataLayer())
