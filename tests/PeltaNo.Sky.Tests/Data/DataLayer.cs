@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using PeltaNo.Sky.Data;
 using PeltaNo.Sky.Data.Seldetix;
@@ -47,6 +48,30 @@ namespace PeltaNo.Sky.Tests.Data
 			SettingsRepository.Load();
 			// The engine answers at once: its licence never loads, so the client stays behind the check.
 			Cloud.Start();
+		}
+
+		/// <summary>
+		/// The engine stand-in never loads its licence, and the client's check stays in force. The
+		/// signed-in jobs are tested behind it: this test-only call leaves CloudService in the state a
+		/// licensed start leaves (NotAuthenticated), through its own private setter.
+		/// </summary>
+		public DataLayer BehindTheLicenceCheck()
+		{
+			typeof(CloudService).GetMethod("SetAuthenticationState", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(Cloud, new object[] { AuthenticationState.NotAuthenticated });
+			Events.Clear();
+			return this;
+		}
+
+		/// <summary>
+		/// Signs in behind the licence check and waits until the contacts have been synchronized.
+		/// </summary>
+		public DataLayer SignIn(string userName)
+		{
+			BehindTheLicenceCheck();
+			Cloud.Login(Settings(userName, "secret"));
+			WaitFor(() => Cloud.CurrentState == AuthenticationState.Authenticated && Answered("syncContacts"), "sign-in");
+			return this;
 		}
 
 		public Settings Settings(string userName, string password)
