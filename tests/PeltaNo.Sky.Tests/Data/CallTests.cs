@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using PeltaNo.Seldetix;
 using PeltaNo.Sky.Domain.Entities;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Xunit;
@@ -6,14 +9,148 @@ using Xunit;
 namespace PeltaNo.Sky.Tests.Data
 {
 	/// <summary>
-	/// What CallManager does without a session: the controls the engine answers anyway, and its
-	/// handling of the engine's line and conference events, handed to it directly.
+	/// The call jobs, signed in behind the licence check over the engine stand-in; then what
+	/// CallManager does without a session with the engine's line and conference events.
 	/// </summary>
 	public class CallTests
 	{
 		private const string Conference = "{\"id\":\"c1\",\"isActive\":false,\"participants\":[" + Self + "," +
 			"{\"id\":\"c1p1\",\"displayName\":\"Carl\",\"dialstring\":\"contact:7\",\"status\":\"CONNECTED\",\"isSelf\":false}]}";
 		private const string Self = "{\"id\":\"c1p0\",\"dialstring\":\"contact:self\",\"status\":\"SEARCHING\",\"isSelf\":true,\"invitedByParticipantId\":\"c1p1\"}";
+
+		[Fact]
+		public void DiallingAStoredContactsNumberCallsTheContact()
+		{
+			using (var layer = new DataLayer().SignIn("dora@example.com"))
+			{
+				layer.Repository.CreateContact("Dana", "dana@example.com");
+				layer.Calls.ManualDial("dana@example.com");
+
+				DataLayer.WaitFor(() => layer.Calls.InCall, "the call");
+				Contact dana = layer.Repository.GetContacts().Single();
+				Assert.Equal("Dana", layer.Calls.NewRemoteName);
+				Assert.Equal(dana.DialString, layer.Calls.NewRemoteDialString);
+				Assert.True(layer.Events.Has(DomainEventType.Connected));
+				Assert.Equal(CallType.Video, layer.Calls.CallType);
+			}
+		}
+
+		[Fact]
+		public void AnIncomingCallIsAnsweredOrDeclined()
+		{
+			using (var layer = new DataLayer().SignIn("ines@example.com"))
+			{
+				SeldetixCoreJSON.IncomingCall("ines@example.com", "Carl", "carl@example.com");
+				Assert.True(layer.Events.Has(DomainEventType.LineRinging));
+				Assert.Equal("Carl", layer.Calls.GetFirstIncomingParticipant().DisplayName);
+				layer.Calls.AnswerCall();
+				DataLayer.WaitFor(() => layer.Calls.InCall, "the answered call");
+				Assert.Equal(0, layer.Calls.NumberOfIncomingCalls);
+				layer.Calls.DropCall();
+
+				SeldetixCoreJSON.IncomingCall("ines@example.com", "Carl", "carl@example.com");
+				layer.Calls.Ignore();
+				var missed = (Recent)layer.Events.Last(DomainEventType.MissedCall);
+				Assert.Equal("carl@example.com", missed.RemoteParty);
+				Assert.False(layer.Calls.InCall);
+				Assert.Equal(0, layer.Calls.NumberOfIncomingCalls);
+			}
+		}
+
+		[Fact]
+		public void AnAddedParticipantCanBeDroppedAndTheCallEnded()
+		{
+			using (var layer = new DataLayer().SignIn("erik@example.com"))
+			{
+				layer.Call("Dana", "dana@example.com");
+				layer.Calls.MakeCall(CallType.Video, "Eve", "eve@example.com");
+				var eve = (Participant)layer.Events.Last(DomainEventType.ConferenceParticipantJoined);
+				Assert.Equal("Eve", eve.DisplayName);
+
+				layer.Calls.RemoveParticipant(eve.ParticipantId);
+				Assert.Equal(eve.ParticipantId, ((Participant)layer.Events.Last(DomainEventType.ConferenceParticipantLeft)).ParticipantId);
+				Assert.Equal(2, layer.Calls.GetCurrentConference().Participants.Count);
+
+				layer.Calls.DropCall();
+				Assert.True(((LineDisconnectedData)layer.Events.Last(DomainEventType.Disconnected)).InCallPriorToDisconnect);
+				Assert.True(layer.Events.Has(DomainEventType.Terminated));
+				Assert.False(layer.Calls.InCall);
+				Assert.Null(layer.Calls.GetCurrentConference());
+			}
+		}
+
+		[Fact]
+		public void TheOwnerOfAMeetingDialledByItsNumberMutesAllOthers()
+		{
+			using (var layer = new DataLayer().SignIn("mona@example.com"))
+			{
+				layer.Repository.CreateMeeting("Standup", "daily", null, null, null);
+				Meeting standup = layer.Repository.GetMeetings().Single();
+				layer.Calls.ManualDial(standup.Extension);
+				DataLayer.WaitFor(() => layer.Calls.InCall, "the meeting");
+				layer.Calls.MakeCall(CallType.Video, "Eve", "eve@example.com");
+				Assert.True(layer.Calls.GetCurrentConference().IsSelfModerator);
+
+				layer.Calls.ToggleMuteAll();
+
+				Conference conference = layer.Calls.GetCurrentConference();
+				Assert.Equal(MuteAllState.Moderator_AllMuted, conference.MyMuteAllState);
+				Assert.False(conference.Self.IsMuteActive);
+			}
+		}
+
+		[Fact]
+		public void AScreenIsSharedAndARemotePresentationReceived()
+		{
+			using (var layer = new DataLayer().SignIn("sara@example.com"))
+			{
+				layer.Call("Dana", "dana@example.com");
+				layer.Calls.StartPresenting(new PresentationEntry(null, "Screen 1") { Hwnd = (IntPtr)0x2A });
+				Assert.Equal(new object[] { PresentationState.StartSending, PresentationState.Sending }, layer.Events.All(DomainEventType.PresentationStateChanged));
+				layer.Calls.StopPresenting();
+				Assert.Equal(PresentationState.None, layer.Calls.CurrentPresentation);
+
+				SeldetixCoreJSON.RemotePresentation("sara@example.com", true);
+				Assert.Equal(PresentationState.Receiving, layer.Calls.CurrentPresentation);
+				SeldetixCoreJSON.RemotePresentation("sara@example.com", false);
+				Assert.Equal(PresentationState.None, layer.Events.Last(DomainEventType.PresentationStateChanged));
+			}
+		}
+
+		[Fact]
+		public void RecordingDtmfAndTheFarEndCameraRunInACall()
+		{
+			using (var layer = new DataLayer().SignIn("rolf@example.com"))
+			{
+				layer.Calls.SendDtmf("1");
+				Assert.False((bool)layer.Result("sendDTMF")["returnValue"]);
+				layer.Call("Dana", "dana@example.com");
+
+				layer.Calls.StartRecording();
+				Assert.Equal(RecordingState.Recording, layer.Calls.CurrentRecordingState);
+				Assert.True(((Participant)layer.Events.Last(DomainEventType.RecordingStateChanged)).IsSelf);
+				layer.Calls.StopRecording();
+				Assert.Equal(RecordingState.None, layer.Calls.CurrentRecordingState);
+
+				layer.Calls.SendDtmf("12#");
+				Assert.True((bool)layer.Result("sendDTMF")["returnValue"]);
+				layer.Calls.SendCameraCommand(new CameraCommand { Action = CameraAction.ZoomIn, Active = true });
+				Assert.True((bool)layer.Result("sendFECC")["returnValue"]);
+			}
+		}
+
+		[Fact]
+		public void CallStatisticsArriveWhileInACall()
+		{
+			using (var layer = new DataLayer().SignIn("stan@example.com"))
+			{
+				layer.Call("Dana", "dana@example.com");
+				DataLayer.WaitFor(() => layer.Events.Has(DomainEventType.CurrentCallStatisticsChanged), "call statistics");
+				var stats = (PeltaNo.Sky.Domain.ValueTypes.CallStatistics)layer.Events.Last(DomainEventType.CurrentCallStatisticsChanged);
+				Assert.True(stats.VideoRX.VideoWidth > 0 && stats.VideoTX.VideoWidth > 0);
+				Assert.Equal(0, stats.PresentationRX.VideoWidth);
+			}
+		}
 
 		[Fact]
 		public void MuteAndCameraPrivacyFollowTheEngineAndAreLiftedWhenACallEnds()
@@ -58,63 +195,19 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		[Fact]
-		public void AnIncomingCallRingsUntilItsSearchCompletes()
-		{
-			using (var layer = new DataLayer())
-			{
-				layer.Feed("conferenceCreated", "{\"conference\":" + Conference + "}");
-				layer.Feed("conferenceSelfParticipantSearching", "{\"type\":\"started\",\"conference\":" + Conference + ",\"selfParticipant\":" + Self + "}");
-				layer.Feed("callNotification", "{\"type\":\"STATE_INCOMING\"}");
-
-				Assert.True(layer.Events.Has(DomainEventType.LineRinging));
-				Assert.Equal(1, layer.Calls.NumberOfIncomingCalls);
-				Participant caller = layer.Calls.GetFirstIncomingParticipant();
-				Assert.Equal("Carl", caller.DisplayName);
-				Assert.Equal("c1", caller.ConferenceId);
-
-				layer.Feed("conferenceSelfParticipantSearching", "{\"type\":\"completed\",\"conference\":" + Conference + ",\"selfParticipant\":" + Self + "}");
-				Assert.Equal(0, layer.Calls.NumberOfIncomingCalls);
-				Assert.True(layer.Events.Has(DomainEventType.CallEnded));
-			}
-		}
-
-		[Fact]
-		public void AQueuedDialLinkShowsItsRoomAndIsDialledOnce()
-		{
-			using (var layer = new DataLayer())
-			{
-				layer.Calls.QueueCall("room42@sky.example.com", false);
-				Assert.True(layer.Events.Has(DomainEventType.CallQueued));
-				Assert.True(layer.Calls.OutboundIsVideo);
-
-				Assert.True(layer.Calls.MakeQueuedCall());
-				Assert.False(layer.Calls.MakeQueuedCall());
-				Assert.Equal("room42", layer.Calls.NewRemoteDialString);
-
-				// The dial goes out half a second later; without a session the engine refuses it.
-				DataLayer.WaitFor(() => layer.Answered("makeCall"), "queued dial");
-				Assert.False((bool)layer.Result("makeCall")["returnValue"]);
-			}
-		}
-
-		[Fact]
-		public void TheMeetingsOwnerMutesAllOthersAParticipantOnlyItself()
+		public void AParticipantWhoOwnsNoMeetingMutesAllOnlyForItself()
 		{
 			const string meeting = "{\"conference\":{\"id\":\"c2\",\"isActive\":true,\"muteAllEnabled\":true,\"meeting\":{\"id\":\"m1\",\"ownerID\":\"ann\"},\"participants\":[" +
 				"{\"id\":\"c2p0\",\"dialstring\":\"contact:self\",\"status\":\"CONNECTED\",\"isSelf\":true,\"muteEnabled\":true}," +
 				"{\"id\":\"c2p1\",\"dialstring\":\"contact:7\",\"status\":\"CONNECTED\",\"isSelf\":false}]}}";
 			using (var layer = new DataLayer())
 			{
-				layer.Cloud.CurrentUser.ContactId = "ann";
-				layer.Feed("conferenceUpdated", meeting);
-				Assert.True(layer.Calls.GetCurrentConference().IsSelfModerator);
-				layer.Calls.ToggleMuteAll();
-				Assert.True(layer.Answered("conferenceMuteAll"));
-
 				layer.Cloud.CurrentUser.ContactId = "bob";
 				layer.Feed("conferenceUpdated", meeting);
+				Assert.False(layer.Calls.GetCurrentConference().IsSelfModerator);
 				layer.Calls.ToggleMuteAll();
 				Assert.True(layer.Answered("conferenceMuteParticipant"));
+				Assert.False(layer.Answered("conferenceMuteAll"));
 			}
 		}
 

@@ -64,14 +64,23 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		/// <summary>
-		/// Signs in behind the licence check and waits until the contacts have been synchronized.
+		/// Signs in behind the licence check and waits until the lists have been synchronized.
 		/// </summary>
 		public DataLayer SignIn(string userName)
 		{
 			BehindTheLicenceCheck();
 			Cloud.Login(Settings(userName, "secret"));
-			WaitFor(() => Cloud.CurrentState == AuthenticationState.Authenticated && Answered("syncContacts"), "sign-in");
+			WaitFor(() => Cloud.CurrentState == AuthenticationState.Authenticated && Events.Has(DomainEventType.CallablesLoaded), "sign-in");
 			return this;
+		}
+
+		/// <summary>
+		/// Places a video call and waits until it is connected.
+		/// </summary>
+		public void Call(string name, string dialString)
+		{
+			Calls.MakeCall(CallType.Video, name, dialString);
+			WaitFor(() => Calls.InCall, "the call to " + name);
 		}
 
 		public Settings Settings(string userName, string password)

@@ -27,14 +27,10 @@ namespace PeltaNo.Sky.Tests.Data
 
 				layer.Feed("callNotification", "{\"type\":\"VIDEO_RX\"}");
 				Assert.Equal(true, layer.Events.Last(DomainEventType.ReceivingRemoteVideo));
-				layer.Feed("callNotification", "{\"type\":\"VIDEO_H239_RX\"}");
-				Assert.Equal(PresentationState.Receiving, layer.Events.Last(DomainEventType.PresentationStateChanged));
 				layer.Feed("cameraPrivacyModeNotification", "{\"privacyMode\":true}");
 				Assert.Equal(true, layer.Events.Last(DomainEventType.VideoMuted));
 				layer.Feed("callNotification", "{\"type\":\"BAD_NETWORK_DETECTED\"}");
 				Assert.True(layer.Events.Has(DomainEventType.NetworkQualityPoor));
-				layer.Feed("conferenceRecordingStarted", Conference + ",\"recordingParticipant\":{\"id\":\"c1p1\",\"displayName\":\"Carl\",\"isRecording\":true}}");
-				Assert.Equal("Carl", ((Participant)layer.Events.Last(DomainEventType.RecordingStateChanged)).DisplayName);
 
 				layer.Feed("conferenceDestroyed", Conference + "}");
 				layer.Feed("callNotification", "{\"type\":\"STATE_TERMINATED\"}");

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using PeltaNo.Seldetix;
 using Newtonsoft.Json;
 using PeltaNo.Sky.Data.Seldetix;
 using PeltaNo.Sky.Data.Serialization;
@@ -10,12 +12,125 @@ using Xunit;
 namespace PeltaNo.Sky.Tests.Data
 {
 	/// <summary>
-	/// The contact, recent and chat rules that hold without a session: the repository's reading of
-	/// refused commands, the mapping of the engine's contact and history entries, and chat routing.
+	/// Contacts, meetings, favorites, recents and chat, signed in behind the licence check; then the
+	/// rules that hold without a session: the repository's reading of refused commands, the mapping
+	/// of the engine's contact and history entries, and chat routing.
 	/// </summary>
 	public class RepositoryTests
 	{
 		private const string Dana = "{\"id\":\"8\",\"name\":\"Dana\",\"sip_id\":\"dana@example.com\",\"category\":\"PERSONAL\",\"contactType\":\"STANDARD\",\"presenceStatus\":\"AVAILABLE\",\"isIdle\":true,\"inviteURL\":\"https://sky.example.com/i/8\"}";
+
+		[Fact]
+		public void AContactIsCreatedEditedAndDeleted()
+		{
+			using (var layer = new DataLayer().SignIn("carla@example.com"))
+			{
+				layer.Repository.CreateContact("Dana", "dana@example.com");
+				var added = (ContactChangedEventArgs)layer.Events.Last(DomainEventType.ContactChanged);
+				Assert.Equal(ChangeType.Added, added.ChangeType);
+				Assert.Equal(added.Contact.CallableId, layer.Events.Last(DomainEventType.SaveContactSucceeded));
+
+				layer.Repository.SaveContact(added.Contact, "Dana Berg", "dana.berg@example.com");
+				Contact dana = layer.Repository.GetContacts().Single();
+				Assert.Equal(ChangeType.Updated, ((ContactChangedEventArgs)layer.Events.Last(DomainEventType.ContactChanged)).ChangeType);
+				Assert.Equal("Dana Berg", dana.Name);
+				Assert.Equal("dana.berg@example.com", dana.SipId);
+
+				layer.Repository.DeleteContact(dana.CallableId);
+				Assert.Equal(ChangeType.Deleted, ((ContactChangedEventArgs)layer.Events.Last(DomainEventType.ContactChanged)).ChangeType);
+				Assert.Empty(layer.Repository.GetContacts());
+			}
+		}
+
+		[Fact]
+		public void AMeetingIsCreatedEditedAndDeleted()
+		{
+			using (var layer = new DataLayer().SignIn("mira@example.com"))
+			{
+				layer.Repository.CreateMeeting("Standup", "daily", "1234", null, null);
+				Meeting standup = layer.Repository.GetMeetings().Single();
+				Assert.Equal(standup.CallableId, layer.Events.Last(DomainEventType.SaveMeetingSucceeded));
+				Assert.True(standup.IsPasscodeProtected);
+				Assert.Equal("mira@example.com", standup.OwnerId);
+
+				layer.Repository.SaveMeeting(standup, "Retro", "weekly", "", null, null);
+				Meeting retro = layer.Repository.GetMeetings().Single();
+				Assert.Equal(ChangeType.Updated, ((MeetingChangedEventArgs)layer.Events.Last(DomainEventType.MeetingChanged)).ChangeType);
+				Assert.Equal("Retro", retro.Name);
+				Assert.Equal("weekly", retro.Description);
+
+				layer.Repository.DeleteMeeting(retro.CallableId);
+				Assert.Empty(layer.Repository.GetMeetings());
+			}
+		}
+
+		[Fact]
+		public void AFavoriteIsAddedAndRemoved()
+		{
+			using (var layer = new DataLayer().SignIn("fred@example.com"))
+			{
+				layer.Repository.CreateContact("Dana", "dana@example.com");
+				string id = layer.Repository.GetContacts().Single().CallableId;
+
+				layer.Repository.AddToFavorites(id);
+				Assert.True(layer.Events.Has(DomainEventType.SetFavoriteSucceeded));
+				Assert.True(layer.Repository.GetContacts().Single().Favorite);
+				layer.Repository.RemoveFromFavorites(id);
+				Assert.False(layer.Repository.GetContacts().Single().Favorite);
+			}
+		}
+
+		[Fact]
+		public void RecentsListTheUsersCallsAtSignInUntilCleared()
+		{
+			using (var layer = new DataLayer().SignIn("rene@example.com"))
+			{
+				layer.Repository.CreateContact("Dana", "dana@example.com");
+				Contact dana = layer.Repository.GetContacts().Single();
+				layer.Call("Dana", dana.DialString);
+				layer.Calls.DropCall();
+				layer.Cloud.Logout();
+
+				layer.SignIn("rene@example.com");
+				Recent recent = layer.Repository.GetRecents().Single();
+				Assert.Equal(dana.CallableId, recent.InnerCallable.CallableId);
+				Assert.False(recent.IsMissed);
+
+				layer.Repository.DeleteHistory();
+				Assert.True(layer.Events.Has(DomainEventType.RecentsCleared));
+				Assert.Empty(layer.Repository.GetRecents());
+				layer.Cloud.Logout();
+				layer.SignIn("rene@example.com");
+				Assert.Empty(layer.Repository.GetRecents());
+			}
+		}
+
+		[Fact]
+		public void ChatMessagesAreSentReceivedAndPagedBackFromTheHistory()
+		{
+			using (var layer = new DataLayer().SignIn("chloe@example.com"))
+			{
+				layer.Repository.CreateContact("Dana", "dana@example.com");
+				Contact dana = layer.Repository.GetContacts().Single();
+				OutboundChatMessage sent = layer.Chat.Send(dana, "hello");
+				Assert.Same(dana, sent.Recipient);
+				Assert.Same(sent, layer.Events.Last(DomainEventType.ChatMessageSent));
+
+				SeldetixCoreJSON.InboundChatMessage("chloe@example.com", "contact:" + dana.CallableId, "hi back");
+				var received = (InboundChatMessage)layer.Events.Last(DomainEventType.ChatMessageReceived);
+				Assert.Equal("hi back", received.Text);
+				Assert.Same(dana, received.Sender);
+
+				// History comes a page at a time, newest first, until the service has no more.
+				layer.Events.Clear();
+				layer.Chat.RetrieveHistoryMessages(dana, 1);
+				Assert.Equal("hi back", ((InboundChatMessage)layer.Events.Last(DomainEventType.ChatMessageReceived)).Text);
+				Assert.False(layer.Events.Has(DomainEventType.ChatNoMoreMessages));
+				layer.Chat.RetrieveHistoryMessages(dana, 1);
+				Assert.Equal("hello", ((OutboundChatMessage)layer.Events.Last(DomainEventType.ChatMessageSent)).Text);
+				Assert.Equal(dana.CallableId, layer.Events.Last(DomainEventType.ChatNoMoreMessages));
+			}
+		}
 
 		[Fact]
 		public void CommandsTheServiceRefusesAreReportedAsFailures()
@@ -29,10 +144,6 @@ namespace PeltaNo.Sky.Tests.Data
 				layer.Repository.AddToFavorites("1000");
 				Assert.True(layer.Events.Has(DomainEventType.SetFavoriteFailed));
 				Assert.False(layer.Events.Has(DomainEventType.SaveContactSucceeded) || layer.Events.Has(DomainEventType.SetFavoriteSucceeded));
-
-				layer.Repository.DeleteHistory();
-				Assert.True(layer.Events.Has(DomainEventType.RecentsCleared));
-				Assert.Empty(layer.Repository.GetRecents());
 			}
 		}
 

@@ -1,12 +1,13 @@
 using System;
+using System.Linq;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Xunit;
 
 namespace PeltaNo.Sky.Tests.Data
 {
 	/// <summary>
-	/// The engine stand-in never loads the licence, so every job that needs a signed-in session
-	/// (calls, contacts, meetings, recents, chat) ends here, at the refused sign-in.
+	/// The engine stand-in never loads the licence, so a plain start ends at the refused sign-in.
+	/// The other tests begin behind that check (DataLayer.BehindTheLicenceCheck).
 	/// </summary>
 	public class SignInTests
 	{
@@ -34,6 +35,62 @@ namespace PeltaNo.Sky.Tests.Data
 				Assert.Equal(new object[] { AuthenticationState.LicenseError }, layer.Events.All(DomainEventType.AuthenticationStateChanged));
 				Assert.False(layer.Answered("performAuthentication"));
 				Assert.Null(layer.Cloud.GuestName);
+				Assert.Null(layer.Cloud.CurrentUser.Name);
+			}
+		}
+	
+		[Fact]
+		public void ASignInRefusedForAnEmptyPasswordCanBeRepeated()
+		{
+			using (var layer = new DataLayer().BehindTheLicenceCheck())
+			{
+				layer.Cloud.Login(layer.Settings("ann@example.com", ""));
+				Assert.Equal("Invalid[AccountName]", layer.Events.Last(DomainEventType.LoginError));
+				Assert.Contains(AuthenticationState.LoginFailed, layer.Events.All(DomainEventType.AuthenticationStateChanged));
+				// The refusal logs the engine out, and its restart meets the licence check again.
+				DataLayer.WaitFor(() => layer.Cloud.CurrentState == AuthenticationState.LicenseError, "the engine's restart");
+
+				layer.SignIn("ann@example.com");
+				Assert.True(layer.Events.Has(DomainEventType.LoginSucceded));
+				Assert.Equal("ann", layer.Cloud.CurrentUser.Name);
+				Assert.Equal("ann@example.com", layer.Repository.Self.SipId);
+			}
+		}
+
+		[Fact]
+		public void AGuestSignsInAndItsQueuedCallConnectsOnce()
+		{
+			using (var layer = new DataLayer().BehindTheLicenceCheck())
+			{
+				layer.Cloud.LoginAsGuest("Bob", "room42@sky.example.com", layer.Settings(null, null), true);
+				DataLayer.WaitFor(() => layer.Cloud.CurrentState == AuthenticationState.Authenticated, "the guest's sign-in");
+				Assert.Equal("Bob", layer.Cloud.GuestName);
+
+				layer.Calls.QueueCall("room42@sky.example.com", true);
+				Assert.False(layer.Calls.OutboundIsVideo);
+				Assert.True(layer.Calls.MakeQueuedCall());
+				Assert.False(layer.Calls.MakeQueuedCall());
+				Assert.Equal("room42", layer.Calls.NewRemoteDialString);
+				DataLayer.WaitFor(() => layer.Calls.InCall, "the queued call");
+				Assert.Equal(CallType.Voice, layer.Calls.CallType);
+				Assert.Equal("room42@sky.example.com", layer.Calls.GetCurrentConference().Participants.Single(x => !x.IsSelf).DialString);
+			}
+		}
+
+		[Fact]
+		public void SigningOutDropsTheUsersListsAndMeetsTheLicenceCheckAgain()
+		{
+			using (var layer = new DataLayer().SignIn("olga@example.com"))
+			{
+				layer.Repository.CreateContact("Dana", "dana@example.com");
+				Assert.Single(layer.Repository.GetContacts());
+				layer.Events.Clear();
+
+				layer.Cloud.Logout();
+
+				Assert.True(layer.Events.Has(DomainEventType.ChatDisabled));
+				Assert.Equal(new object[] { AuthenticationState.Initializing, AuthenticationState.LicenseError }, layer.Events.All(DomainEventType.AuthenticationStateChanged));
+				Assert.Empty(layer.Repository.GetContacts());
 				Assert.Null(layer.Cloud.CurrentUser.Name);
 			}
 		}
