@@ -316,6 +316,7 @@ namespace PeltaNo.Sky
             var target = new FileTarget
             {
                 Layout = "${date:universalTime=False:format=yyyy-MM-dd HH\\:mm\\:ss.fff}||${level:uppercase=true}|${logger}|${message} ${exception:format=tostring}",
+                KeepFileOpen = false,
                 FileName = "${specialfolder:folder=ApplicationData}/Peltano/PelroNor/report/cscwin.log"
             };
             config.AddTarget(@"file", target);

@@ -339,7 +339,9 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private void Edit()
         {
-            CloseDetails();
+            // A form still held is replaced, then released: setting null first would close the
+            // popup that this click opens.
+            var oldDetails = (ViewModelBase)contactDetailsViewModel ?? meetingDetailsViewModel;
             if (IsMeeting)
             {
                 MeetingDetailsViewModel = viewModelFactory.Create<MeetingDetailsViewModel>(new { meeting = (Meeting)Target, CurrentUser = login.CurrentUser });
@@ -347,6 +349,10 @@ namespace PeltaNo.Sky.Presentation.ViewModels
             else
             {
                 ContactDetailsViewModel = viewModelFactory.Create<ContactDetailsViewModel>(new { contact = (Contact)Target });
+            }
+            if (oldDetails != null)
+            {
+                viewModelFactory.Release(oldDetails);
             }
         }
 

@@ -43,7 +43,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
             this.callable = callable;
             this.chatService = chatService;
 
-            RetrieveHistoryCommand = new RelayCommand(RetrieveHistory, () => endOfMessagesSignalDetected && !startOfConversationReached);
+            RetrieveHistoryCommand = new RelayCommand(RetrieveHistory, () => !endOfMessagesSignalDetected && !startOfConversationReached);
         }
 
         /// <summary>
@@ -128,8 +128,8 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         }
 
         /// <summary>
-        /// Set once the service has reported the end of a history; only then are older messages
-        /// asked for.
+        /// Set once the service has reported the end of a history; from then on no older messages
+        /// are asked for.
         /// </summary>
         public bool EndOfMessagesSignalDetected
         {

@@ -384,7 +384,8 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         }
 
         /// <summary>
-        /// A remote presentation opens docked, or in its own window where the settings keep it.
+        /// A remote presentation opens docked, or in its own window where the settings keep it; the
+        /// Shell has that window in video calls only.
         /// </summary>
         private void RemotePresentationChanged(PresentationState state)
         {
@@ -399,7 +400,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 return;
             }
             _remotePresenting = true;
-            _remotePresentationInWindow = _settings.RemotePresentationInSeparateWindow;
+            _remotePresentationInWindow = _settings.RemotePresentationInSeparateWindow && _callManager.CallType == CallType.Video;
             if (_remotePresentationInWindow)
             {
                 _shell.StartRemotePresentationInWindow(new WindowPosition(_settings.RemotePresentationWindowRect));
@@ -418,7 +419,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private void ToggleRemotePresentationWindow()
         {
-            if (!_remotePresenting)
+            if (!_remotePresenting || _callManager.CallType != CallType.Video)
             {
                 return;
             }

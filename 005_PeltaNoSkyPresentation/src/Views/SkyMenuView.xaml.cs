@@ -270,5 +270,15 @@ namespace PeltaNo.Sky.Presentation.Views
 				viewModel.StartChatCommand.Execute((GalaSoft.MvvmLight.ViewModelBase)chatSearchList.SelectedItem);
 			}
 		}
+
+		// Enter starts a chat only while a search shows results; with nothing searched it does nothing.
+		private void ChatsFilterKeyDown(object sender, KeyEventArgs e)
+		{
+			var viewModel = ViewModel;
+			if (e.Key == Key.Enter && viewModel != null && viewModel.ChatSearchVisible)
+			{
+				viewModel.StartChatCommand.Execute(null);
+			}
+		}
 	}
 }
