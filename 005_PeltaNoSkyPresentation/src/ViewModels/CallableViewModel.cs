@@ -364,11 +364,16 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private void AddContact()
         {
-            CloseDetails();
+            // As in Edit, a form still held is released only once the new one is set.
+            var oldDetails = contactDetailsViewModel;
             var details = viewModelFactory.Create<ContactDetailsViewModel>();
             details.Name = callable.Name;
             details.DialString = callable.SipId;
             ContactDetailsViewModel = details;
+            if (oldDetails != null)
+            {
+                viewModelFactory.Release(oldDetails);
+            }
         }
 
         private void Delete()
