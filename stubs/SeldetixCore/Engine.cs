@@ -1,7 +1,7 @@
 // Plain stand-in for the vendor's native Seldetix engine and its cloud service: a compact dispatcher
 // that answers each JSON command with the responses and events the client waits for, computed from
-// the command, and keeps what the commands store (per user, in memory). It never reports the licence
-// as loaded.
+// the command and the account, and keeps what the commands store (per user, in memory). It never
+// reports the licence as loaded.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,7 +49,7 @@ namespace PeltaNo.Seldetix
 		private readonly Dictionary<string, JsonObject> formats = new Dictionary<string, JsonObject>();
 		private readonly JsonObject userSettings = new JsonObject(), coreSettings = new JsonObject();
 		private readonly string folder;
-		private bool pumping, destroyed, cameraPrivacy, micMuted, synced;
+		private bool pumping, destroyed, cameraPrivacy, micMuted, synced, capturing;
 		private int seqN;
 		private Store store;
 		private string user, displayName;
@@ -410,15 +410,18 @@ namespace PeltaNo.Seldetix
 				case "skipUpdate":
 				case "stopUpdate":
 				case "StopCoroner":
-				case "StartCapturerVideo":
-				case "stopCapturerVideo":
 				case "startAudioPlayback":
 				case "stopAudioPlayback":
 				case "setMicLevel":
 				case "enableMicSignalPowerNotification":
 					break;
+				case "StartCapturerVideo":
+				case "stopCapturerVideo":
+					// The one camera: on until stopped.
+					capturing = name == "StartCapturerVideo";
+					break;
 				case "moveLocalCamera":
-					// There is no local camera to move.
+					// The stand-in camera does not move.
 					ok = false;
 					break;
 				default:
@@ -437,7 +440,8 @@ namespace PeltaNo.Seldetix
 			string password = p["encpasswd"] != null ? Decrypt(Str(p["encpasswd"])) : Str(p["password"]);
 			if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(password))
 			{
-				Event("authenticationNotification", new JsonObject { ["notification"] = "credentialNotValid", ["errorReasonCode"] = "INVALID_CREDENTIALS" });
+				// The account's password page goes with the refusal.
+				Event("authenticationNotification", new JsonObject { ["notification"] = "credentialNotValid", ["errorReasonCode"] = "INVALID_CREDENTIALS", ["passwordRecoveryURL"] = string.IsNullOrEmpty(name) ? null : "https://" + Domain(name) + "/passwordRecovery" });
 				return;
 			}
 			lock (stores)
@@ -445,6 +449,8 @@ namespace PeltaNo.Seldetix
 				if (!stores.TryGetValue(name, out store))
 				{
 					stores[name] = store = new Store();
+					// The account's test-call entry, sent with its contacts; it answers on the account's domain.
+					store.contacts.Add(new JsonObject { ["id"] = "testcall", ["name"] = "Test call", ["sip_id"] = "testcall@" + Domain(name), ["contactType"] = "STANDARD", ["testCall"] = true });
 				}
 			}
 			user = name;
@@ -473,12 +479,17 @@ namespace PeltaNo.Seldetix
 				["enableSendClientStats"] = false,
 				["pstnInboundPreferredNumbers"] = ""
 			};
+			// The account's web pages, on its domain.
+			foreach (string page in new[] { "manageAccount", "changePassword", "vcRecording", "onlineHelp", "latestWhatsNew", "tpl", "guestInvite", "inviteUser", "clusterInboundPSTNNumberList" })
+			{
+				settings[page + "URL"] = "https://" + Domain(user) + "/" + page;
+			}
 			Merge(settings, coreSettings);
 			if (!synced)
 			{
-				// Conversations follow once the user's settings are out.
+				// Once a sign-in, after the user's settings: a reset, which the client answers with syncConversations.
 				synced = true;
-				SyncConversations();
+				Event("syncConversationsNotification", new JsonObject { ["type"] = "reset" });
 			}
 			return settings;
 		}
@@ -504,13 +515,10 @@ namespace PeltaNo.Seldetix
 					stored = new JsonObject { ["id"] = id, ["favorite"] = false, ["category"] = "PERSONAL", ["contactType"] = contactType, ["presenceStatus"] = "NOT_AVAILABLE", ["supportsInstantMsg"] = contactType == "STANDARD" };
 					if (contactType == "MEETING")
 					{
-						// A meeting gets its number, and a link on the user's domain when there is one.
+						// A meeting gets its number, and its invite link on the user's domain.
 						stored["ownerID"] = user;
 						stored["extension"] = id;
-						if (user.Contains('@'))
-						{
-							stored["inviteURL"] = "http://" + user.Split('@')[1] + "/" + id;
-						}
+						stored["inviteURL"] = "https://" + Domain(user) + "/" + id;
 					}
 					store.contacts.Add(stored);
 				}
@@ -790,13 +798,13 @@ namespace PeltaNo.Seldetix
 			}
 		}
 
-		/// <summary>Local frames while the camera is not private, remote people and presentation while the call carries them.</summary>
+		/// <summary>Local frames while the camera captures and is not private, remote people and presentation while the call carries them.</summary>
 		internal bool StreamSize(FrameSource source, out int width, out int height)
 		{
 			lock (sync)
 			{
 				Call call = calls.FirstOrDefault(c => c.connected);
-				bool on = source == FrameSource.Local ? !cameraPrivacy : source == FrameSource.Remote ? call != null && call.video : call != null && call.remotePresenting;
+				bool on = source == FrameSource.Local ? capturing && !cameraPrivacy : source == FrameSource.Remote ? call != null && call.video : call != null && call.remotePresenting;
 				JsonObject format;
 				formats.TryGetValue(source == FrameSource.Presentation ? "presentation" : "people", out format);
 				width = source != FrameSource.Local && format != null ? format["width"].GetValue<int>() : DefaultSize;
@@ -851,7 +859,7 @@ namespace PeltaNo.Seldetix
 				CallStatsData* data = NativeMethods.GetCallStatsData(stats, media, i % 2, 0);
 				// Blank media carries no codec; the video sizes are those of the frames handed out.
 				data->codec = NativeMethods.CreateUniStr("");
-				if (media == 1 && video && (rx || !cameraPrivacy))
+				if (media == 1 && video && (rx || capturing && !cameraPrivacy))
 				{
 					data->videoWidth = rx ? width : DefaultSize;
 					data->videoHeight = rx ? height : DefaultSize;
@@ -920,6 +928,12 @@ namespace PeltaNo.Seldetix
 			{
 				target[pair.Key] = pair.Value?.DeepClone();
 			}
+		}
+
+		/// <summary>The part of the account after '@'; an account without one is its own domain.</summary>
+		private static string Domain(string account)
+		{
+			return account.Split('@').Last();
 		}
 
 		private static string Str(JsonNode node)

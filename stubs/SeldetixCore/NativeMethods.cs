@@ -137,18 +137,23 @@ namespace PeltaNo.Seldetix
 			return CreateUniStr(Engine.Decrypt(ToString(text)));
 		}
 
-		/// <summary>The stand-in captures from no camera.</summary>
+		/// <summary>The stand-in has one camera; StartCapturerVideo turns it on.</summary>
 		public static int GetVideoCaptureDeviceCount(SeldetixCoreJSON* core)
 		{
-			return 0;
+			return 1;
 		}
 
+		/// <summary>The camera's name, which is also its id.</summary>
 		public static UniStrAbstract* GetVideoCaptureDevice(SeldetixCoreJSON* core, int index)
 		{
-			throw new ArgumentOutOfRangeException("index");
+			if (index != 0)
+			{
+				throw new ArgumentOutOfRangeException("index");
+			}
+			return CreateUniStr("Stand-in camera");
 		}
 
-		/// <summary>Empty while nothing is captured.</summary>
+		/// <summary>Empty: the stand-in camera reports no format.</summary>
 		public static UniStrAbstract* GetCurrentVideoFormat(SeldetixCoreJSON* core)
 		{
 			return CreateUniStr("");

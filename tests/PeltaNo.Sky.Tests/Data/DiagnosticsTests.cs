@@ -85,13 +85,10 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		[Fact]
-		public void WithoutACameraTheChoiceIsStillSavedAndAnnounced()
+		public void TheCameraChoiceIsSavedAndAnnounced()
 		{
 			using (var layer = new DataLayer())
 			{
-				Assert.Empty(layer.Devices.GetAvailableDevices(DeviceType.VideoCapture));
-				Assert.True(layer.Devices.NoCameraAvailable);
-				Assert.Null(layer.Devices.VideoCaptureDevice);
 				Assert.Equal("(Unknown)", layer.Devices.VideoCaptureDeviceFormat);
 
 				layer.Devices.SetVideoCaptureDevice(layer.Devices.AutoDeviceId);

@@ -121,6 +121,7 @@ namespace PeltaNo.Sky.Tests.Seldetix
 		[Fact]
 		public void LocalFrameIsReadAsBlankArgbAndChangesOnlyOnce()
 		{
+			Send("StartCapturerVideo");
 			using (FrameData frame = adapter.GetFrameData(FrameSource.LocalPeople, FrameType.Argb))
 			{
 				Assert.True(frame.Changed && frame.HasData && frame.ValidSize);
