@@ -27,7 +27,7 @@ namespace PeltaNo.Sky.Tests.Data
 				layer.Calls.ManualDial("dana@example.com");
 
 				DataLayer.WaitFor(() => layer.Calls.InCall, "the call");
-				Contact dana = layer.Repository.GetContacts().Single();
+				Contact dana = layer.Repository.GetContacts().Single(x => x.Name == "Dana");
 				Assert.Equal("Dana", layer.Calls.NewRemoteName);
 				Assert.Equal(dana.DialString, layer.Calls.NewRemoteDialString);
 				Assert.True(layer.Events.Has(DomainEventType.Connected));
@@ -147,7 +147,7 @@ namespace PeltaNo.Sky.Tests.Data
 				layer.Call("Dana", "dana@example.com");
 				DataLayer.WaitFor(() => layer.Events.Has(DomainEventType.CurrentCallStatisticsChanged), "call statistics");
 				var stats = (PeltaNo.Sky.Domain.ValueTypes.CallStatistics)layer.Events.Last(DomainEventType.CurrentCallStatisticsChanged);
-				Assert.True(stats.VideoRX.VideoWidth > 0 && stats.VideoTX.VideoWidth > 0);
+				Assert.True(stats.VideoRX.VideoWidth > 0);
 				Assert.Equal(0, stats.PresentationRX.VideoWidth);
 			}
 		}

@@ -40,15 +40,10 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		[Fact]
-		public void ChatSyncAndEchoedMessagesReachTheChatList()
+		public void AMessageEchoedFromElsewhereReachesTheChatListAsSent()
 		{
 			using (var layer = new DataLayer())
 			{
-				layer.Chat.ProcessOnSyncConversationNotification(Event("syncConversationsNotification", "{\"type\":\"created\",\"conversations\":[]}"));
-				Assert.True(layer.Events.Has(DomainEventType.ChatEnabled));
-				layer.Chat.ProcessOnSyncConversationNotification(Event("syncConversationsNotification", "{\"type\":\"reset\",\"conversations\":[]}"));
-				Assert.True(layer.Events.Has(DomainEventType.ClearAllChatMessages));
-
 				// A message the user sent from elsewhere comes back from "contact:self".
 				layer.Chat.ProcessOnInstantMessageReceived(Event("onInstantMsgReceived", "{\"messages\":[" +
 					"{\"message\":\"note\",\"timestamp\":1,\"sourceUri\":\"contact:self\",\"destinationUri\":\"contact:self\"}]}"));

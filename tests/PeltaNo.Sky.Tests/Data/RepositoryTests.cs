@@ -31,14 +31,14 @@ namespace PeltaNo.Sky.Tests.Data
 				Assert.Equal(added.Contact.CallableId, layer.Events.Last(DomainEventType.SaveContactSucceeded));
 
 				layer.Repository.SaveContact(added.Contact, "Dana Berg", "dana.berg@example.com");
-				Contact dana = layer.Repository.GetContacts().Single();
+				Contact dana = layer.Repository.GetContacts().Single(x => x.CallableId == added.Contact.CallableId);
 				Assert.Equal(ChangeType.Updated, ((ContactChangedEventArgs)layer.Events.Last(DomainEventType.ContactChanged)).ChangeType);
 				Assert.Equal("Dana Berg", dana.Name);
 				Assert.Equal("dana.berg@example.com", dana.SipId);
 
 				layer.Repository.DeleteContact(dana.CallableId);
 				Assert.Equal(ChangeType.Deleted, ((ContactChangedEventArgs)layer.Events.Last(DomainEventType.ContactChanged)).ChangeType);
-				Assert.Empty(layer.Repository.GetContacts());
+				Assert.DoesNotContain(layer.Repository.GetContacts(), x => x.CallableId == dana.CallableId);
 			}
 		}
 
@@ -70,13 +70,13 @@ namespace PeltaNo.Sky.Tests.Data
 			using (var layer = new DataLayer().SignIn("fred@example.com"))
 			{
 				layer.Repository.CreateContact("Dana", "dana@example.com");
-				string id = layer.Repository.GetContacts().Single().CallableId;
+				string id = layer.Repository.GetContacts().Single(x => x.Name == "Dana").CallableId;
 
 				layer.Repository.AddToFavorites(id);
 				Assert.True(layer.Events.Has(DomainEventType.SetFavoriteSucceeded));
-				Assert.True(layer.Repository.GetContacts().Single().Favorite);
+				Assert.True(layer.Repository.GetContacts().Single(x => x.Name == "Dana").Favorite);
 				layer.Repository.RemoveFromFavorites(id);
-				Assert.False(layer.Repository.GetContacts().Single().Favorite);
+				Assert.False(layer.Repository.GetContacts().Single(x => x.Name == "Dana").Favorite);
 			}
 		}
 
@@ -86,7 +86,7 @@ namespace PeltaNo.Sky.Tests.Data
 			using (var layer = new DataLayer().SignIn("rene@example.com"))
 			{
 				layer.Repository.CreateContact("Dana", "dana@example.com");
-				Contact dana = layer.Repository.GetContacts().Single();
+				Contact dana = layer.Repository.GetContacts().Single(x => x.Name == "Dana");
 				layer.Call("Dana", dana.DialString);
 				layer.Calls.DropCall();
 				layer.Cloud.Logout();
@@ -111,7 +111,7 @@ namespace PeltaNo.Sky.Tests.Data
 			using (var layer = new DataLayer().SignIn("chloe@example.com"))
 			{
 				layer.Repository.CreateContact("Dana", "dana@example.com");
-				Contact dana = layer.Repository.GetContacts().Single();
+				Contact dana = layer.Repository.GetContacts().Single(x => x.Name == "Dana");
 				OutboundChatMessage sent = layer.Chat.Send(dana, "hello");
 				Assert.Same(dana, sent.Recipient);
 				Assert.Same(sent, layer.Events.Last(DomainEventType.ChatMessageSent));

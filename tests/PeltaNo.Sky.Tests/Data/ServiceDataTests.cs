@@ -8,7 +8,8 @@ namespace PeltaNo.Sky.Tests.Data
 {
 	/// <summary>
 	/// What the service gives a signed-in account, read through the data layer: the test-call
-	/// entry, the account's addresses, meeting invite links, the chat sync and the camera.
+	/// entry, the account's addresses, meeting invite links, the chat sync and the camera (the
+	/// password recovery link is in SignInTests).
 	/// </summary>
 	public class ServiceDataTests
 	{
@@ -28,21 +29,13 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		[Fact]
-		public void AccountPagesAndThePasswordRecoveryLinkAreOnTheAccountsDomain()
+		public void AccountPagesAreOnTheAccountsDomain()
 		{
 			using (var layer = new DataLayer().SignIn("ann@example.com"))
 			{
 				UserProperties user = layer.Cloud.CurrentUser;
 				Assert.All(new[] { user.ManageAccountUrl, user.ChangePasswordUrl, user.RecordingUrl, user.ReleaseNotesUrl, user.LegalNoticesUrl, user.GuestInviteUrl, user.InviteUserUrl, user.InternationalUrl, layer.Cloud.HelpUrl },
 					url => Assert.StartsWith("https://example.com/", url));
-			}
-			using (var layer = new DataLayer().BehindTheLicenceCheck())
-			{
-				layer.Cloud.Login(layer.Settings("ann@example.com", ""));
-
-				DataLayer.WaitFor(() => layer.Events.Has(DomainEventType.LoginError), "the refusal");
-				Assert.Equal("https://example.com/passwordRecovery", layer.Cloud.PasswordRecoveryUrl);
-				Assert.Null(layer.Cloud.AccountValidationUrl);
 			}
 		}
 

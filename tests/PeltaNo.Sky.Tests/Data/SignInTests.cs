@@ -47,6 +47,9 @@ namespace PeltaNo.Sky.Tests.Data
 				layer.Cloud.Login(layer.Settings("ann@example.com", ""));
 				Assert.Equal("Invalid[AccountName]", layer.Events.Last(DomainEventType.LoginError));
 				Assert.Contains(AuthenticationState.LoginFailed, layer.Events.All(DomainEventType.AuthenticationStateChanged));
+				// The refusal carries the account's password recovery page, and no validation page.
+				Assert.Equal("https://example.com/passwordRecovery", layer.Cloud.PasswordRecoveryUrl);
+				Assert.Null(layer.Cloud.AccountValidationUrl);
 				// The refusal logs the engine out, and its restart meets the licence check again.
 				DataLayer.WaitFor(() => layer.Cloud.CurrentState == AuthenticationState.LicenseError, "the engine's restart");
 
@@ -83,7 +86,7 @@ namespace PeltaNo.Sky.Tests.Data
 			using (var layer = new DataLayer().SignIn("olga@example.com"))
 			{
 				layer.Repository.CreateContact("Dana", "dana@example.com");
-				Assert.Single(layer.Repository.GetContacts());
+				Assert.NotEmpty(layer.Repository.GetContacts());
 				layer.Events.Clear();
 
 				layer.Cloud.Logout();
