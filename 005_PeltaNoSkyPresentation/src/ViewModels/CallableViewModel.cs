@@ -339,17 +339,24 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private void Edit()
         {
-            // A form still held is replaced, then released: setting null first would close the
-            // popup that this click opens.
-            var oldDetails = (ViewModelBase)contactDetailsViewModel ?? meetingDetailsViewModel;
             if (IsMeeting)
             {
-                MeetingDetailsViewModel = viewModelFactory.Create<MeetingDetailsViewModel>(new { meeting = (Meeting)Target, CurrentUser = login.CurrentUser });
+                ShowDetails(() => MeetingDetailsViewModel = viewModelFactory.Create<MeetingDetailsViewModel>(new { meeting = (Meeting)Target, CurrentUser = login.CurrentUser }));
             }
             else
             {
-                ContactDetailsViewModel = viewModelFactory.Create<ContactDetailsViewModel>(new { contact = (Contact)Target });
+                ShowDetails(() => ContactDetailsViewModel = viewModelFactory.Create<ContactDetailsViewModel>(new { contact = (Contact)Target }));
             }
+        }
+
+        /// <summary>
+        /// Sets a new form, then releases any form still held: setting null first would close the
+        /// popup that this click opens.
+        /// </summary>
+        private void ShowDetails(Action setDetails)
+        {
+            var oldDetails = (ViewModelBase)contactDetailsViewModel ?? meetingDetailsViewModel;
+            setDetails();
             if (oldDetails != null)
             {
                 viewModelFactory.Release(oldDetails);
@@ -364,16 +371,10 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private void AddContact()
         {
-            // As in Edit, a form still held is released only once the new one is set.
-            var oldDetails = contactDetailsViewModel;
             var details = viewModelFactory.Create<ContactDetailsViewModel>();
             details.Name = callable.Name;
             details.DialString = callable.SipId;
-            ContactDetailsViewModel = details;
-            if (oldDetails != null)
-            {
-                viewModelFactory.Release(oldDetails);
-            }
+            ShowDetails(() => ContactDetailsViewModel = details);
         }
 
         private void Delete()
