@@ -90,13 +90,14 @@ namespace PeltaNo.Seldetix
 		{
 			// Runs only from Dispose(true), and under lockObject so it cannot interleave with
 			// Logout or RecreateVideoListeners. Listeners go first, then the core, then the
-			// handler reference.
+			// handler reference, which is cleared so a second Dispose releases nothing.
 			Monitor.Enter(lockObject);
 			try
 			{
 				DestroyVideoListeners();
 				DestroyCore(false);
 				NativeMethods.ReleaseReferencedObject((ReferencedObject*)arcHandler);
+				arcHandler = null;
 			}
 			finally
 			{

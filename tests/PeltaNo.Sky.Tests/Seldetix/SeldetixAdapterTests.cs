@@ -79,6 +79,9 @@ namespace PeltaNo.Sky.Tests.Seldetix
 			adapter.Logout();
 			Assert.Contains(events, e => e.Key == "startupLicenseNotification");
 			Assert.False((bool)Send("getCoreSettings")["returnValue"]);
+
+			// Disposed here and again by the fixture: the second must release nothing.
+			adapter.Dispose();
 		}
 
 		[Fact]
