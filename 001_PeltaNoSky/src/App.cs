@@ -265,13 +265,15 @@ namespace PeltaNo.Sky
                 try
                 {
                     // Update OS registry on exit
-                    var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-                    // The value is the executable path plus "/autostart", matching the check in
-                    // OnStartup. DeleteValue with false does not throw when the value is absent.
-                    if (startupOnLogin.Value)
-                        key.SetValue("PeltaNo", string.Format("{0} {1}", Environment.ProcessPath, "/autostart"));
-                    else
-                        key.DeleteValue("PeltaNo", false);
+                    using (var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
+                    {
+                        // The value is the quoted executable path plus "/autostart", matching the check
+                        // in OnStartup. DeleteValue with false does not throw when the value is absent.
+                        if (startupOnLogin.Value)
+                            key.SetValue("PeltaNo", string.Format("\"{0}\" {1}", Environment.ProcessPath, "/autostart"));
+                        else
+                            key.DeleteValue("PeltaNo", false);
+                    }
                 }
                 catch (Exception e)
                 {

@@ -43,15 +43,20 @@ namespace PeltaNo.Sky
                     // every connection.
                     using (var pipeServer = new NamedPipeServerStream(pipeName))
                     {
-                        pipeServer.WaitForConnection();
-                        string message = null;
-                        using (StreamReader sr = new StreamReader(pipeServer))
+                        try
                         {
-                            // Only the first line of each connection is read.
-                            message = sr.ReadLine();
+                            pipeServer.WaitForConnection();
+                            string message = null;
+                            using (StreamReader sr = new StreamReader(pipeServer))
+                            {
+                                // Only the first line of each connection is read.
+                                message = sr.ReadLine();
+                            }
+
+                            app.ActOnMessage(message);
                         }
-                        
-                        app.ActOnMessage(message);
+                        // A failed connection or message drops only that message; the loop goes on.
+                        catch (Exception) { }
                     }
                 }
             }

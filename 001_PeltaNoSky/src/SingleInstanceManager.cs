@@ -21,8 +21,9 @@ namespace PeltaNo.Sky
             instanceMutex = new Mutex(true, instanceMutexName, out isNewMutex);
             if (!isNewMutex)
             {
-                // Cleared so that Shutdown does not try to release a mutex this process does not
-                // own.
+                // Closed and cleared so that Shutdown does not try to release a mutex this process
+                // does not own.
+                instanceMutex.Dispose();
                 instanceMutex = null;
                 return false;
             }

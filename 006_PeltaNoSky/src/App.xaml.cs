@@ -378,17 +378,19 @@ namespace PeltaNo.Sky
 			{
 				try
 				{
-					var runKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-					if (startupOnLogin.Value)
+					using (var runKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
 					{
-						// Launching from the Run key passes "/autostart", which OnStartup
-						// recognizes as the only argument.
-						runKey.SetValue("PeltaNo", string.Format("{0} {1}", Assembly.GetExecutingAssembly().Location, "/autostart"));
-					}
-					else
-					{
-						// Passing false makes the delete a no-op when the value is absent.
-						runKey.DeleteValue("PeltaNo", false);
+						if (startupOnLogin.Value)
+						{
+							// Launching from the Run key passes "/autostart", which OnStartup
+							// recognizes as the only argument.
+							runKey.SetValue("PeltaNo", string.Format("\"{0}\" {1}", Assembly.GetExecutingAssembly().Location, "/autostart"));
+						}
+						else
+						{
+							// Passing false makes the delete a no-op when the value is absent.
+							runKey.DeleteValue("PeltaNo", false);
+						}
 					}
 				}
 				catch (Exception ex)

@@ -39,19 +39,26 @@ namespace PeltaNo.Sky
 					using (var server = new NamedPipeServerStream(ApplicationMessenger.pipeName, PipeDirection.InOut, 1,
 						PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, CreatePipeSecurity()))
 					{
-						server.WaitForConnection();
-
-						string message = null;
-						using (var reader = new StreamReader(server))
+						try
 						{
-							// Only the first line is read; Send writes exactly one line per
-							// connection.
-							message = reader.ReadLine();
-						}
+							server.WaitForConnection();
 
-						// A null message, when a client disconnects without writing, is passed on
-						// and treated as a dial string.
-						app.ActOnMessage(message);
+							string message = null;
+							using (var reader = new StreamReader(server))
+							{
+								// Only the first line is read; Send writes exactly one line per
+								// connection.
+								message = reader.ReadLine();
+							}
+
+							// A null message, when a client disconnects without writing, is passed on
+							// and treated as a dial string.
+							app.ActOnMessage(message);
+						}
+						catch (Exception)
+						{
+							// A failed connection or message drops only that message; the loop goes on
+						}
 					}
 				}
 			}

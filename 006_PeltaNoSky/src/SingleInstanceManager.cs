@@ -26,8 +26,9 @@ namespace PeltaNo.Sky
 
 			if (!isNewInstance)
 			{
-				// The losing copy never owned the mutex, so it drops the reference and Shutdown
+				// The losing copy never owned the mutex, so it closes its handle and Shutdown
 				// does not try ReleaseMutex.
+				instanceMutex.Dispose();
 				instanceMutex = null;
 				return false;
 			}

@@ -40,7 +40,7 @@ namespace PeltaNo.Sky.Factories
             Window window = Create(viewModel) as Window;
             if (window == null)
             {
-                throw new ArgumentException("viewModel", "parameter viewModel was expected to match a view implemented as a Window.");
+                throw new ArgumentException("parameter viewModel was expected to match a view implemented as a Window.", "viewModel");
             }
             return window;
         }

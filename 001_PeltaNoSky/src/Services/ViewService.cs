@@ -79,10 +79,11 @@ namespace PeltaNo.Sky.Services
 			}
 
 			// Only one window per view model type: a second request activates the existing one and
-			// the passed view model is not shown.
+			// the passed view model is released, not shown.
 			Window existing = windows.FirstOrDefault(w => w.DataContext.GetType() == viewModel.GetType());
 			if (existing != null)
 			{
+				viewModelFactory.Release(viewModel);
 				existing.Activate();
 				return;
 			}

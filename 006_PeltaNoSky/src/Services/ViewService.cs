@@ -74,6 +74,8 @@ namespace PeltaNo.Sky.Services
 			var existingWindow = windows.FirstOrDefault(w => w.DataContext.GetType() == viewModel.GetType());
 			if (existingWindow != null)
 			{
+				// The passed view model is not shown, so it is released
+				viewModelFactory.Release(viewModel);
 				// Get in front of other windows, restoring if necessary
 				existingWindow.Activate();
 			}
