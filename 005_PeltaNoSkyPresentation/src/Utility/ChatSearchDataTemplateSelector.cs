@@ -17,8 +17,8 @@ namespace PeltaNo.Sky.Presentation.Utility
         /// <returns>DataTemplate for item</returns>
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            // An item of any other type leaves the name null, and FindResource is then given a
-            // null key.
+            // An item of any other type leaves the name null, and the base selector's template is
+            // used.
             string templateName = null;
 
             if (item is ChatViewModel)
@@ -32,6 +32,11 @@ namespace PeltaNo.Sky.Presentation.Utility
             else if (item is ListboxHeaderViewModel)
             {
                 templateName = "listboxHeaderTemplate";
+            }
+
+            if (templateName == null)
+            {
+                return base.SelectTemplate(item, container);
             }
 
             // Templates are looked up from the container, so they must be defined in the resources

@@ -204,14 +204,14 @@ namespace PeltaNo.Sky.Presentation.Utility
         /// <returns>A list of inlines, or processesed strings and Hyperlink items in which hyperlinks were found</returns>
         public static List<Inline> ProcessText(string originalText)
         {
-            // The whole text starts as a single run; a null text throws at the Contains call.
+            // The whole text starts as a single run; a null text gives an empty one.
             List<Inline> inlines = new List<Inline>
                                        {
                                            new Run(originalText)
                                        };
 
             // If no '.' then can't contain an email address or URL anchor
-            if (originalText.Contains("."))
+            if (originalText != null && originalText.Contains("."))
             {
                 // Parse email Tos
                 List<Inline> tempList1 = new List<Inline>();
@@ -343,7 +343,7 @@ namespace PeltaNo.Sky.Presentation.Utility
                 bool anchoredDomainFound = false;
 
                 // ParseProtocol searches ahead rather than at textIndex, so the protocol found may
-                // lie anywhere later in the text.
+                // lie anywhere later in the text, but not after a bare domain or octet.
                 protocol = ParseProtocol(text, ref textIndex, ref firstMatchStartIndex);
                 
                 Match match = _usernamePasswordRegex.Match(text, textIndex);
@@ -415,11 +415,20 @@ namespace PeltaNo.Sky.Presentation.Utility
 
                         if (IsSuccessful(match))
                         {
+                            Match email = _emailAnywhereRegex.Match(text, textIndex);
+
                             // A domain right after "@" is the host part of an e-mail address; it
                             // is skipped and left for ParseEmails.
                             if (match.Index > 0 && text[match.Index - 1] == '@')
                             {
                                 textIndex = match.Index + match.Length;
+                                anchoredDomainFound = true;
+                            }
+                            else if (email.Success && email.Index <= match.Index && match.Index < email.Index + email.Length)
+                            {
+                                // A domain in the user name of an e-mail address: the whole
+                                // address is skipped and left for ParseEmails.
+                                textIndex = email.Index + email.Length;
                                 anchoredDomainFound = true;
                             }
                             else
@@ -516,25 +525,24 @@ namespace PeltaNo.Sky.Presentation.Utility
                 // Check for a query since a path is not required for a query string to exist.
                 if (textIndex < text.Length)
                 {
-                    // The anchor is looked for only after a query is found, so "site.com/page#top"
-                    // links without the "#top".
+                    // The anchor is looked for after the query, whether or not one is found.
                     match = _queryRegex.Match(text, textIndex);
 
                     if (IsSuccessful(match))
                     {
                         query = match.Value;
                         textIndex = match.Index + match.Length;
+                    }
 
-                        // Check for anchor.
-                        if (textIndex < text.Length)
+                    // Check for anchor.
+                    if (textIndex < text.Length)
+                    {
+                        match = _anchorRegex.Match(text, textIndex);
+
+                        if (IsSuccessful(match))
                         {
-                            match = _anchorRegex.Match(text, textIndex);
-
-                            if (IsSuccessful(match))
-                            {
-                                anchor = match.Value;
-                                textIndex = match.Index + match.Length;
-                            }
+                            anchor = match.Value;
+                            textIndex = match.Index + match.Length;
                         }
                     }
                 }
@@ -591,7 +599,7 @@ namespace PeltaNo.Sky.Presentation.Utility
         /// <summary>
         /// Returns the protocol that occurs earliest at or after index, sets matchStart to where it
         /// begins and moves index past it. It returns null and leaves both unchanged when none
-        /// occurs.
+        /// occurs, or when a bare domain or octet occurs before it.
         /// </summary>
         private static string ParseProtocol(string text, ref int index, ref int matchStart)
         {
@@ -613,7 +621,10 @@ namespace PeltaNo.Sky.Presentation.Utility
                 }
             }
 
-            if (bestMatch == null)
+            Match domain = _domainAnywhereRegex.Match(text, index);
+            Match octet = _octetAnywhereRegex.Match(text, index);
+
+            if (bestMatch == null || (domain.Success && domain.Index < bestMatch.Item1) || (octet.Success && octet.Index < bestMatch.Item1))
             {
                 return null;
             }
