@@ -49,10 +49,13 @@ namespace PeltaNo.Sky.Data
                         // we need to remove self so that Cloud will clean it up
                         _logger.Info("Ignoring call.");
                         Participant selfParticipant = conference.Participants.FirstOrDefault(x => x.DialString == "contact:self");
-                        Command command = new Command("conferenceRemoveParticipant");
-                        command.AddParameter("conferenceId", conference.ConferenceId);
-                        command.AddParameter("participantId", selfParticipant.ParticipantId);
-                        _cloudService.SendCommand(command);
+                        if (selfParticipant != null)
+                        {
+                            Command command = new Command("conferenceRemoveParticipant");
+                            command.AddParameter("conferenceId", conference.ConferenceId);
+                            command.AddParameter("participantId", selfParticipant.ParticipantId);
+                            _cloudService.SendCommand(command);
+                        }
                     }
                     // Returning here also skips the trailing CurrentConferenceChanged publish, so
                     // consumers never see the stray conference.
@@ -188,7 +191,7 @@ namespace PeltaNo.Sky.Data
 
                     // Only a remote participant's change, while self is connected to an active
                     // conference, is reported as a participant event.
-                    if (conference.IsActive && self.Status == "CONNECTED" && !participant.IsSelf) // we're already in a call, so we should treat this as a call status change
+                    if (conference.IsActive && self != null && self.Status == "CONNECTED" && !participant.IsSelf) // we're already in a call, so we should treat this as a call status change
                     {
                         eventArg = participant;
                         if (e.Name == Seldetix.Events.ConferenceParticipantDidNotJoin)

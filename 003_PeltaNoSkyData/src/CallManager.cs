@@ -189,9 +189,12 @@ namespace PeltaNo.Sky.Data
                 return;
             }
 
-            // Unlike DropFromCurrentConference, there is no null check here: if the incoming
-            // conference lists no "contact:self" participant, reading ParticipantId throws.
             var self = conference.Participants.FirstOrDefault(x => x.DialString == "contact:self");
+            if (self == null)
+            {
+                return;
+            }
+
             var command = new Command("conferenceRemoveParticipant");
             command.AddParameter("conferenceId", conference.ConferenceId);
             command.AddParameter("participantId", self.ParticipantId);

@@ -812,7 +812,7 @@ namespace PeltaNo.Sky.Data
             if (uriIndex != -1)
             {
                 // example: "ins://contact:1/meetingChat/sip:1@127.0.0.1";
-                var justSip = uri.Substring(uriIndex, uri.Length - uriIndex - 1);
+                var justSip = uri.Substring(uriIndex, uri.Length - uriIndex);
 
                 sipId = justSip.Replace("sip:", string.Empty);
             }

@@ -115,11 +115,10 @@ namespace PeltaNo.Sky.Data
             switch (name)
             {
                 case "performAuthentication":
-                    // This is a plain substring test, so the word "error" anywhere in the payload
-                    // leads to the failure path and the result.error lookup.
-                    if (data.Contains("error"))
+                    // Only a result that carries an error field leads to the failure path.
+                    dynamic json = JsonConvert.DeserializeObject(data);
+                    if (json["result"]?["error"] != null)
                     {
-                        dynamic json = JsonConvert.DeserializeObject(data);
                         string error = json["result"]["error"].Value;
                         var logMessage = new StringBuilder();
                         logMessage.Append($"'performAuthenticationLogin' failed with error='{error}'");
@@ -264,9 +263,9 @@ namespace PeltaNo.Sky.Data
                 {
                     _logger.Error("Exception deserializing custom inbound PSTN numbers", ex, null);
                 }
-                // If the payload is the literal null, DeserializeObject returns null and this call
-                // throws.
-                numbersDto.ForEach(n =>
+                // If the payload is the literal null, DeserializeObject returns null and no
+                // numbers are added.
+                numbersDto?.ForEach(n =>
                     _currentUserProperties.CustomInboundPhoneNumbers.Add(
                         new InternationalPhoneNumber(n.id, n.countryCode, n.phoneNumber)));
             }

@@ -53,8 +53,8 @@ namespace PeltaNo.Sky.Data
 			this.cloudService = cloudService;
 			this.domainEventManager = domainEventManager;
 
-			// The handlers are attached for the lifetime of this instance, and CloudService holds
-			// a reference to it through them.
+			// The handlers are attached until Dispose, and CloudService holds a reference to this
+			// instance through them.
 			cloudService.EventReceived += SeldetixEventReceived;
 			cloudService.ResponseReceived += SeldetixResponseReceived;
 			cloudService.CallStatsReceived += CallStatsReceived;
@@ -102,6 +102,8 @@ namespace PeltaNo.Sky.Data
 			if (cloudService != null)
 			{
 				cloudService.EventReceived -= SeldetixEventReceived;
+				cloudService.ResponseReceived -= SeldetixResponseReceived;
+				cloudService.CallStatsReceived -= CallStatsReceived;
 				cloudService = null;
 			}
 		}

@@ -76,9 +76,8 @@ namespace PeltaNo.Sky.Data
                     var total = (int)json["details"]["total"].Value;
                     var downloaded = (int)json["details"]["downloaded"].Value;
                     // Computed in floating point and truncated, e.g. 512 of 2048 gives 25. A total
-                    // of 0 gives an undefined result rather than an exception, since the division
-                    // is not integer.
-                    int percentage = (int)(1.0 * downloaded / total * 100);
+                    // of 0 gives 0.
+                    int percentage = total == 0 ? 0 : (int)(1.0 * downloaded / total * 100);
                     _domainEventManager.Publish(DomainEventType.SoftwareUpdateDownloadProgress, percentage);
                 }
             }

@@ -129,9 +129,8 @@ namespace PeltaNo.Sky.Data
 
                 StopRendering();
 
-                // The domain event subscription from the constructor is never removed here, so
-                // sign-out events can still reach this instance after Dispose.
                 RenderCapability.TierChanged -= RenderCapabilityTierChanged;
+                _domainEventManager.EventPublished -= OnDomainEventPublished;
                 CleanupDirectXContext();
                 RemoveD3DImageSources();
                 _imageList.Clear();
@@ -1041,9 +1040,7 @@ namespace PeltaNo.Sky.Data
                                 }
                                 else
                                 {
-                                    // This branch returns with the D3DImage still locked;
-                                    // LockD3DImage's second attempt relies on Unlock to release it
-                                    // on the next frame.
+                                    d3DImage.Unlock();
                                     result.Action = RenderFrameInSoftware(info, frameData, width, height);
                                 }
                             }

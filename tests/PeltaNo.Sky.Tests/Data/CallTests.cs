@@ -212,6 +212,25 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		[Fact]
+		public void AConferenceThatListsNoSelfYetIsIgnoredAndFollowed()
+		{
+			string noSelf = Conference.Replace(Self + ",", "");
+			const string eve = "{\"id\":\"c1p2\",\"displayName\":\"Eve\",\"dialstring\":\"contact:8\",\"status\":\"CONNECTED\",\"isSelf\":false}";
+			using (var layer = new DataLayer())
+			{
+				layer.Feed("conferenceCreated", "{\"conference\":" + noSelf + "}");
+				layer.Feed("conferenceSelfParticipantSearching", "{\"type\":\"started\",\"selfParticipant\":" + Self + ",\"conference\":" + noSelf + "}");
+				layer.Calls.Ignore();
+				Assert.Equal(1, layer.Calls.NumberOfIncomingCalls);
+
+				layer.Feed("conferenceParticipantJoined", "{\"participant\":" + eve + ",\"conference\":" + noSelf.Replace("\"isActive\":false", "\"isActive\":true") + "}");
+				Assert.Equal("c1", ((Conference)layer.Events.Last(DomainEventType.CurrentConferenceChanged)).ConferenceId);
+				layer.Feed("conferenceCreated", "{\"conference\":" + noSelf.Replace("c1", "c3") + "}");
+				Assert.False(layer.Answered("conferenceRemoveParticipant"));
+			}
+		}
+
+		[Fact]
 		public void ControlsThatNeedNoCallAreAnswered()
 		{
 			using (var layer = new DataLayer())

@@ -43,6 +43,20 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		[Fact]
+		public void ADisposedServiceNoLongerPassesOnCallStatistics()
+		{
+			using (var layer = new DataLayer().SignIn("dirk@example.com"))
+			{
+				layer.Diagnostics.Dispose();
+				bool arrived = false;
+				layer.Cloud.CallStatsReceived += (sender, stats) => arrived = true;
+				layer.Call("Dana", "dana@example.com");
+				DataLayer.WaitFor(() => arrived, "call statistics");
+				Assert.False(layer.Events.Has(DomainEventType.CurrentCallStatisticsChanged));
+			}
+		}
+
+		[Fact]
 		public void AProblemReportIsWrittenWithItsIssue()
 		{
 			using (var layer = new DataLayer())

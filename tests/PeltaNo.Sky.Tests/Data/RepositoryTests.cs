@@ -133,6 +133,18 @@ namespace PeltaNo.Sky.Tests.Data
 		}
 
 		[Fact]
+		public void AChatRefusalFromAMeetingChatAddressNamesTheContact()
+		{
+			using (var layer = new DataLayer().SignIn("nora@example.com"))
+			{
+				layer.Repository.CreateContact("Dana", "dana@example.com");
+				Contact dana = layer.Repository.GetContacts().Single(x => x.Name == "Dana");
+				SeldetixCoreJSON.InboundChatMessage("nora@example.com", "ins://contact:1/meetingChat/sip:dana@example.com", "-x-serverMessage-messageNotSent-userNotAvailableForChat");
+				Assert.Same(dana, ((FailedChatMessage)layer.Events.Last(DomainEventType.ChatMessageNotSent)).Sender);
+			}
+		}
+
+		[Fact]
 		public void CommandsTheServiceRefusesAreReportedAsFailures()
 		{
 			using (var layer = new DataLayer())

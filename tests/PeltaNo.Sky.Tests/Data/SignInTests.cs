@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using PeltaNo.Sky.Data;
 using PeltaNo.Sky.Domain.ValueTypes;
 using Xunit;
 
@@ -57,6 +59,17 @@ namespace PeltaNo.Sky.Tests.Data
 				Assert.True(layer.Events.Has(DomainEventType.LoginSucceded));
 				Assert.Equal("ann", layer.Cloud.CurrentUser.Name);
 				Assert.Equal("ann@example.com", layer.Repository.Self.SipId);
+			}
+		}
+
+		[Fact]
+		public void AnAcceptedSignInWhoseAnswerNamesAnErrorCodeGoesOn()
+		{
+			using (var layer = new DataLayer().BehindTheLicenceCheck())
+			{
+				typeof(CloudService).GetMethod("ProcessSeldetixResponse", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(layer.Cloud,
+					new object[] { "performAuthentication", "{\"command\":\"performAuthentication\",\"result\":{\"returnValue\":true,\"errorReasonCode\":\"NONE\"}}" });
+				Assert.Equal(AuthenticationState.PendingProvisioning, layer.Cloud.CurrentState);
 			}
 		}
 
