@@ -158,8 +158,9 @@ namespace PeltaNo.Sky.Data.Video
             try
             {
                 using (var searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_VideoController"))
+                using (ManagementObjectCollection adapters = searcher.Get())
                 {
-                    foreach (ManagementObject managementObject in searcher.Get())
+                    foreach (ManagementObject managementObject in adapters)
                     {
                         // DriverDate is a CIM datetime string that starts with yyyyMMdd, for
                         // example "20170315000000.000000-000".
@@ -204,6 +205,7 @@ namespace PeltaNo.Sky.Data.Video
                             adapterRAM / (1024 * 1024));
 
                         this.videoService.Log(managementObjectText, LogLevel.Info);
+                        managementObject.Dispose();
                     }
                 }
             }
