@@ -391,7 +391,7 @@ namespace PeltaNo.Sky.Presentation.Services {
                 }
 
                 // Include the phone number and extension to dial-in.
-                if (hasExtension)
+                if (hasPrimaryNumber && hasExtension)
                 {
                     if (StringHasValue(userProperties.CustomInboundPhoneNumbers.FirstOrDefault()?.PhoneNumber))
                     {
@@ -477,7 +477,7 @@ namespace PeltaNo.Sky.Presentation.Services {
 
             // Add Location
             icsBuilder.Append("LOCATION:");
-            icsBuilder.AppendFormat(dialingOptionsUrl);
+            icsBuilder.Append(dialingOptionsUrl);
 
             // Finish and return the .ics
             return EndIcs(icsBuilder);

@@ -709,6 +709,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     RaisePropertyChanged(() => CurrentPresentation);
                     if (_callManager.CurrentPresentation == PresentationState.None)
                     {
+                        _currentDesktopPresentationWindow?.Close();
                         PresentationDescription = null;
                     }
                     break;
@@ -785,11 +786,13 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         #region private methods
 
         /// <summary>
-        /// Resets the per-call chat and network state when a call ends, so the next call starts
-        /// with no chat target, no escalation history and a zero poor-quality count.
+        /// Closes the presentation window and resets the per-call chat and network state when a
+        /// call ends, so the next call starts with no chat target, no escalation history and a
+        /// zero poor-quality count.
         /// </summary>
         private void OnDisconnected()
         {
+            _currentDesktopPresentationWindow?.Close();
             PresentationEntriesVisible = false;
             CanSendReceiveChatMessages = false;
             _chatCallable = null;
@@ -889,6 +892,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         private void PresentEntry(Utility.PresentationCommandData data)
         {
             PresentationEntriesVisible = false;
+            _currentDesktopPresentationWindow?.Close();
             if (data.ViewModel.IsDesktopWindow)
             {
                 var window = Screen.CreateTransparentDesktopWindow(data.ViewModel.PresentationEntry, data.ScreenDPI);

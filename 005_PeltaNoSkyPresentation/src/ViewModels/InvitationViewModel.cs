@@ -67,7 +67,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 return;
             }
             _invitationController.Release(_invitationContacts.SourceCollection.OfType<SimpleContactViewModel>());
-            _invitationContacts.SourceCollection.OfType<SimpleContactViewModel>().ToList().RemoveAll(c => true);
+            ((System.Collections.IList)_invitationContacts.SourceCollection).Clear();
         }
 
         public ListCollectionView InvitationContacts
@@ -313,12 +313,17 @@ namespace PeltaNo.Sky.Presentation.ViewModels
             switch (e.Type)
             {
                 case DomainEventType.AuthenticationStateChanged:                    
-                    // Dropping the cached list after service authentication makes the next access
-                    // fetch contacts again.
+                    // Dropping the cached list after service authentication releases its entries and
+                    // makes the next access, which the change notice asks for, fetch contacts again.
                     var state = e.Data as AuthenticationState?;
                     if (state != null && state == AuthenticationState.Authenticated)
                     {
+                        if (_invitationContacts != null)
+                        {
+                            _invitationController.Release(_invitationContacts.SourceCollection.OfType<SimpleContactViewModel>());
+                        }
                         _invitationContacts = null;
+                        RaisePropertyChanged(() => InvitationContacts);
                     }                    
                     break;
             }
@@ -330,10 +335,10 @@ namespace PeltaNo.Sky.Presentation.ViewModels
             {
                 if (!string.IsNullOrEmpty(_invitationTargetFilterText))
                 {
-                    var item = (SimpleContactViewModel)x;                   
+                    var item = x as SimpleContactViewModel;
                     // When filtering, Self is always hidden and the match is case-insensitive on
                     // Callable.Name; with no filter every entry, including Self, is shown.
-                    return item == null ? false : item.Callable.Name.ToLower().Contains(_invitationTargetFilterText.ToLower()) && !item.IsSelf;
+                    return item?.Callable?.Name == null ? false : item.Callable.Name.ToLower().Contains(_invitationTargetFilterText.ToLower()) && !item.IsSelf;
                 }
 
                 return true;

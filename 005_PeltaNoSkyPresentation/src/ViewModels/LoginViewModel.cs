@@ -242,7 +242,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
         private bool CanGuestUserCall()
         {
-            return (!string.IsNullOrEmpty(DialString));
+            return (!_isAuthenticating && !string.IsNullOrEmpty(DialString));
         }
 
         private void SetLoggingInAsDisplayName(string name)

@@ -154,7 +154,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
             _viewService = viewService;
             _shell = shell;
 			_chatService = chatService;
-			_toggleParticipantsVisibleTooltipText = TextResolver.Get("ShowParticipants");
+			_toggleParticipantsVisibleTooltipText = TextResolver.Get("HideParticipants");
 
 			_favoriteViewModels = new ObservableCollection<CallableViewModel>();
 			_meetingViewModels = new ObservableCollection<CallableViewModel>();
@@ -1389,6 +1389,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 						newViewModel.MeetingDetailsViewModel = changedMeeting.MeetingDetailsViewModel;
 						changedMeeting.MeetingDetailsViewModel = null;
 					}
+					newViewModel.InConference = changedMeeting.InConference;
 					container.Insert(i, newViewModel);
 					SendCallableReplacedMessage(container, changedMeeting, newViewModel, i);
 					if (_cachedMeetingId != null && _cachedMeetingId == e.Meeting.CallableId) {

@@ -96,12 +96,13 @@ namespace PeltaNo.Sky.Presentation.Views
 			else
 			{
 				// The storyboard is retargeted to localCamera on each open; its Completed handler
-				// is added again every time, so focus may be set more than once.
+				// is removed before it is added again, so focus is set once per opening.
 				var explode = (Storyboard) this.FindResource("ShowAndExplode");
 				foreach (Timeline t in explode.Children)
 				{
 					Storyboard.SetTargetName(t, "localCamera");
 				}
+				explode.Completed -= LocalCameraStoryboardCompleted;
 				explode.Completed += LocalCameraStoryboardCompleted;
 				BeginStoryboard(explode);
 			}

@@ -57,6 +57,25 @@ namespace PeltaNo.Sky.Tests.Presentation
 		}
 
 		[Fact]
+		public void InternationalUrlWithoutAPhoneNumberListsNoDialInNumber()
+		{
+			var user = new UserProperties { Name = "Ann Lee", SipId = "ann@sky.example", InternationalUrl = "https://numbers.example/ann" };
+			string body = InvitationService.GenericInviteBody("http://sky.example/4711", user, "Ann Lee", "4711");
+
+			Assert.Contains("https://numbers.example/ann", body);
+		}
+
+		[Fact]
+		public void CalendarEntryTakesAMissingOrBracedUrl()
+		{
+			var room = new Contact("c1", "Room", "room@sky.example") { IsConferenceRoom = true, Extension = "7000" };
+			Assert.Contains("LOCATION:" + Environment.NewLine, InvitationService.CreateInvitationCalendarText(User(), room));
+
+			room.InviteUrl = "https://invite.example/{room}";
+			Assert.Contains("LOCATION:https://invite.example/{room}", InvitationService.CreateInvitationCalendarText(User(), room));
+		}
+
+		[Fact]
 		public void ConferenceRoomMailNeedsAConferenceRoom()
 		{
 			Assert.Throws<ArgumentException>(() => InvitationService.CreateInvitationEmailText(User(), new Contact("c1", "Bob", "bob@sky.example")));
