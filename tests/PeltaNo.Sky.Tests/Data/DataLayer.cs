@@ -15,7 +15,7 @@ using Xunit;
 namespace PeltaNo.Sky.Tests.Data
 {
 	/// <summary>
-	/// The data layer joined as 001's ServiceInstaller joins it: CloudService over the real
+	/// The data layer joined as the program's ServiceInstaller joins it: CloudService over the real
 	/// SeldetixAdapter over the engine stand-in, and the services that listen to it.
 	/// </summary>
 	internal sealed class DataLayer : IDisposable

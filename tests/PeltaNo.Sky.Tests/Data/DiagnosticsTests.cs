@@ -25,11 +25,11 @@ namespace PeltaNo.Sky.Tests.Data
 		public void EveryCommandTheConsoleOffersReachesTheEngine()
 		{
 			string root = AppContext.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(root, "005_PeltaNoSkyPresentation")))
+			while (!Directory.Exists(Path.Combine(root, "src", "PeltaNo.Sky.Presentation")))
 			{
 				root = Path.GetDirectoryName(root);
 			}
-			string view = File.ReadAllText(Path.Combine(root, "005_PeltaNoSkyPresentation", "src", "Views", "DiagnosticConsoleView.xaml"));
+			string view = File.ReadAllText(Path.Combine(root, "src", "PeltaNo.Sky.Presentation", "Views", "DiagnosticConsoleView.xaml"));
 			MatchCollection offered = Regex.Matches(view, @"DiagnosticCommand\.(\w+)");
 			Assert.NotEmpty(offered);
 

@@ -24,9 +24,9 @@ namespace PeltaNo.Sky.Tests.Presentation
 		public void EveryKeyTheCodeAsksForIsInTheTable()
 		{
 			var call = new Regex(@"[tT]extResolver\.Get\(\s*""([^""]+)""");
-			var folders = new[] { "001_PeltaNoSky", "003_PeltaNoSkyData", "005_PeltaNoSkyPresentation" };
+			var folders = new[] { "PeltaNo.Sky", "PeltaNo.Sky.Data", "PeltaNo.Sky.Presentation" };
 			var keys = folders
-				.SelectMany(f => Directory.EnumerateFiles(Path.Combine(RepositoryRoot(), f, "src"), "*.cs", SearchOption.AllDirectories))
+				.SelectMany(f => Directory.EnumerateFiles(Path.Combine(RepositoryRoot(), "src", f), "*.cs", SearchOption.AllDirectories))
 				.Where(f => !f.Contains(Path.DirectorySeparatorChar + "obj" + Path.DirectorySeparatorChar))
 				.SelectMany(f => call.Matches(File.ReadAllText(f)).Select(m => m.Groups[1].Value))
 				.Concat(Enum.GetNames(typeof(DiagnosticCommand)))
