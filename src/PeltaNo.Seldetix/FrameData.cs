@@ -1,6 +1,6 @@
-using global::System;
-using global::System.Runtime.ExceptionServices;
-using global::System.Runtime.InteropServices;
+using System;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 
 namespace PeltaNo.Seldetix
 {

@@ -1,6 +1,6 @@
-using global::System;
-using global::System.Text;
-using global::System.Threading;
+using System;
+using System.Text;
+using System.Threading;
 
 namespace PeltaNo.Seldetix
 {
