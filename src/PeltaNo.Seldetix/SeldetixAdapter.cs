@@ -86,7 +86,7 @@ namespace PeltaNo.Seldetix
 		}
 
 		unsafe
-		private void Finalize2()
+		private void DestroyNativeObjects()
 		{
 			// Runs only from Dispose(true), and under lockObject so it cannot interleave with
 			// Logout or RecreateVideoListeners. Listeners go first, then the core, then the
@@ -268,7 +268,7 @@ namespace PeltaNo.Seldetix
 			{
 				unsafe
 				{
-					Finalize2();
+					DestroyNativeObjects();
 				}
 			}
 		}
