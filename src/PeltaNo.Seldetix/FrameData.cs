@@ -132,16 +132,16 @@ namespace PeltaNo.Seldetix
 
 		private unsafe void Releaseuni()
 		{
-			int p;
+			int remaining;
 			ReferencedObject* referenced;
-			UniImgBuffer* ptr = uniImgBuffer;
-			if (ptr != null)
+			UniImgBuffer* buffer = uniImgBuffer;
+			if (buffer != null)
 			{
-				referenced = (ReferencedObject*)ptr;
+				referenced = (ReferencedObject*)buffer;
 				// Offset 4 is the shared reference count. Whichever holder brings it to zero
 				// destroys the buffer.
-				p = NativeMethods.InterlockedDecrement((int*)((byte*)referenced + 4));
-				if (p == 0)
+				remaining = NativeMethods.InterlockedDecrement((int*)((byte*)referenced + 4));
+				if (remaining == 0)
 				{
 					NativeMethods.DestroyReferencedObject(referenced);
 				}

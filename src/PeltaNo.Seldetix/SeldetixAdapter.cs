@@ -181,28 +181,28 @@ namespace PeltaNo.Seldetix
 		{
 			// Offset 8 holds the byte length and offset 4 the UTF-8 data address. A zero length
 			// yields an empty string without reading the address.
-			int count = *(int*)((byte*)data + 8);
-			string data2 = ((count != 0) ? new string((sbyte*)*(int*)((byte*)data + 4), 0, count, Encoding.UTF8) : "");
-			int count2 = *(int*)((byte*)name + 8);
-			string name2 = ((count2 != 0) ? new string((sbyte*)*(int*)((byte*)name + 4), 0, count2, Encoding.UTF8) : "");
+			int dataLength = *(int*)((byte*)data + 8);
+			string dataText = ((dataLength != 0) ? new string((sbyte*)*(int*)((byte*)data + 4), 0, dataLength, Encoding.UTF8) : "");
+			int nameLength = *(int*)((byte*)name + 8);
+			string nameText = ((nameLength != 0) ? new string((sbyte*)*(int*)((byte*)name + 4), 0, nameLength, Encoding.UTF8) : "");
 			CallbackEventHandler eventReceivedEvent = this.EventReceivedEvent;
 			if (eventReceivedEvent != null)
 			{
-				eventReceivedEvent(name2, data2);
+				eventReceivedEvent(nameText, dataText);
 			}
 		}
 
 		unsafe
 		internal void RaiseResponseReceived(UniStrAbstract* name, UniStrAbstract* data)
 		{
-			int count = *(int*)((byte*)data + 8);
-			string data2 = ((count != 0) ? new string((sbyte*)*(int*)((byte*)data + 4), 0, count, Encoding.UTF8) : "");
-			int count2 = *(int*)((byte*)name + 8);
-			string name2 = ((count2 != 0) ? new string((sbyte*)*(int*)((byte*)name + 4), 0, count2, Encoding.UTF8) : "");
+			int dataLength = *(int*)((byte*)data + 8);
+			string dataText = ((dataLength != 0) ? new string((sbyte*)*(int*)((byte*)data + 4), 0, dataLength, Encoding.UTF8) : "");
+			int nameLength = *(int*)((byte*)name + 8);
+			string nameText = ((nameLength != 0) ? new string((sbyte*)*(int*)((byte*)name + 4), 0, nameLength, Encoding.UTF8) : "");
 			CallbackEventHandler responseReceivedEvent = this.ResponseReceivedEvent;
 			if (responseReceivedEvent != null)
 			{
-				responseReceivedEvent(name2, data2);
+				responseReceivedEvent(nameText, dataText);
 			}
 		}
 
@@ -251,12 +251,12 @@ namespace PeltaNo.Seldetix
 		unsafe
 		protected string ToClrString(UniStrAbstract* @in)
 		{
-			int num = *(int*)((byte*)@in + 8);
-			if (num == 0)
+			int length = *(int*)((byte*)@in + 8);
+			if (length == 0)
 			{
 				return "";
 			}
-			return new string((sbyte*)*(int*)((byte*)@in + 4), 0, num, Encoding.UTF8);
+			return new string((sbyte*)*(int*)((byte*)@in + 4), 0, length, Encoding.UTF8);
 		}
 
 		/// <summary>
