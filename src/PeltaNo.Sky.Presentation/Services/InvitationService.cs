@@ -471,8 +471,8 @@ namespace PeltaNo.Sky.Presentation.Services {
 
             // Add body
             icsBuilder.Append("DESCRIPTION:");
-            var contentBuilder = GenericInviteBody(dialingOptionsUrl, userProperties, name, extension, passcodeProtected, passcode, true);
-            icsBuilder.Append(contentBuilder);
+            var body = GenericInviteBody(dialingOptionsUrl, userProperties, name, extension, passcodeProtected, passcode, true);
+            icsBuilder.Append(body);
             icsBuilder.AppendLine();
 
             // Add Location
@@ -605,9 +605,9 @@ namespace PeltaNo.Sky.Presentation.Services {
             subject = Uri.EscapeDataString(subject);
             var encodedBody = Uri.EscapeDataString(body);
 
-            var messageBuilder = $"mailto:?subject={subject}&body={encodedBody}";
+            var mailTo = $"mailto:?subject={subject}&body={encodedBody}";
 
-            while (messageBuilder.Length > limit)
+            while (mailTo.Length > limit)
             {
                 var newLinePosition = body.LastIndexOf('\r');
 
@@ -618,16 +618,16 @@ namespace PeltaNo.Sky.Presentation.Services {
 
                 if (newLinePosition < 0)
                 {
-                    Logger.Error("EMail body is too long, no new line /carriage return sequence found to make it shorten: {0}", messageBuilder);
+                    Logger.Error("EMail body is too long, no new line /carriage return sequence found to make it shorten: {0}", mailTo);
                     return $"mailto:?subject={subject}&body={subject}";
                 }
 
                 body = body.Substring(0, newLinePosition);
                 encodedBody = Uri.EscapeDataString(body);
-                messageBuilder = $"mailto:?subject={subject}&body={encodedBody}";
+                mailTo = $"mailto:?subject={subject}&body={encodedBody}";
             }
 
-            return  messageBuilder;
+            return mailTo;
         }
     }
 }

@@ -136,7 +136,7 @@ namespace PeltaNo.Sky.Presentation.Utility
         /// </summary>
         private static void OnTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var newStringProperty = e.NewValue as string;
+            var newText = e.NewValue as string;
 
             InlineCollection inlines;
 
@@ -163,7 +163,7 @@ namespace PeltaNo.Sky.Presentation.Utility
             inlines.Clear();
 
             // Iterate through the processed text and add menu styling for Hyperlinks
-            foreach (var item in ProcessText(newStringProperty))
+            foreach (var item in ProcessText(newText))
             {
                 var hyperlink = item as Hyperlink;
 
@@ -214,34 +214,34 @@ namespace PeltaNo.Sky.Presentation.Utility
             if (originalText != null && originalText.Contains("."))
             {
                 // Parse email Tos
-                List<Inline> tempList1 = new List<Inline>();
+                List<Inline> withMailTos = new List<Inline>();
 
                 foreach (Inline inline in inlines)
                 {
-                    NavigationService.ParseMailTos(inline, tempList1);
+                    NavigationService.ParseMailTos(inline, withMailTos);
                 }
 
                 // Parse URLs
-                inlines = tempList1;
+                inlines = withMailTos;
 
-                List<Inline> tempList2 = new List<Inline>();
+                List<Inline> withUrls = new List<Inline>();
 
                 foreach (Inline inline in inlines)
                 {
-                    NavigationService.ParseUrls(inline, tempList2);
+                    NavigationService.ParseUrls(inline, withUrls);
                 }
                 
-                inlines = tempList2;
+                inlines = withUrls;
 
                 // Parse email addresses
-                List<Inline> tempList3 = new List<Inline>();
+                List<Inline> withEmails = new List<Inline>();
 
                 foreach (Inline inline in inlines)
                 {
-                    ParseEmails(inline, tempList3);
+                    ParseEmails(inline, withEmails);
                 }
 
-                return tempList3;
+                return withEmails;
             }
             else
             {
