@@ -710,7 +710,7 @@ namespace PeltaNo.Sky.Presentation.Utility
                             {
                                 // ToString is called only to test it; a URI whose ToString throws
                                 // is dropped as if it were invalid.
-                                var x = uri.ToString();
+                                uri.ToString();
                             }
                             catch (Exception)
                             {

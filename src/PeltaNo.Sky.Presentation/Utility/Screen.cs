@@ -39,7 +39,7 @@ namespace PeltaNo.Sky.Presentation.Utility
 
             // Bounds are in device pixels and are stored unscaled; the parent argument is null and
             // IsDesktopWindow marks the entry as a whole monitor.
-            PresentationEntry pEntry = new PresentationEntry(null, displayName)
+            return new PresentationEntry(null, displayName)
                 {
                     Height = screen.Bounds.Height,
                     Width  = screen.Bounds.Width,
@@ -49,8 +49,6 @@ namespace PeltaNo.Sky.Presentation.Utility
                     Bottom = screen.Bounds.Bottom,
                     IsDesktopWindow = true,
                 };
-
-            return pEntry;
         }
 
         private static string NormalizeDisplayName(string displayName)
@@ -67,9 +65,7 @@ namespace PeltaNo.Sky.Presentation.Utility
                 desktopnumStr = displayName.Substring(index); 
             }
 
-            displayName = TextResolver.Get("DesktopWithOrdinal", desktopnumStr);
-
-            return displayName;
+            return TextResolver.Get("DesktopWithOrdinal", desktopnumStr);
         }
 
         /// <summary>
