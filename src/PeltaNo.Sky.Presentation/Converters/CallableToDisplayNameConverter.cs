@@ -14,7 +14,7 @@ namespace PeltaNo.Sky.Presentation.Converters
     {
         public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if ((value is Callable) && (value != null))
+            if (value is Callable)
             {
                 if (value is Recent)
                 {
