@@ -113,7 +113,7 @@ namespace PeltaNo.Sky.Presentation.Services {
         }
 
         /// <summary>
-        /// Creates the invitation email text.
+        /// Creates the invitation calendar entry.
         /// </summary>
         /// <param name="userProperties">The user properties.</param>
         /// <param name="serverRequired">if set to <c>true</c> if guest where login in requires the server to be specified.</param>
@@ -134,7 +134,7 @@ namespace PeltaNo.Sky.Presentation.Services {
         }
 
         /// <summary>
-        /// Creates the content of the invitation e-mail message.
+        /// Creates the invitation calendar entry.
         /// </summary>
         /// <param name="userProperties">The user properties.</param>
         /// <param name="meeting">The meeting.</param>
@@ -161,7 +161,7 @@ namespace PeltaNo.Sky.Presentation.Services {
         }
 
         /// <summary>
-        /// Creates the content of the invitation e-mail message.
+        /// Creates the invitation calendar entry.
         /// </summary>
         /// <param name="userProperties">The user properties.</param>
         /// <param name="contact">The contact.</param>
@@ -352,7 +352,7 @@ namespace PeltaNo.Sky.Presentation.Services {
         }
 
         /// <summary>
-        /// Creates generic invite body.
+        /// Appends the call-in by phone part of the invitation body.
         /// </summary>
         /// <param name="sb">The sb.</param>
         /// <param name="useNewLine">if set to <c>true</c> [use new line].</param>
