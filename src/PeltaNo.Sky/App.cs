@@ -324,7 +324,7 @@ namespace PeltaNo.Sky
             config.AddTarget(@"file", target);
 
             // A single "*" rule sends every logger to the one file target.
-            config.LoggingRules.Add(new LoggingRule(@"*", logLevel ?? (LogLevel.Info), target));
+            config.LoggingRules.Add(new LoggingRule(@"*", logLevel ?? LogLevel.Info, target));
             LogManager.Configuration = config;
         }
 

@@ -63,13 +63,13 @@ namespace PeltaNo.Sky
                 Directory.CreateDirectory(dumpPath);
             }
             AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
-            string versionStr = AssemblyMetadata.Version.ToString().Replace('.', '_');
+            string versionStr = AssemblyMetadata.Version.Replace('.', '_');
             string buildStr = assemblyName.Name;
 
             // Append date and time to dump filename
             dumpPath = Path.Combine(dumpPath, string.Format(CultureInfo.InvariantCulture, "{0}_{1}-{2}.dmp", buildStr, versionStr, DateTime.Now.ToString(@"yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)));
 
-            MINIDUMP_TYPE type = DebugUtils.MINIDUMP_TYPE.WithThreadInfo | DebugUtils.MINIDUMP_TYPE.WithHandleData;
+            MINIDUMP_TYPE type = MINIDUMP_TYPE.WithThreadInfo | MINIDUMP_TYPE.WithHandleData;
             // A zero return from RegisterFilter is treated as failure, and the exception carries
             // the path and flags for diagnosis.
             if (RegisterFilter(dumpPath, (int)type) == 0)

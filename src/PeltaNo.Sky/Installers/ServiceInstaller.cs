@@ -25,7 +25,7 @@ namespace PeltaNo.Sky.Installers
 		{
 			// CloudService is resolvable both as itself and as ILogin, and both resolve to the
 			// same component instance under the default lifestyle.
-			container.Register(Component.For<PeltaNo.Sky.Data.CloudService, ILogin>().ImplementedBy<PeltaNo.Sky.Data.CloudService>());
+			container.Register(Component.For<CloudService, ILogin>().ImplementedBy<CloudService>());
 			container.Register(Component.For<ISoundPlayer>().ImplementedBy<SoundPlayer>());
 			container.Register(Component.For<ICallableRepository>().ImplementedBy<CallableRepository>());
 			container.Register(Component.For<IChatService>().ImplementedBy<ChatService>());

@@ -142,7 +142,7 @@ namespace PeltaNo.Sky.Services
 			{
 				_logger.Error(e.Exception, "Unhandled animation exception:");
 
-				int hResult = ((AnimationException)e.Exception).HResult;
+				int hResult = e.Exception.HResult;
 				ApplicationException wrapped = new ApplicationException("Please ignore this Animation exception, HResult=" + hResult, e.Exception);
 				_errorReporting.HandleException(wrapped);
 

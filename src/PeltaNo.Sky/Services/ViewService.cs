@@ -163,7 +163,7 @@ namespace PeltaNo.Sky.Services
 		public bool ShowVideoCaptureError()
 		{
 			// This window is neither tracked nor released by the service after it closes.
-			bool? result = ((Window)viewFactory.Create<VideoCaptureError>()).ShowDialog();
+			bool? result = viewFactory.Create<VideoCaptureError>().ShowDialog();
 			// A null result, i.e. the window closed without a set DialogResult, counts as false.
 			return result == true;
 		}
