@@ -429,12 +429,10 @@ namespace PeltaNo.Sky
 		/// </summary>
 		static string GetCommandLineParameterValue(string parameter)
 		{
-			var args = Environment.GetCommandLineArgs()
+			return Environment.GetCommandLineArgs()
 				.SkipWhile(x => x != parameter)
 				.Skip(1)
 				.FirstOrDefault();
-
-			return args;
 		}
 
 		static void ConfigureReleaseLogging()

@@ -34,9 +34,7 @@ namespace PeltaNo.Sky.Factories
 
         public T Create<T>() where T : FrameworkElement
         {
-            T view = (T)this.kernel.Resolve(typeof(T));
-
-            return view;
+            return (T)this.kernel.Resolve(typeof(T));
         }
 
         public Window CreateWindow(ViewModelBase viewModel)
