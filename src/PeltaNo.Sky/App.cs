@@ -305,12 +305,12 @@ namespace PeltaNo.Sky
             LogLevel logLevel = null;
 
             // override log levels
-            string loglevel = GetCommandLineParameterValue("/loglevel");
-            if (loglevel != null)
+            string logLevelName = GetCommandLineParameterValue("/loglevel");
+            if (logLevelName != null)
             {
                 try
                 {
-                    logLevel = LogLevel.FromString(loglevel);
+                    logLevel = LogLevel.FromString(logLevelName);
                 }
                 catch (ArgumentException) { }
             }

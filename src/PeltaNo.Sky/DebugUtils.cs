@@ -64,10 +64,10 @@ namespace PeltaNo.Sky
             }
             AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
             string versionStr = AssemblyMetadata.Version.Replace('.', '_');
-            string buildStr = assemblyName.Name;
+            string appName = assemblyName.Name;
 
             // Append date and time to dump filename
-            dumpPath = Path.Combine(dumpPath, string.Format(CultureInfo.InvariantCulture, "{0}_{1}-{2}.dmp", buildStr, versionStr, DateTime.Now.ToString(@"yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)));
+            dumpPath = Path.Combine(dumpPath, string.Format(CultureInfo.InvariantCulture, "{0}_{1}-{2}.dmp", appName, versionStr, DateTime.Now.ToString(@"yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)));
 
             MINIDUMP_TYPE type = MINIDUMP_TYPE.WithThreadInfo | MINIDUMP_TYPE.WithHandleData;
             // A zero return from RegisterFilter is treated as failure, and the exception carries
