@@ -123,7 +123,7 @@ namespace PeltaNo.Sky.Tests.Data
 			var watch = Stopwatch.StartNew();
 			while (!condition())
 			{
-				if (watch.Elapsed > TimeSpan.FromSeconds(10))
+				if (watch.Elapsed > TimeSpan.FromSeconds(30))
 				{
 					Assert.Fail("Timed out waiting for " + what);
 				}

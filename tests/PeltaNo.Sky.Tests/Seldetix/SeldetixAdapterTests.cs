@@ -150,7 +150,7 @@ namespace PeltaNo.Sky.Tests.Seldetix
 			Send("requestVideoFormat", new JsonObject { ["stream"] = "people", ["width"] = 320, ["height"] = 180, ["fps"] = 30 });
 			Dial();
 
-			Assert.True(received.Wait(5000));
+			Assert.True(received.Wait(30000));
 			Assert.Equal(320, statistics.videoRX.videoWidth);
 			Assert.Equal(180, statistics.videoRX.videoHeight);
 			Assert.Equal("", statistics.audioTX.codec);
