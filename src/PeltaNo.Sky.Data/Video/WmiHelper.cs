@@ -114,7 +114,7 @@ namespace PeltaNo.Sky.Data.Video
                 value = newManagementBaseObject["ConfigManagerErrorCode"];
                 if (value != null)
                 {
-                    sb.AppendFormat("ConfigManagerErrorCode={0} ({1}) ", value, GeConfigManagerErrorCode(Convert.ToUInt32(value)));
+                    sb.AppendFormat("ConfigManagerErrorCode={0} ({1}) ", value, GetConfigManagerErrorDescription(Convert.ToUInt32(value)));
                 }
                 
                 value = newManagementBaseObject["Status"];
@@ -251,7 +251,7 @@ namespace PeltaNo.Sky.Data.Video
         /// <summary>
         /// Maps the ConfigManagerErrorCode values 0 to 31, where 0 means the device is working.
         /// </summary>
-        private static string GeConfigManagerErrorCode(uint code)
+        private static string GetConfigManagerErrorDescription(uint code)
         {
             switch (code)
             {
