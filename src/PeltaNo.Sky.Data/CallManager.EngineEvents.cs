@@ -104,9 +104,9 @@ namespace PeltaNo.Sky.Data
                         // FormatException.
                         var id = long.Parse(response["details"]["id"].Value, NumberStyles.HexNumber);
 
-                        IntPtr ptr = new IntPtr(id);
+                        IntPtr hwnd = new IntPtr(id);
 
-                        if (_presentationEntry.Hwnd == ptr)
+                        if (_presentationEntry.Hwnd == hwnd)
                         {
                             // Presenting stops only when the deleted window is the one being
                             // shared; deletions of other windows leave the presentation running.

@@ -670,13 +670,13 @@ namespace PeltaNo.Sky.Data
                         _nonGroupContacts.Remove(nonGroupContact);
                         _groupContacts.Add(groupContact);
 
-                        var args2 = new NonGroupContactConversion
+                        var conversion = new NonGroupContactConversion
                         {
                             NonGroupContact = nonGroupContact,
                             GroupContact = groupContact
                         };
 
-                        _domainEventManager.Publish(DomainEventType.NonGroupContactConverted, args2);
+                        _domainEventManager.Publish(DomainEventType.NonGroupContactConverted, conversion);
                     }
                 }
                 else if (args.ChangeType == ChangeType.Updated)
@@ -700,13 +700,13 @@ namespace PeltaNo.Sky.Data
                         // contact's display name is not carried over.
                         var nonGroupContact = CreateNonGroupContact(groupContact.SipId, groupContact.SipId);
 
-                        var args2 = new NonGroupContactConversion
+                        var conversion = new NonGroupContactConversion
                         {
                             NonGroupContact = nonGroupContact,
                             GroupContact = groupContact
                         };
 
-                        _domainEventManager.Publish(DomainEventType.NonGroupContactUnConverted, args2);
+                        _domainEventManager.Publish(DomainEventType.NonGroupContactUnConverted, conversion);
                     }
                 }
             }

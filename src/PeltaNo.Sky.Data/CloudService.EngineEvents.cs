@@ -34,8 +34,8 @@ namespace PeltaNo.Sky.Data
             }
             else if (name == Events.CoreSettingsNotification)
             {
-                dynamic data2 = JsonConvert.DeserializeObject<dynamic>(data);
-                var notification = (string)data2.details.notification.Value;
+                dynamic metadata = JsonConvert.DeserializeObject<dynamic>(data);
+                var notification = (string)metadata.details.notification.Value;
                 if (notification == Notifications.MissingMandatoryConfiguration)
                 {
                     dynamic dataObj = new System.Dynamic.ExpandoObject();

@@ -110,7 +110,7 @@ namespace PeltaNo.Sky.Data
         private void ProcessSeldetixResponse(string name, string data)
         {
             //Check for cmd errors
-            bool shouldDeleteKeywords = CheckForCommandFailure(data);
+            bool commandFailed = CheckForCommandFailure(data);
             
             switch (name)
             {
@@ -145,7 +145,7 @@ namespace PeltaNo.Sky.Data
                     break;
                 case "determineSupportedLogInTypes":
                     // A failed login-type check falls back to the password login type.
-                    if (shouldDeleteKeywords)
+                    if (commandFailed)
                     {
                         _domainEventManager.Publish(DomainEventType.LoginTypesNotification, LoginType.PasswordOnly);
                     }

@@ -476,9 +476,9 @@ namespace PeltaNo.Sky.Data
                     break;
 
                 case Key.F11:
-                    bool LeftCtrl = Keyboard.IsKeyDown(Key.LeftCtrl);
-                    bool RightCtrl = Keyboard.IsKeyDown(Key.RightCtrl);
-                    if (LeftCtrl || RightCtrl)
+                    bool leftCtrl = Keyboard.IsKeyDown(Key.LeftCtrl);
+                    bool rightCtrl = Keyboard.IsKeyDown(Key.RightCtrl);
+                    if (leftCtrl || rightCtrl)
                     {
                         EmulateRemoteFrontBufferAvailableChange(true);
                     }
@@ -500,9 +500,9 @@ namespace PeltaNo.Sky.Data
                     break;
 
                 case Key.F12:
-                    LeftCtrl = Keyboard.IsKeyDown(Key.LeftCtrl);
-                    RightCtrl = Keyboard.IsKeyDown(Key.RightCtrl);
-                    if (LeftCtrl || RightCtrl)
+                    leftCtrl = Keyboard.IsKeyDown(Key.LeftCtrl);
+                    rightCtrl = Keyboard.IsKeyDown(Key.RightCtrl);
+                    if (leftCtrl || rightCtrl)
                     {
                         EmulateRemoteFrontBufferAvailableChange(false);
                     }

@@ -107,18 +107,18 @@ namespace PeltaNo.Sky.Data.Video
             
             // With AutoReverse the flash lasts 0.3 s: 0.15 s to green and blue, then 0.15 s back.
             Duration singleDuration = new Duration(TimeSpan.FromSeconds(0.15));
-            var colorAnimation = new ColorAnimation(System.Windows.Media.Colors.MediumSeaGreen, singleDuration);
-            Storyboard.SetTarget(colorAnimation, textBlock);
-            Storyboard.SetTargetProperty(colorAnimation, new PropertyPath("(TextBlock.Background).Color"));
+            var backgroundAnimation = new ColorAnimation(System.Windows.Media.Colors.MediumSeaGreen, singleDuration);
+            Storyboard.SetTarget(backgroundAnimation, textBlock);
+            Storyboard.SetTargetProperty(backgroundAnimation, new PropertyPath("(TextBlock.Background).Color"));
 
-            var colorAnimation2 = new ColorAnimation(System.Windows.Media.Colors.Blue, singleDuration);
-            Storyboard.SetTarget(colorAnimation2, textBlock);
-            Storyboard.SetTargetProperty(colorAnimation2, new PropertyPath("(TextBlock.Foreground).Color"));
+            var foregroundAnimation = new ColorAnimation(System.Windows.Media.Colors.Blue, singleDuration);
+            Storyboard.SetTarget(foregroundAnimation, textBlock);
+            Storyboard.SetTargetProperty(foregroundAnimation, new PropertyPath("(TextBlock.Foreground).Color"));
 
             var storyboard = new Storyboard();
             storyboard.Duration = singleDuration;
-            storyboard.Children.Add(colorAnimation);
-            storyboard.Children.Add(colorAnimation2);
+            storyboard.Children.Add(backgroundAnimation);
+            storyboard.Children.Add(foregroundAnimation);
             storyboard.AutoReverse = true;
             
             // F10 is marked handled so the window menu key does nothing, and the log is cleared

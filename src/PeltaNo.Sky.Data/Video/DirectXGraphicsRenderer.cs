@@ -215,13 +215,13 @@ namespace PeltaNo.Sky.Data.Video
             byte* source0 = (byte*)pImageData.ToPointer();
             // Bytes per row at 4 bytes per pixel, e.g. 640 wide gives 2560; source rows are packed
             // with no padding.
-            int pixelSize = width * 32 / 8;
+            int rowSize = width * 32 / 8;
             for (int i = 0; i < height; ++i)
             {
                 // Destination rows follow Pitch, which may be larger than the packed row size.
                 IntPtr pDestRow = new IntPtr(dest0 + i * dataRect.Pitch);
-                byte* source1 = source0 + i * pixelSize;
-                memcpy(pDestRow, new IntPtr(source1), new UIntPtr((uint)pixelSize));
+                byte* sourceRow = source0 + i * rowSize;
+                memcpy(pDestRow, new IntPtr(sourceRow), new UIntPtr((uint)rowSize));
             }
         }
     }
