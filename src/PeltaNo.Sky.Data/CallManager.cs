@@ -807,9 +807,9 @@ namespace PeltaNo.Sky.Data
                 {
                     if (_fakeTransmittingVideoTimer != null)
                     {
-                        // Change(-1, -1) is Timeout.Infinite for both due time and period, which
-                        // stops further ticks before the reference is dropped.
-                        _fakeTransmittingVideoTimer.Change(-1, -1);
+                        // Timeout.Infinite for both due time and period stops further ticks
+                        // before the reference is dropped.
+                        _fakeTransmittingVideoTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         _fakeTransmittingVideoTimer = null;
                         return true;
                     }
