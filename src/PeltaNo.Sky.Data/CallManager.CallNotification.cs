@@ -34,10 +34,10 @@ namespace PeltaNo.Sky.Data
 				_logger.Warn("Failed to parse call notification Json, trying fallback method");
 				//Then we fall back to manual extraction of the type
 				int start = e.Data.IndexOf("type", StringComparison.Ordinal) + ("type\":\"").Length;
-				// Despite its name this is an end index, so the substring length is computed from
-				// it below; a missing closing quote makes it -1 and Substring throws.
-				int length = e.Data.IndexOf("\"", start, StringComparison.Ordinal);
-				type = e.Data.Substring(start, length - start);
+				// The substring length is computed from this end index below; a missing closing
+				// quote makes it -1 and Substring throws.
+				int end = e.Data.IndexOf("\"", start, StringComparison.Ordinal);
+				type = e.Data.Substring(start, end - start);
 			}
 
 			// When the fallback ran, json stays null, so every branch that reads json checks it
