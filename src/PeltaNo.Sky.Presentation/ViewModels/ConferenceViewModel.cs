@@ -1009,7 +1009,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                         // The participant may be null here in the meeting group case, and the
                         // second condition then decides the match.
                         var contact = _callableRepository.FindContact(participant);
-                        if (((contact != null && contact == _chatCallable)) ||
+                        if ((contact != null && contact == _chatCallable) ||
                             (_chatCallable is Meeting && message.ChatMessageType == ChatMessageType.VMR && message.Recipient == _chatCallable))
                         {
                             if (CanSendReceiveChatMessages)
@@ -1343,7 +1343,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         /// </summary>
         private void UpdateRemotePtzEnabled()
         {
-            _remotePtzEnabled = _callManager.TransmittingData == true &&
+            _remotePtzEnabled = _callManager.TransmittingData &&
                                _callManager.CallType == CallType.Video &&
                                IsP2P;
         }

@@ -603,7 +603,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             get
             {
-                return AssemblyMetadata.Version.ToString();
+                return AssemblyMetadata.Version;
             }
         }
 

@@ -1096,7 +1096,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 			var thisMessageTimestamp = message.TimeStamp;
 			// Only when this history message is the newest one loaded is the list scrolled; older
 			// history arriving later must not pull the view away from the bottom.
-			if ((mostRecentMessageTimestamp.HasValue ? mostRecentMessageTimestamp.GetValueOrDefault() == thisMessageTimestamp : false)) {
+			if (mostRecentMessageTimestamp == thisMessageTimestamp) {
 				ScrollToLastChatMessage();
 				if (ReferenceEquals(SelectedChat, viewModel)) {
 					Messenger.Default.Send(new NotificationMessage<object>(viewModel, "ScrollNewChatContactIntoView"));
@@ -1384,7 +1384,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 				container.RemoveAt(i);
 				CallableViewModel newViewModel = null;
 				if (e.ChangeType == ChangeType.Updated) {
-					newViewModel = _viewModelFactory.Create<CallableViewModel>(new { Callable = (Meeting)e.Meeting });
+					newViewModel = _viewModelFactory.Create<CallableViewModel>(new { Callable = e.Meeting });
 					if (changedMeeting.MeetingDetailsViewModel != null) { // keep the MeetingDetails open that was already open
 						newViewModel.MeetingDetailsViewModel = changedMeeting.MeetingDetailsViewModel;
 						changedMeeting.MeetingDetailsViewModel = null;

@@ -339,7 +339,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         {
             get
             {
-                return AssemblyMetadata.Version.ToString();
+                return AssemblyMetadata.Version;
             }
         }
 

@@ -110,7 +110,7 @@ namespace PeltaNo.Sky.Presentation.Views
 			}
 			// PointToScreen gives device pixels while Left and Top are device-independent;
 			// dividing by the DPI scale (e.g. 144/1.5 = 96) converts them back.
-			var transform = (PresentationSource.FromVisual(_origin)).CompositionTarget.TransformToDevice;
+			var transform = PresentationSource.FromVisual(_origin).CompositionTarget.TransformToDevice;
 			Left = originPoint.X/transform.M11;
 			Top = originPoint.Y/transform.M22;
 
@@ -181,7 +181,7 @@ namespace PeltaNo.Sky.Presentation.Views
 
 		private void DomainEvent (DomainEventArgs e)
 		{
-			if ((e.Type == DomainEventType.SaveMeetingSucceeded))
+			if (e.Type == DomainEventType.SaveMeetingSucceeded)
 			{
 				// Same story as when saving edited contact => close popup also if saving scheduled meeting...
 				var popupCount = 0;

@@ -240,7 +240,7 @@ namespace PeltaNo.Sky.Presentation.Views
          matrix = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
 
          fullScreenHelper = new FullScreenHelper(this, FullScreenMode.LeaveTaskBarVisible);
-         ((PresentationSource.FromVisual(this) as HwndSource)).AddHook(WndProc);
+         (PresentationSource.FromVisual(this) as HwndSource).AddHook(WndProc);
 
          // for Windows 8
          try
@@ -1698,7 +1698,7 @@ namespace PeltaNo.Sky.Presentation.Views
       {
          var clone = (List<PresentationEntry>)Utility.Screen.AllScreens;
          var presentationEntryHandle = new WindowInteropHelper(this).Handle;
-         Nullable<IntPtr> remotePresentationHandle = null;
+         IntPtr? remotePresentationHandle = null;
          if (remotePresenting && remotePresentationWindow != null)
          {
             remotePresentationHandle = new WindowInteropHelper(remotePresentationWindow).Handle;
