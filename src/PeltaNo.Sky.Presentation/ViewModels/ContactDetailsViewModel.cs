@@ -8,6 +8,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
   using PeltaNo.Sky.Domain.ValueTypes;
   using PeltaNo.Sky.Presentation.Localization;
   using System;
+  using System.Linq;
 
   /// <summary>Contact details view model.</summary>
   public class ContactDetailsViewModel : ViewModelBase
@@ -215,12 +216,12 @@ namespace PeltaNo.Sky.Presentation.ViewModels
           {
             // When creating a contact, any existing name matches; when editing, the contact being
             // edited is excluded so keeping its own name is allowed.
-            if (System.Linq.Enumerable.Any(this.repository.GetContacts(), x => string.Compare(x.Name, this.name, true) == 0))
+            if (this.repository.GetContacts().Any(x => string.Compare(x.Name, this.name, true) == 0))
             {
               newValidationText = TextResolver.Get("ContactNameExists");
             }
           }
-          else if (System.Linq.Enumerable.Any(this.repository.GetContacts(), x => x != this.contact && string.Compare(x.Name, this.name, true) == 0))
+          else if (this.repository.GetContacts().Any(x => x != this.contact && string.Compare(x.Name, this.name, true) == 0))
           {
             newValidationText = TextResolver.Get("ContactNameExists");
           }
@@ -238,13 +239,13 @@ namespace PeltaNo.Sky.Presentation.ViewModels
           {
             // The dial string is compared with both the SIP id and the email of each contact,
             // without regard to case.
-            if (System.Linq.Enumerable.Any(this.repository.GetContacts(), x => string.Compare(x.SipId, this.dialString, StringComparison.OrdinalIgnoreCase) == 0
+            if (this.repository.GetContacts().Any(x => string.Compare(x.SipId, this.dialString, StringComparison.OrdinalIgnoreCase) == 0
                                                                      || string.Compare(x.Email, this.dialString, StringComparison.OrdinalIgnoreCase) == 0))
             {
               newValidationText = TextResolver.Get("DialStringExists");
             }
           }
-          else if (System.Linq.Enumerable.Any(this.repository.GetContacts(), x => x != this.contact && (string.Compare(x.SipId, this.dialString, StringComparison.OrdinalIgnoreCase) == 0
+          else if (this.repository.GetContacts().Any(x => x != this.contact && (string.Compare(x.SipId, this.dialString, StringComparison.OrdinalIgnoreCase) == 0
                                                                       || string.Compare(x.Email, this.dialString, StringComparison.OrdinalIgnoreCase) == 0)))
           {
             newValidationText = TextResolver.Get("DialStringExists");

@@ -8,6 +8,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
   using PeltaNo.Sky.Domain.ValueTypes;
   using System;
   using System.Collections.ObjectModel;
+  using System.Linq;
 
   /// <summary>Meeting details view model: the form that creates or edits a meeting.</summary>
   public class MeetingDetailsViewModel : ViewModelBase
@@ -258,7 +259,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
         // A copy taken under the repository's lock, so the list cannot change while it is shown.
         lock (this.repository.SyncRoot)
         {
-          return new ReadOnlyCollection<Contact>(System.Linq.Enumerable.ToList(this.repository.GetContacts()));
+          return new ReadOnlyCollection<Contact>(this.repository.GetContacts().ToList());
         }
       }
     }
