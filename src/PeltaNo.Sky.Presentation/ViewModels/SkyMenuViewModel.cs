@@ -2643,7 +2643,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 		}
 
 		private List<SkyMenuItemViewModel> CreateMenuItems() {
-			var items = new List<SkyMenuItemViewModel> {
+			return new List<SkyMenuItemViewModel> {
 				CreateMenuItem(SkyMenuType.Favorites, TextResolver.Get("FavoritesMenu"), Images.FavoritesGray, Images.Favorites),
 				CreateMenuItem(SkyMenuType.Meetings, TextResolver.Get("Meetings"), Images.MeetingGray, Images.Meeting),
 				CreateMenuItem(SkyMenuType.Directory, TextResolver.Get("Directory"), Images.DirectoryGray, Images.Directory),
@@ -2652,13 +2652,10 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 				CreateMenuItem(SkyMenuType.ViewRecordings, TextResolver.Get("View"), Images.RecordingViewGray, Images.RecordingView),
 				CreateMenuItem(SkyMenuType.Invite, TextResolver.Get("InviteMenu"), Images.InviteGray, Images.Invite)
 			};
-
-			return items;
 		}
 
 		private InvitationViewModel GetInvitationViewModel() {
-			var viewModel = _viewModelFactory.Create<InvitationViewModel>(new { _login.CurrentUser });
-			return viewModel;
+			return _viewModelFactory.Create<InvitationViewModel>(new { _login.CurrentUser });
 		}
 	}
 }
