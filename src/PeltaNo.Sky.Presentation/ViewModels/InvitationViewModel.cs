@@ -184,13 +184,13 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 _invitationTargetFilterText = value;
                 UpdateSelectedInvitationTargetFilter();
                 RaisePropertyChanged("InvitationTargetFilterText");
-                RaisePropertyChanged(() => HasFilterText);
+                RaisePropertyChanged(() => IsFilterTextEmpty);
             }
         }
 
-        public bool HasFilterText
+        public bool IsFilterTextEmpty
         {
-            // The name suggests the reverse: this returns true when the filter text is empty.
+            // The view shows the Self choice only while no filter text is typed.
             get { return string.IsNullOrEmpty(InvitationTargetFilterText); }
         }
 
