@@ -1161,23 +1161,23 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                 // are skipped.
                 if (!guestUser)
                 {
-                    var currentUserIsModerator = new List<string>();
+                    var moderatorIds = new List<string>();
                     if (!string.IsNullOrEmpty(conference.MeetingOwnerId))
                     {
-                        currentUserIsModerator.Add(conference.MeetingOwnerId);
+                        moderatorIds.Add(conference.MeetingOwnerId);
                     }
 
                     if (!string.IsNullOrEmpty(conference.MeetingModeratorId))
                     {
-                        currentUserIsModerator.Add(conference.MeetingModeratorId);
+                        moderatorIds.Add(conference.MeetingModeratorId);
                     }
                     
                     if (!string.IsNullOrEmpty(conference.MeetingLecturerId))
                     {
-                        currentUserIsModerator.Add(conference.MeetingLecturerId);
+                        moderatorIds.Add(conference.MeetingLecturerId);
                     }
                     
-                    if (currentUserIsModerator.Contains(_login.CurrentUser.ContactId))
+                    if (moderatorIds.Contains(_login.CurrentUser.ContactId))
                     {
                         isModerator = true;
                     }
@@ -1185,17 +1185,17 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 
                 if (isModerator)
                 {
-                    var moderatorViewModels = new List<Participant>();
+                    var listedParticipants = new List<Participant>();
                     foreach (var participant in nonMe.OrderBy(x => x.DisplayName))
                     {
-                        moderatorViewModels.Add(participant);
+                        listedParticipants.Add(participant);
                     }
 
-                    if (moderatorViewModels.Count > 1 || conference.IsMeeting)
+                    if (listedParticipants.Count > 1 || conference.IsMeeting)
                     {
                         if (myself != null)
                         {
-                            moderatorViewModels.Insert(0, myself);
+                            listedParticipants.Insert(0, myself);
                         }
                     }
 
@@ -1205,10 +1205,10 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                     var threshold = conference.IsMeeting ? 2 : 3;
                     // _isMultiWay latches: once set, the list keeps being built even when the
                     // count drops below the threshold. It resets only when the conference is gone.
-                    if (moderatorViewModels.Count >= threshold || _isMultiWay)
+                    if (listedParticipants.Count >= threshold || _isMultiWay)
                     {
                         _isMultiWay = true;
-                        foreach (var participant in moderatorViewModels)
+                        foreach (var participant in listedParticipants)
                         {
                             ImageSource image = Utility.Images.Video;
                             var contact = _callableRepository.FindContact(participant);
@@ -1228,7 +1228,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
                         }
                     }
 
-                    moderatorViewModels.Clear();
+                    listedParticipants.Clear();
                 }
 
                 escalating = UpdateConferenceEscalationDeescalation(conference, nonMe);

@@ -1487,9 +1487,9 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 			if (viewModel is CallableViewModel) {
 				var callable = (viewModel as CallableViewModel).Callable;
 				// Removing a contact or meeting also drops its first matching recent entry.
-				var recentviewModel = _recentViewModels.FirstOrDefault(x => x.Callable.CallableId == callable.CallableId);
-				if (recentviewModel != null) {
-					_recentViewModels.Remove(recentviewModel);
+				var recentViewModel = _recentViewModels.FirstOrDefault(x => x.Callable.CallableId == callable.CallableId);
+				if (recentViewModel != null) {
+					_recentViewModels.Remove(recentViewModel);
 				}
 			}
 		}
@@ -1586,9 +1586,9 @@ namespace PeltaNo.Sky.Presentation.ViewModels {
 			_callableRepository.CreateContact(_selectedChat.Callable.DisplayName, _selectedChat.Callable.DialString);
 		}
 
-		private void CopyChatMessage(object obj) {
+		private void CopyChatMessage(object message) {
 			try {
-				Clipboard.SetData(DataFormats.UnicodeText, obj.ToString());
+				Clipboard.SetData(DataFormats.UnicodeText, message.ToString());
 			}
 			catch (Exception) {
 				_viewService.Error(this, TextResolver.Get("ClipboardError"));

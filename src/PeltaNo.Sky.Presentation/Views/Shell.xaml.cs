@@ -1696,8 +1696,8 @@ namespace PeltaNo.Sky.Presentation.Views
       /// </summary>
       public List<PresentationEntry> GetAdjustedPresentationEntries(List<PresentationEntry> entries)
       {
-         var clone = (List<PresentationEntry>)Utility.Screen.AllScreens;
-         var presentationEntryHandle = new WindowInteropHelper(this).Handle;
+         var adjustedEntries = (List<PresentationEntry>)Utility.Screen.AllScreens;
+         var shellHandle = new WindowInteropHelper(this).Handle;
          IntPtr? remotePresentationHandle = null;
          if (remotePresenting && remotePresentationWindow != null)
          {
@@ -1707,7 +1707,7 @@ namespace PeltaNo.Sky.Presentation.Views
          {
             if (!entry.IsDesktopWindow)
             {
-               if (entry.Hwnd == presentationEntryHandle)
+               if (entry.Hwnd == shellHandle)
                {
                   continue;
                }
@@ -1726,9 +1726,9 @@ namespace PeltaNo.Sky.Presentation.Views
                   }
                }
             }
-            clone.Add(entry);
+            adjustedEntries.Add(entry);
          }
-         return clone;
+         return adjustedEntries;
       }
 
       /// <summary>
