@@ -28,7 +28,7 @@ namespace PeltaNo.Sky.Presentation.Views
 			InitializeComponent();
 			localCamera.MakeLeftOriented();
 
-			DataContextChanged += LoginDataContextChanged;
+			DataContextChanged += PreferencesDataContextChanged;
 		}
 
 		protected override void OnKeyDown(KeyEventArgs e)
@@ -124,7 +124,7 @@ namespace PeltaNo.Sky.Presentation.Views
 			}
 		}
 
-		private void LoginDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		private void PreferencesDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
 			if (DataContext != null)
 			{
