@@ -1133,21 +1133,21 @@ namespace PeltaNo.Sky.Presentation.Views
             return;
          }
 
-         var storyboard2 = new Storyboard();
-         storyboard2.Duration = duration;
-         var gridLengthAnimation2 = new GridLengthAnimation();
-         gridLengthAnimation2.From = new GridLength(0, GridUnitType.Star);
-         gridLengthAnimation2.To = presentationVideoColGridLength;
-         gridLengthAnimation2.Duration = duration;
+         var dockedStoryboard = new Storyboard();
+         dockedStoryboard.Duration = duration;
+         var dockedAnimation = new GridLengthAnimation();
+         dockedAnimation.From = new GridLength(0, GridUnitType.Star);
+         dockedAnimation.To = presentationVideoColGridLength;
+         dockedAnimation.Duration = duration;
          Storyboard.SetTarget(
-            gridLengthAnimation2, presentationVideoCol
+            dockedAnimation, presentationVideoCol
          );
          Storyboard.SetTargetProperty(
-            gridLengthAnimation2,
+            dockedAnimation,
             new PropertyPath("Width")
          );
-         storyboard2.Children.Add(gridLengthAnimation2);
-         storyboard2.Completed += delegate
+         dockedStoryboard.Children.Add(dockedAnimation);
+         dockedStoryboard.Completed += delegate
          {
             presentationVideoCol.BeginAnimation(ColumnDefinition.WidthProperty, null);
 
@@ -1159,9 +1159,9 @@ namespace PeltaNo.Sky.Presentation.Views
          videoService.StartRendering(VideoSource.Presentation);
          if (conferenceViewVisible)
          {
-            AddToStoryboardShowPresentationResizer(storyboard2);
+            AddToStoryboardShowPresentationResizer(dockedStoryboard);
          }
-         BeginStoryboard(storyboard2);
+         BeginStoryboard(dockedStoryboard);
          presentationToggle.Visibility = Visibility.Visible;
       }
 
@@ -2052,25 +2052,25 @@ namespace PeltaNo.Sky.Presentation.Views
             new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[3].(TranslateTransform.X)")
          );
          storyboard.Children.Add(doubleAnimationUsingKeyFrames);
-         var doubleAnimationUsingKeyFrames2 = new DoubleAnimationUsingKeyFrames();
-         doubleAnimationUsingKeyFrames2.KeyFrames.Add(
+         var secondaryButtonsAnimation = new DoubleAnimationUsingKeyFrames();
+         secondaryButtonsAnimation.KeyFrames.Add(
             new LinearDoubleKeyFrame(
                50,
                keyTimeZero
             )
          );
-         doubleAnimationUsingKeyFrames2.KeyFrames.Add(
+         secondaryButtonsAnimation.KeyFrames.Add(
             new LinearDoubleKeyFrame(
                0,
                keyTimeFinish
             )
          );
          Storyboard.SetTarget(
-            doubleAnimationUsingKeyFrames2, miniSkyMenu.SecondaryButtons);
+            secondaryButtonsAnimation, miniSkyMenu.SecondaryButtons);
          Storyboard.SetTargetProperty(
-            doubleAnimationUsingKeyFrames2,
+            secondaryButtonsAnimation,
             new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[3].(TranslateTransform.X)"));
-         storyboard.Children.Add(doubleAnimationUsingKeyFrames2);
+         storyboard.Children.Add(secondaryButtonsAnimation);
       }
 
       private void AddToStoryboardHideMiniSkyMenu(Storyboard storyboard)
@@ -2097,26 +2097,26 @@ namespace PeltaNo.Sky.Presentation.Views
             new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[3].(TranslateTransform.X)")
          );
          storyboard.Children.Add(doubleAnimationUsingKeyFrames);
-         var doubleAnimationUsingKeyFrames2 = new DoubleAnimationUsingKeyFrames();
-         doubleAnimationUsingKeyFrames2.KeyFrames.Add(
+         var secondaryButtonsAnimation = new DoubleAnimationUsingKeyFrames();
+         secondaryButtonsAnimation.KeyFrames.Add(
             new LinearDoubleKeyFrame(
                0,
                keyTimeZero
             )
          );
-         doubleAnimationUsingKeyFrames2.KeyFrames.Add(
+         secondaryButtonsAnimation.KeyFrames.Add(
             new LinearDoubleKeyFrame(
                50,
                keyTimeFinish
             )
          );
          Storyboard.SetTarget(
-            doubleAnimationUsingKeyFrames2, miniSkyMenu.SecondaryButtons);
+            secondaryButtonsAnimation, miniSkyMenu.SecondaryButtons);
          Storyboard.SetTargetProperty(
-            doubleAnimationUsingKeyFrames2,
+            secondaryButtonsAnimation,
             new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[3].(TranslateTransform.X)")
          );
-         storyboard.Children.Add(doubleAnimationUsingKeyFrames2);
+         storyboard.Children.Add(secondaryButtonsAnimation);
       }
 
       private void AddToStoryboardHidePresentationResizer(Storyboard storyboard)
