@@ -91,7 +91,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
     /// <returns><see langword="true"/> if this instance can start; otherwise, <see langword="false"/>.</returns>
     private bool CanStart()
     {
-      // Start is allowed only once per instance, because no shown path returns the state to
+      // Start is allowed only once per instance, because nothing returns the state to
       // NotStarted.
       return this.state == OperationState.NotStarted && !string.IsNullOrWhiteSpace(this.description);
     }

@@ -83,7 +83,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
     private void Initialize()
     {
       // Subscribing here means the console stays referenced by the event manager for as long as
-      // that manager lives, since no shown code unsubscribes.
+      // that manager lives, since nothing unsubscribes it.
       this.domainEventManager.EventPublished += this.DomainEventReceived;
 
       this.ExecuteTextCommand = new RelayCommand(this.ExecuteText);

@@ -7,7 +7,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
   using System;
 
   /// <summary>
-  ///   This class contains properties that the CallEndNotificationView can data bind to.
+  ///   This class contains properties that the EndCallNotificationView can data bind to.
   /// </summary>
   public class EndCallNotificationViewModel : ViewModelBase
   {
