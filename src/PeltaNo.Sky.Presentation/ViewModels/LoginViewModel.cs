@@ -21,7 +21,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
     /// </summary>
     public class LoginViewModel : ViewModelBase
     {
-        private readonly Domain.Services.ILogin _login;
+        private readonly ILogin _login;
         private readonly IViewService _viewService;
         private readonly IViewModelFactory _viewModelFactory;
         private LoginPhase _loginPhase;
@@ -44,7 +44,7 @@ namespace PeltaNo.Sky.Presentation.ViewModels
 		private bool _userNameEnabled = true;
         private bool _completeSSOTextVisible;
 
-        public LoginViewModel(Domain.Services.ILogin login, IViewService viewService, ISettingsRepository settingsRepository,
+        public LoginViewModel(ILogin login, IViewService viewService, ISettingsRepository settingsRepository,
              IViewModelFactory viewModelFactory)
         {
             if (login == null)
